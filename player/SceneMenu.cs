@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -66,6 +67,10 @@ public partial class Scene
         menu.basicDialog = NewDialog("BasicDialog");
         menu.loadOptionsDialog = NewDialog("LoadOptionsDialog").gameObject;
         menu.guiOptionsDialog = NewDialog("GUIOptionsDialog").gameObject;
+        foreach (UIVisualCustomizer.ReplaceType type in Enum.GetValues(typeof(UIVisualCustomizer.ReplaceType)))
+        {
+            NewColorEdit(type);
+        }
         menu.aboutDialog = NewDialog("AboutDialog").gameObject;
         menu.enhancementDialog = NewDialog("EnhancementDialog").gameObject;
         menu.gameSpecificDialog = NewDialog("GameSpecificDialog").gameObject;
@@ -104,6 +109,11 @@ public partial class Scene
             entry.text2 = NewText("Text2", rowGO);
             entry.highlight = NewObject("Highlight", rowGO);
             entry.image = NewObject("Lock", rowGO).AddComponent<Image>();
+            rowGO.AddComponent<Button>().onClick.AddListener(entry.Enter);
+            if (row.Item1 == EntryType.QuickLoad_Entry)
+            {
+                entry.image.gameObject.AddComponent<Button>().onClick.AddListener(entry.ToggleLock);
+            }
             return entry;
         }).ToArray();
         return mainMenuMenu;
@@ -118,10 +128,30 @@ public partial class Scene
         BasicOverlay dialog = NewClosedObject(name, menuObject).AddComponent<BasicOverlay>();
         dialog.title = NewText("Title", dialog.gameObject);
         dialog.body = NewText("Body", dialog.gameObject);
-        dialog.button2 = NewObject("Button2", dialog.gameObject);
-        dialog.button1Text = NewText("Text", NewObject("Button1", dialog.gameObject));
+        dialog.button2 = NewButton("Button2", dialog.gameObject, dialog.OnClose).gameObject;
+        dialog.button1Text = NewText("Text", NewButton("Button1", dialog.gameObject, dialog.OnAccept).gameObject);
         dialog.button2Text = NewText("Text", dialog.button2);
         return dialog;
+    }
+
+    /// <summary>The colour of one kind of UI element: a slider per channel and a hex field.</summary>
+    void NewColorEdit(UIVisualCustomizer.ReplaceType type)
+    {
+        ColorEditWidget widget = NewObject(type.ToString(), menu.guiOptionsDialog).AddComponent<ColorEditWidget>();
+        widget.replaceType = type;
+        widget.col = NewObject("Color", widget.gameObject).AddComponent<Image>();
+        widget.redSlider = NewColorSlider("Red", widget);
+        widget.greenSlider = NewColorSlider("Green", widget);
+        widget.blueSlider = NewColorSlider("Blue", widget);
+        widget.hexText = NewInputField(NewObject("Hex", widget.gameObject));
+        widget.hexText.onEndEdit.AddListener(_ => widget.UpdateHexText());
+    }
+
+    static Slider NewColorSlider(string name, ColorEditWidget widget)
+    {
+        Slider slider = NewObject(name, widget.gameObject).AddComponent<Slider>();
+        slider.onValueChanged.AddListener(_ => widget.SliderUpdated());
+        return slider;
     }
 
     LoadGameOverlay NewFileBrowser(string name)

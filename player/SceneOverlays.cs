@@ -1,11 +1,14 @@
 using System;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using GameInput = ZInputSystem.GameInput;
 
 /// <summary>
 /// The overlays' part of the scene: the save-state grid, the cheat manager, the input-binding
-/// screen, the resolution list of the options, the HUD and the touch controls.
+/// screen, the options with the resolution list, the HUD and the touch controls.
 /// </summary>
 public partial class Scene
 {
@@ -34,7 +37,10 @@ public partial class Scene
         cheatEntry.description = NewText("Description", cheatEntry.gameObject);
         cheatEntry.favoriteImage = NewObject("Favorite", cheatEntry.gameObject).AddComponent<Image>();
         cheatEntry.enabledImage = NewObject("Enabled", cheatEntry.gameObject).AddComponent<Image>();
+        cheatEntry.favoriteImage.gameObject.AddComponent<Button>().onClick.AddListener(cheatEntry.ToggleFavorite);
+        cheatEntry.enabledImage.gameObject.AddComponent<Button>().onClick.AddListener(cheatEntry.ToggleOn);
         cheatOverlay.cheatEntry = cheatEntry;
+        NewButton("Close", cheatOverlay.gameObject, cheatOverlay.OnClose);
         menu.cheatDialog = cheatOverlay.gameObject;
 
         inputOverlay = NewClosedObject("InputOverlay", uiObject).AddComponent<InputOverlay>();
@@ -48,6 +54,9 @@ public partial class Scene
             entry.text1 = NewText("Text1", entry.gameObject);
             entry.text2 = NewText("Text2", entry.gameObject);
             entry.text3 = NewText("Text3", entry.gameObject);
+            entry.text1.gameObject.AddComponent<Button>().onClick.AddListener(entry.PressText1);
+            entry.text2.gameObject.AddComponent<Button>().onClick.AddListener(entry.PressText2);
+            entry.text3.gameObject.AddComponent<Button>().onClick.AddListener(entry.PressText3);
             return entry;
         });
         inputOverlay.tabs = new UITab[5];
@@ -57,8 +66,14 @@ public partial class Scene
             tab.text = NewText("Text", tab.gameObject);
             tab.text.text = "Controller " + (i + 1);
             tab.image = tab.gameObject.AddComponent<Image>();
+            int tabNo = i;
+            tab.gameObject.AddComponent<Button>().onClick.AddListener(() => inputOverlay.SetTab(tabNo));
             inputOverlay.tabs[i] = tab;
         }
+        NewButton("ResetKeyboard", inputOverlay.gameObject, inputOverlay.ResetKeyboard);
+        NewButton("ResetGamepad", inputOverlay.gameObject, inputOverlay.ResetGamepad);
+        NewButton("ResetGamepadAndKeyboard", inputOverlay.gameObject, inputOverlay.ResetGamepadAndKeyboard);
+        NewButton("Close", inputOverlay.gameObject, inputOverlay.OnClose);
         inputOverlay.pressAnyDialog = NewObject("PressAny", inputOverlay.gameObject);
         inputOverlay.pressAnyText = NewText("Text", inputOverlay.pressAnyDialog);
         menu.inputDialog = inputOverlay.gameObject;
@@ -69,8 +84,9 @@ public partial class Scene
         optionsOverlay.resControlEntry.text = NewText("Text", optionsOverlay.resControlEntry.gameObject);
         optionsOverlay.resControlEntry.gameObject.AddComponent<Button>().onClick.AddListener(optionsOverlay.OnResolutionClicked);
         optionsOverlay.curRes = NewText("CurrentResolution", optionsOverlay.gameObject);
-        optionsOverlay.aspectRatioToggle = NewObject("Aspect87", optionsOverlay.gameObject).AddComponent<Toggle>();
+        NewButton("Close", optionsOverlay.gameObject, optionsOverlay.OnClose);
         menu.optionsDialog = optionsOverlay.gameObject;
+        NewOptions();
 
         widgetManager = NewObject("HUD", menu.menuBase).AddComponent<WidgetManager>();
         GameObject hud = widgetManager.gameObject;
@@ -92,6 +108,56 @@ public partial class Scene
 
         touch = NewObject("TouchControls", uiObject).AddComponent<TouchManager>();
         input._touchManager = touch;
+        foreach (TouchManager.Control control in Enum.GetValues(typeof(TouchManager.Control)))
+        {
+            EventTrigger trigger = NewObject(control.ToString(), touch.gameObject).AddComponent<EventTrigger>();
+            AddTrigger(trigger, EventTriggerType.PointerDown, _ => touch.ButtonDown((int)control));
+            AddTrigger(trigger, EventTriggerType.PointerUp, _ => touch.ButtonUp((int)control));
+        }
+    }
+
+    static void AddTrigger(EventTrigger trigger, EventTriggerType id, UnityAction<BaseEventData> call)
+    {
+        EventTrigger.Entry entry = new EventTrigger.Entry() { eventID = id };
+        entry.callback.AddListener(call);
+        trigger.triggers.Add(entry);
+    }
+
+    /// <summary>
+    /// The options dialog holds the switches and sliders; the load-options dialog those about
+    /// loading and saving, and the folder paths.
+    /// </summary>
+    void NewOptions()
+    {
+        OptionsCheckbox.OptionType[] loadOptions = { OptionsCheckbox.OptionType.AutoLoadState, OptionsCheckbox.OptionType.DisableLastState,
+            OptionsCheckbox.OptionType.DisableHistory, OptionsCheckbox.OptionType.DisableSZSNESFolders };
+        foreach (OptionsCheckbox.OptionType type in Enum.GetValues(typeof(OptionsCheckbox.OptionType)))
+        {
+            OptionsCheckbox box = NewObject(type.ToString(), Array.IndexOf(loadOptions, type) < 0 ? optionsOverlay.gameObject : menu.loadOptionsDialog).AddComponent<OptionsCheckbox>();
+            box.optionType = type;
+            box.toggle = box.gameObject.AddComponent<Toggle>();
+        }
+        optionsOverlay.aspectRatioToggle = optionsOverlay.transform.Find("Aspect87").GetComponent<Toggle>();
+        foreach (OptionsSlider.OptionType type in Enum.GetValues(typeof(OptionsSlider.OptionType)))
+        {
+            OptionsSlider slider = NewObject(type.ToString(), optionsOverlay.gameObject).AddComponent<OptionsSlider>();
+            slider.optionType = type;
+            slider.slider = slider.gameObject.AddComponent<Slider>();
+        }
+        foreach (OptionsInputField.OptionType type in Enum.GetValues(typeof(OptionsInputField.OptionType)))
+        {
+            OptionsInputField field = NewObject(type.ToString(), menu.loadOptionsDialog).AddComponent<OptionsInputField>();
+            field.optionType = type;
+            field.inputField = NewInputField(field.gameObject);
+        }
+    }
+
+    /// <summary>A text field that holds the keys while it has the focus, as the scene's fields do.</summary>
+    static TMP_InputField NewInputField(GameObject go)
+    {
+        TMP_InputField field = go.AddComponent<TMP_InputField>();
+        go.AddComponent<InputBoxHelper>();
+        return field;
     }
 
     SaveStateSlotWidget NewSlotWidget(string name)

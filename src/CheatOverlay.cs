@@ -53,17 +53,6 @@ public class CheatOverlay : MonoBehaviour
         return uiInterface.cheatCodes.FindAll(code => code.favorite).Count < rows;
     }
 
-    public void Import()
-    {
-        MainMenuManager.Instance.GenericOpenOverlay(new string[] { ".cht" }, LoadGameOverlay.LoadOverlayType.Cheats, OnImport);
-    }
-
-    void OnImport(string filename)
-    {
-        uiInterface.ImportCheatCodes(filename);
-        RefreshList();
-    }
-
     public void OnClose()
     {
         uiInterface.SaveCheatCodes();
@@ -74,10 +63,6 @@ public class CheatOverlay : MonoBehaviour
 
     void Update()
     {
-        // The file browser opened by Import sits on top and takes the input.
-        var overlays = MainMenuManager.Instance.overlays;
-        if (overlays[overlays.Count - 1] != gameObject)
-            return;
         if (ZInputSystem.Instance.EscapePressed(false))
         {
             OnClose();

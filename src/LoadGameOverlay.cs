@@ -14,8 +14,7 @@ public class LoadGameOverlay : MonoBehaviour
     public enum LoadOverlayType
     {
         Game,
-        Audio,
-        Cheats
+        Audio
     }
 
     public LoadOverlayType overlayType;

@@ -30,11 +30,6 @@ public class OverlayTests
         EngineLoop.RunFrames(1);
     }
 
-    static void Click(Component c)
-    {
-        ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-    }
-
     [Fact]
     public void SlotSelect_SavesSlot3AndLoadsItBackWhileTheGameWaits()
     {
@@ -47,7 +42,7 @@ public class OverlayTests
         Assert.Equal(frozen, ram[0]);
 
         scene.slotSelect.SetSaveMode(true);
-        Click(scene.slotSelect.slotWidgets[3]);
+        Harness.Click(scene.slotSelect.slotWidgets[3]);
         Assert.False(scene.slotSelect.gameObject.activeSelf);
         Assert.Equal(3, scene.ui.gameSaveData.saveSlot);
         EngineLoop.RunFrames(10);
@@ -56,7 +51,7 @@ public class OverlayTests
         Press(Key.F3);
         Assert.Equal("Slot 3", scene.slotSelect.slotWidgets[3].text.text.Split('\n')[0]);
         scene.slotSelect.SetSaveMode(false);
-        Click(scene.slotSelect.slotWidgets[3]);
+        Harness.Click(scene.slotSelect.slotWidgets[3]);
         Assert.Equal(frozen, ram[0]);
         Assert.Empty(EngineLoop.Errors);
     }
@@ -71,7 +66,7 @@ public class OverlayTests
         ram[0] = (byte)(atMenu + 100);
         scene.menu.slotSelectOverlay.SetActive(true);
         Assert.Equal("Last Played", scene.slotSelect.lastStateWidget.text.text);
-        Click(scene.slotSelect.lastStateWidget);
+        Harness.Click(scene.slotSelect.lastStateWidget);
         Assert.Equal(atMenu, ram[0]);
         Assert.True(scene.ui.IsGameRunning());
         Assert.Empty(EngineLoop.Errors);
@@ -84,21 +79,21 @@ public class OverlayTests
         byte[] ram = scene.memory.GetRam();
         Assert.NotEqual(0x42, ram[3]);
         Press(Key.Escape);
-        scene.menu.cheatDialog.SetActive(true);
+        Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Cheat_Manager);
         CheatEntry[] rows = scene.cheatOverlay.cheatEntry.transform.parent.GetComponentsInChildren<CheatEntry>();
         Assert.Equal(6, rows.Length);
         Assert.Equal("Forty two", rows[0].description.text);
-        rows[0].ToggleOn();
+        Harness.Click(rows[0].enabledImage);
         foreach (CheatEntry row in rows)
         {
-            row.ToggleFavorite();
+            Harness.Click(row.favoriteImage);
         }
         Assert.False(rows[5].cheatCode.favorite);   // the menu has five favourite rows
         Press(Key.Escape);
         Assert.False(scene.cheatOverlay.gameObject.activeSelf);
         Assert.Equal("Forty two", scene.menu.cheatMenu.entries[1].text.text);
 
-        scene.menu.ContinueGame();
+        Press(Key.Escape);      // back to the game
         EngineLoop.RunFrames(3);
         Assert.Equal(0x42, ram[3]);
 
@@ -117,9 +112,9 @@ public class OverlayTests
         Scene scene = LoadCounterRom(out string dir);
         byte[] ram = scene.memory.GetRam();
         Press(Key.Escape);
-        scene.menu.inputDialog.SetActive(true);
+        Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Config_Input);
         UIInputEntry rowA = Array.Find(scene.inputOverlay.entries, e => e.inputData == ZInputSystem.GameInput.A);
-        rowA.PressText1();
+        Harness.Click(rowA.text1);
         EngineLoop.RunFrames(1);
         Press(Key.Z);
         Assert.False(scene.inputOverlay.pressAnyDialog.activeSelf);
@@ -127,7 +122,7 @@ public class OverlayTests
         Press(Key.Escape);
         Assert.False(scene.inputOverlay.gameObject.activeSelf);
 
-        scene.menu.ContinueGame();
+        Press(Key.Escape);      // back to the game
         Keyboard.current[Key.Z].SetPressed(true);
         EngineLoop.RunFrames(3);
         Assert.Equal(0x80, ram[2] & 0x80);
@@ -172,17 +167,19 @@ public class OverlayTests
     }
 
     [Fact]
-    public void Touch_SaveStateHeldForThreeFramesSavesOnce()
+    public void Touch_SaveStateHeldForThreeFramesSavesOnceAndAPressesA()
     {
         Scene scene = LoadCounterRom(out string dir);
         string file = Path.Combine(scene.ui.GetSaveDataPathForSave(Path.Combine(dir, "game.sfc")), "game.szst0");
-        scene.touch.ButtonDown((int)TouchManager.Control.SaveState);
+        GameObject saveState = scene.touch.transform.Find("SaveState").gameObject;
+        PointerEventData pointer = new PointerEventData(EventSystem.current);
+        ExecuteEvents.Execute(saveState, pointer, ExecuteEvents.pointerDownHandler);
         int saves = 0;
         for (int i = 0; i < 5; i++)
         {
             if (i == 3)
             {
-                scene.touch.ButtonUp((int)TouchManager.Control.SaveState);
+                ExecuteEvents.Execute(saveState, pointer, ExecuteEvents.pointerUpHandler);
             }
             EngineLoop.RunFrames(1);
             if (File.Exists(file))
@@ -192,6 +189,10 @@ public class OverlayTests
             }
         }
         Assert.Equal(1, saves);
+
+        ExecuteEvents.Execute(scene.touch.transform.Find("A").gameObject, pointer, ExecuteEvents.pointerDownHandler);
+        EngineLoop.RunFrames(3);
+        Assert.Equal(0x80, scene.memory.GetRam()[2] & 0x80);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -127,6 +128,30 @@ public static class Harness
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataDir ?? NewTempDir());
         return Scene.Build();
+    }
+
+    /// <summary>A mouse click on the component's object, as the event system sends it.</summary>
+    public static void Click(Component c)
+    {
+        ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+    }
+
+    /// <summary>Types into a text field: it takes the focus, gets the text and loses the focus.</summary>
+    public static void Type(Component field, string text)
+    {
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.selectHandler);
+        field.GetComponent<TMPro.TMP_InputField>().text = text;
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.deselectHandler);
+    }
+
+    /// <summary>Clicks the menu bar button whose dropdown holds the row of that type, then the row, and runs a frame.</summary>
+    public static void ClickMenu(Scene scene, MainMenuMenuEntry.EntryType type)
+    {
+        MainMenuMenuEntry row = Array.Find(scene.menu.menuBase.GetComponentsInChildren<MainMenuMenuEntry>(true), e => e.entryType == type);
+        Click(scene.menu.menuButtons.Find(b => b.menuDropdownObject == row.menuMenu.gameObject));
+        EngineLoop.RunFrames(15);   // rows ignore Enter for 0.2 s after they show
+        Click(row);
+        EngineLoop.RunFrames(1);    // what the row opened starts
     }
 
     /// <summary>Loads the ROM through the menu, as a pick in the file browser does, and runs frames.</summary>

@@ -3,6 +3,8 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using UnityEngine.UI;
+using EntryType = MainMenuMenuEntry.EntryType;
 using GameInput = ZInputSystem.GameInput;
 
 public class ShellTests
@@ -29,30 +31,32 @@ public class ShellTests
     }
 
     [Fact]
-    public void Settings_ChangedInOneRunAreReadInTheNext()
+    public void Options_SetThroughTheirControlsAreReadInTheNextRun()
     {
         string data = Harness.NewTempDir(), srm = Harness.NewTempDir();
         Scene scene = Harness.NewScene(data);
         EngineLoop.RunFrames(15);
-        Press(Key.RightArrow, 2);
-        Press(Key.DownArrow);
-        EngineLoop.RunFrames(12);   // rows ignore Enter for 0.2 s after they show
-        Press(Key.Enter);
-        Assert.True(scene.optionsOverlay.gameObject.activeSelf);
-        MainMenuManager.MainMenuSettings settings = scene.menu.mainMenuSettings;
-        settings.srmPath = srm;
-        settings.gameVolumeInv = 0.25f;
-        settings.inputData[(GameInput.A, 1)].inputA.keyCode = Key.Z;
-        Press(Key.Escape);      // closing the dialog saves
+        Harness.ClickMenu(scene, EntryType.Config_Options);
+        scene.optionsOverlay.transform.Find("VolumeGame").GetComponent<Slider>().value = 0.75f;
+        Harness.Click(scene.optionsOverlay.transform.Find("SNESRumble"));
+        Press(Key.Escape);
         Assert.False(scene.optionsOverlay.gameObject.activeSelf);
+        Harness.ClickMenu(scene, EntryType.Config_LoadOptions);
+        Harness.Type(scene.menu.loadOptionsDialog.transform.Find("SRMFile"), srm);
+        Harness.Click(scene.menu.loadOptionsDialog.transform.Find("Button1"));
+        Harness.ClickMenu(scene, EntryType.Config_GUIOptions);
+        Harness.Type(scene.menu.guiOptionsDialog.transform.Find("Background/Hex"), "FF0000");
+        Image background = scene.menu.menuBase.transform.Find("Background").GetComponent<Image>();
+        Assert.Equal(Color.red, background.color);
+        Harness.Click(scene.menu.guiOptionsDialog.transform.Find("Button1"));
+        EngineLoop.RunFrames(1);    // closing the last dialog saves
 
         scene = Harness.NewScene(data);
         EngineLoop.RunFrames(1);
-        Assert.Equal(srm, scene.menu.mainMenuSettings.srmPath);
         Assert.Equal(0.75f, scene.dsp.volume);
-        Keyboard.current[Key.Z].SetPressed(true);
-        EngineLoop.RunFrames(1);
-        Assert.True(ZInputSystem.Instance.ButtonPressed(1, GameInput.A));
+        Assert.True(scene.menu.mainMenuSettings.snesRumble);
+        Assert.Equal(srm, scene.menu.mainMenuSettings.srmPath);
+        Assert.Equal(Color.red, scene.menu.menuBase.transform.Find("Background").GetComponent<Image>().color);
         Assert.Empty(EngineLoop.Errors);
     }
 

@@ -1,5 +1,5 @@
-// Stands in for the Unity engine (uGUI event system): selection, event data and delivery of events to the
-// handlers on a GameObject. Nothing raycasts: pointer events are sent with ExecuteEvents.Execute.
+// Stands in for the Unity engine (uGUI event system): selection, event data, event triggers and delivery of
+// events to the handlers on a GameObject. Nothing raycasts: pointer events are sent with ExecuteEvents.Execute.
 using System;
 using System.Collections.Generic;
 
@@ -66,6 +66,32 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp }
+
+    // Calls the callbacks of its entries for the pointer events it is sent.
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
+    {
+        public class TriggerEvent : Events.UnityEvent<BaseEventData> { }
+
+        public class Entry
+        {
+            public EventTriggerType eventID;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+
+        public List<Entry> triggers = new List<Entry>();
+
+        void Execute(EventTriggerType id, BaseEventData eventData)
+        {
+            foreach (Entry entry in triggers)
+                if (entry.eventID == id)
+                    entry.callback.Invoke(eventData);
+        }
+
+        public void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
+        public void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
+    }
 
     public static class ExecuteEvents
     {
