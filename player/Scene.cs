@@ -117,8 +117,7 @@ public partial class Scene
         master.gameStateUI = gameStateUI;
         master.mainCamera = camera;
         master.modLoadData = ScriptableObject.CreateInstance<ModLoadData>();
-        master.modLoadData.modInfo = new System.Collections.Generic.List<ModLoadData.ModInfo>();
-        master.modLoadData.audioModInfo = new System.Collections.Generic.List<ModLoadData.ModInfo>();
+        JsonUtility.FromJsonOverwrite(Resources.Load<TextAsset>("ModLoadData").text, master.modLoadData);
         master.msu1 = msu1;
         master.fastForward = NewObject("FastForward", uiObject);
         master.rewind = NewObject("Rewind", uiObject);
