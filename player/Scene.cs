@@ -130,8 +130,9 @@ public partial class Scene
         ui.snesPPU = ppu;
         ui.romLoader = romLoader;
         ui.mainMenuManager = menu;
-        ui.textureMaps = new System.Collections.Generic.List<Texture>();
-        ui.normalMaps = new System.Collections.Generic.List<Texture>();
+        // Blank stand-ins for the map art the scene lists; the names are the ones a new material takes.
+        ui.textureMaps = new System.Collections.Generic.List<string>() { "gray-neutral", "TextureMap1", "TextureMap2" }.ConvertAll(n => (Texture)new Texture2D(8, 8) { name = n });
+        ui.normalMaps = new System.Collections.Generic.List<string>() { "NoNormal", "NormalMap1", "NormalMap2" }.ConvertAll(n => (Texture)new Texture2D(8, 8) { name = n });
         version.Version = "dev";
         version.SupportedEnhancedGames = new string[0];
         version.dspDetections = new VersionNo.DSPDetection[0];

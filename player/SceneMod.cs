@@ -21,7 +21,8 @@ public partial class Scene
 
     partial void BuildMod()
     {
-        GameObject root = NewClosedObject("ModEditor", menuObject);
+        // Misc > Enhancement opens the editor: its root is that dialog.
+        GameObject root = menu.enhancementDialog;
         ModUIManager mod = modUIManager = root.AddComponent<ModUIManager>();
         mod.mainMenuManager = menu;
         menu.modUIManager = mod;
@@ -55,6 +56,9 @@ public partial class Scene
             wide.sceneConfig = config;
             wide.widgetNo = i;
             wide.inputField = wide.gameObject.AddComponent<TMP_InputField>();
+            wide.inputField.onEndEdit.AddListener(_ => wide.ValueChanged());
+            NewButton("Plus", wide.gameObject, wide.Increment);
+            NewButton("Minus", wide.gameObject, wide.Decrement);
         }
         config.enhancementWidgets = Array.ConvertAll((ModData.EnhancementMode[])Enum.GetValues(typeof(ModData.EnhancementMode)), mode =>
         {
@@ -62,9 +66,23 @@ public partial class Scene
             widget.sceneConfig = config;
             widget.mode = mode;
             widget.border = widget.gameObject.AddComponent<Image>();
+            widget.gameObject.AddComponent<Button>().onClick.AddListener(widget.Clicked);
             return widget;
         });
+        NewButton("Copy", config.gameObject, config.CopyValues);
+        config.pasteText = NewText("Text", NewButton("Paste", config.gameObject, config.PasteValues).gameObject);
         NewFields(config);
+        // Lights and overclock are read back together when any of them is left.
+        OnEndEdit(config.OnInputfieldEdit, config.ambientR, config.ambientG, config.ambientB, config.dirR, config.dirG, config.dirB,
+            config.dirX, config.dirY, config.dirZ, config.pointR, config.pointG, config.pointB, config.pointIntensity, config.pointZ, config.cpuOverclock);
+        OnEndEdit(config.OnWideFadeoutEdit, config.wideScreenFadeOut);
+        OnEndEdit(config.Mode7DualScreenUpdate, config.m7minYS1, config.m7maxYS1, config.m7ofsYS1, config.m7minYS2, config.m7maxYS2, config.m7ofsYS2);
+        OnToggle(config.overrideToggle, config.UpdateOverrideSetting);
+        OnToggle(config.m7perspective, config.Mode7PerspectiveToggle);
+        OnToggle(config.m7dualscreen, config.Mode7DualScreenToggle);
+        OnToggle(config.hireswindow, config.HiResWindowToggle);
+        OnToggle(config.internalWide, config.InternalWideToggle);
+        config.m7adjustbutton.onClick.AddListener(config.Mode7AdjustButton);
 
         sceneDetect = mod.sceneDetectEditor = mod.SceneDetect.AddComponent<SceneDetectEditor>();
         sceneDetect.mainMenuManager = menu;
@@ -110,7 +128,36 @@ public partial class Scene
             zOverlay.widgets.Add(widget);
         }
         NewButton("ZPositions", mod.EditMaterialsBase, () => zOverlay.gameObject.SetActive(true));
+        NewButton("AddMaterial", mod.EditMaterialsBase, materials.AddMaterial);
+        NewButton("DupMaterial", mod.EditMaterialsBase, materials.DupMaterial);
+        NewButton("DeleteMaterial", mod.EditMaterialsBase, materials.DeleteMaterial);
+        NewButton("CopyMaterial", mod.EditMaterialsBase, materials.CopyMaterial);
+        materials.pasteButtonText = NewText("Text", NewButton("PasteMaterial", mod.EditMaterialsBase, materials.PasteMaterial).gameObject);
+        NewButton("CopyMaterialList", mod.EditMaterialsBase, materials.CopyMaterialList);
+        materials.pasteListButtonText = NewText("Text", NewButton("PasteMaterialList", mod.EditMaterialsBase, materials.PasteMaterialList).gameObject);
+        // The shown maps open the picker for their list.
+        materials.normalTexture = NewButton("NormalMap", mod.EditMaterialsBase, materials.ClickNormalMap).gameObject.AddComponent<RawImage>();
+        materials.colorDispTexture = NewButton("TextureMap", mod.EditMaterialsBase, materials.ClickTextureMap).gameObject.AddComponent<RawImage>();
         NewFields(materials);
+        OnToggle(materials.color, materials.UpdateColToggle);
+        OnToggle(materials.bg1, materials.UpdateBG1Toggle);
+        OnToggle(materials.bg2, materials.UpdateBG2Toggle);
+        OnToggle(materials.bg3, materials.UpdateBG3Toggle);
+        OnToggle(materials.bg4, materials.UpdateBG4Toggle);
+        OnToggle(materials.obj, materials.UpdateObjToggle);
+        OnToggle(materials.mode7, materials.UpdateM7Toggle);
+        OnToggle(materials.mustIncludeAll, materials.UpdateIncludeALlToggle);
+        OnToggle(materials.highPriority, materials.UpdateHiPriorityToggle);
+        OnEndEdit(materials.UpdateMatNameText, materials.materialName);
+        OnEndEdit(materials.UpdateNMScaleText, materials.normalMapScale);
+        OnEndEdit(materials.UpdateTMScaleText, materials.textureMapScale);
+        OnEndEdit(materials.UpdateLightValText, materials.lightVal);
+        OnEndEdit(materials.UpdateTextureValText, materials.textureVal);
+        OnEndEdit(materials.UpdatezSizeText, materials.zSize);
+        OnEndEdit(materials.UpdatezOfsText, materials.zOfs);
+        OnEndEdit(materials.Update3DzOfs1Text, materials.Z3DOfs1);
+        OnEndEdit(materials.Update3DzOfs2Text, materials.Z3DOfs2);
+        OnEndEdit(materials.Update3DzOfs3Text, materials.Z3DOfs3);
 
         modAudio = mod.EditAudioBase.AddComponent<ModAudioManager>();
         captureButton = NewButton("Capture", mod.EditAudioBase, modAudio.Capture);
@@ -158,6 +205,20 @@ public partial class Scene
         Button button = NewObject(name, parent).AddComponent<Button>();
         button.onClick.AddListener(onClick);
         return button;
+    }
+
+    static void OnToggle(Toggle toggle, UnityAction changed)
+    {
+        toggle.onValueChanged.AddListener(_ => changed());
+    }
+
+    /// <summary>Runs edited when any of the fields is left after typing.</summary>
+    static void OnEndEdit(UnityAction edited, params TMP_InputField[] fields)
+    {
+        foreach (TMP_InputField field in fields)
+        {
+            field.onEndEdit.AddListener(_ => edited());
+        }
     }
 
     static MainMenuEntry NewEntryButton(string name, GameObject parent, ModUIManager manager)

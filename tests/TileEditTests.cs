@@ -1,5 +1,7 @@
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class TileEditTests
@@ -135,5 +137,55 @@ public class TileEditTests
         EngineLoop.RunFrames(2);
         scene.previewWidget.RefreshTiles();
         Assert.Single(scene.tilePreviewCamera.tiles);
+    }
+
+    static void Press(params Key[] keys)
+    {
+        foreach (Key key in keys)
+        {
+            Keyboard.current[key].SetPressed(true);
+            EngineLoop.RunFrames(1);
+            Keyboard.current[key].SetPressed(false);
+            EngineLoop.RunFrames(12);   // menu rows ignore Enter for 0.2 s after they show
+        }
+    }
+
+    static void Type(TMP_InputField field, string text)
+    {
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.selectHandler);
+        field.text = text;
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.deselectHandler);
+    }
+
+    [Fact]
+    public void Enhancement_OpensTheModEditor_SceneValueAndMaterialMapSurviveSaveAndReopen()
+    {
+        string dir = Harness.NewTempDir();
+        Scene scene = Harness.LoadRom(TileRom(dir), 3, dir);
+        Press(Key.Escape, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.DownArrow, Key.Enter);   // Misc > Enhancement
+        ModUIManager mod = scene.modUIManager;
+        Assert.True(mod.gameObject.activeSelf);
+        mod.projectName.text = "look";
+        mod.projectName.onSubmit.Invoke("look");
+        Click(mod.mainButtons[0]);
+        Type(mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock, "1.5");
+        Click(mod.mainButtons[3]);
+        MaterialEditor materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
+        Click(mod.EditMaterialsBase.transform.Find("AddMaterial"));
+        Click(materials.colorDispTexture);
+        Click(materials.pickerOverlay.GetComponentsInChildren<TexturePickerWidget>()[2]);
+        Click(mod.saveProject.GetComponent<MainMenuEntry>());
+
+        scene = Harness.LoadRom(TileRom(dir), 3, dir);
+        Press(Key.Escape, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.DownArrow, Key.Enter);
+        mod = scene.modUIManager;
+        Click(Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>()));
+        Click(mod.mainButtons[0]);
+        Assert.Equal("1.5", mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock.text);
+        Click(mod.mainButtons[3]);
+        materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
+        Click(Assert.Single(materials.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>()));
+        Assert.Equal("TextureMap2", materials.colorDispTexture.texture.name);
+        Assert.Empty(EngineLoop.Errors);
     }
 }
