@@ -37,7 +37,7 @@ public partial class Scene
         mod.gamePreview = NewObject("GamePreview", mod.PreviewWindow).AddComponent<RawImage>();
 
         mod.saveProject = NewEntryButton("Save", mod.ProjectWindow, mod).gameObject;
-        mod.projectName = NewObject("ProjectName", mod.ProjectWindow).AddComponent<TMP_InputField>();
+        mod.projectName = NewInputField(NewObject("ProjectName", mod.ProjectWindow));
         mod.projectName.onSubmit.AddListener(mod.LoadProject);
         mod.saveToggle = NewObject("SaveBack", mod.ProjectWindow).AddComponent<Toggle>();
         mod.saveToggle.isOn = true;
@@ -55,7 +55,7 @@ public partial class Scene
             WideScreenWidget wide = config.wideScreenWidgets[i] = NewObject("WideScreen" + i, config.gameObject).AddComponent<WideScreenWidget>();
             wide.sceneConfig = config;
             wide.widgetNo = i;
-            wide.inputField = wide.gameObject.AddComponent<TMP_InputField>();
+            wide.inputField = NewInputField(wide.gameObject);
             wide.inputField.onEndEdit.AddListener(_ => wide.ValueChanged());
             NewButton("Plus", wide.gameObject, wide.Increment);
             NewButton("Minus", wide.gameObject, wide.Decrement);
@@ -121,9 +121,9 @@ public partial class Scene
             widget.overlay = zOverlay;
             widget.toggle = NewObject("Neutral", widget.gameObject).AddComponent<Toggle>();
             widget.toggle.onValueChanged.AddListener(_ => widget.UpdatedToggle());
-            widget.input = NewObject("Position", widget.gameObject).AddComponent<TMP_InputField>();
+            widget.input = NewInputField(NewObject("Position", widget.gameObject));
             widget.input.onEndEdit.AddListener(_ => widget.UpdatedInput());
-            widget.scale = NewObject("Scale", widget.gameObject).AddComponent<TMP_InputField>();
+            widget.scale = NewInputField(NewObject("Scale", widget.gameObject));
             widget.scale.onEndEdit.AddListener(_ => widget.UpdatedScale());
             zOverlay.widgets.Add(widget);
         }
@@ -195,7 +195,7 @@ public partial class Scene
             if (f.GetValue(c) == null && (t == typeof(GameObject) || t.Namespace == "TMPro" || t.Namespace == "UnityEngine.UI"))
             {
                 GameObject go = NewObject(f.Name, NewObject(f.Name + "Row", c.gameObject));
-                f.SetValue(c, t == typeof(GameObject) ? go : go.AddComponent(t));
+                f.SetValue(c, t == typeof(GameObject) ? go : t == typeof(TMP_InputField) ? NewInputField(go) : go.AddComponent(t));
             }
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -128,6 +129,18 @@ public static class Harness
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataDir ?? NewTempDir());
         return Scene.Build();
+    }
+
+    /// <summary>Presses the key for one frame and lets it go for one, the given number of times.</summary>
+    public static void Press(Key key, int times = 1)
+    {
+        for (int i = 0; i < times; i++)
+        {
+            Keyboard.current[key].SetPressed(true);
+            EngineLoop.RunFrames(1);
+            Keyboard.current[key].SetPressed(false);
+            EngineLoop.RunFrames(1);
+        }
     }
 
     /// <summary>A mouse click on the component's object, as the event system sends it.</summary>

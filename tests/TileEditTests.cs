@@ -1,4 +1,3 @@
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -139,36 +138,19 @@ public class TileEditTests
         Assert.Single(scene.tilePreviewCamera.tiles);
     }
 
-    static void Press(params Key[] keys)
-    {
-        foreach (Key key in keys)
-        {
-            Keyboard.current[key].SetPressed(true);
-            EngineLoop.RunFrames(1);
-            Keyboard.current[key].SetPressed(false);
-            EngineLoop.RunFrames(12);   // menu rows ignore Enter for 0.2 s after they show
-        }
-    }
-
-    static void Type(TMP_InputField field, string text)
-    {
-        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.selectHandler);
-        field.text = text;
-        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.deselectHandler);
-    }
-
     [Fact]
     public void Enhancement_OpensTheModEditor_SceneValueAndMaterialMapSurviveSaveAndReopen()
     {
         string dir = Harness.NewTempDir();
         Scene scene = Harness.LoadRom(TileRom(dir), 3, dir);
-        Press(Key.Escape, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.DownArrow, Key.Enter);   // Misc > Enhancement
+        Harness.Press(Key.Escape);
+        Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Misc_Enhancement);
         ModUIManager mod = scene.modUIManager;
         Assert.True(mod.gameObject.activeSelf);
         mod.projectName.text = "look";
         mod.projectName.onSubmit.Invoke("look");
         Click(mod.mainButtons[0]);
-        Type(mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock, "1.5");
+        Harness.Type(mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock, "1.5");
         Click(mod.mainButtons[3]);
         MaterialEditor materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
         Click(mod.EditMaterialsBase.transform.Find("AddMaterial"));
@@ -177,7 +159,8 @@ public class TileEditTests
         Click(mod.saveProject.GetComponent<MainMenuEntry>());
 
         scene = Harness.LoadRom(TileRom(dir), 3, dir);
-        Press(Key.Escape, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.RightArrow, Key.DownArrow, Key.Enter);
+        Harness.Press(Key.Escape);
+        Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Misc_Enhancement);
         mod = scene.modUIManager;
         Click(Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>()));
         Click(mod.mainButtons[0]);
