@@ -176,6 +176,16 @@ public class PPURenderer : MonoBehaviour
     /// </summary>
     public void GenerateBackgrounds()
     {
+        // While mod data is loaded the scene is detected from the palettes at every frame drawn.
+        if (masterExecutor.modData != null)
+        {
+            masterExecutor.uiInterface.CalculateCurSceneData();
+            if (masterExecutor.uiInterface.GetCurSceneData() != _sceneData)
+            {
+                UpdateModData(masterExecutor.uiInterface.GetCurSceneData());
+            }
+        }
+
         SNESPPU ppu = masterExecutor.CorePPU;
         _vram = ppu.GetPPUMemory();
         _oam = ppu.GetStartFrameOAMMemory();

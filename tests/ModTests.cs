@@ -128,6 +128,26 @@ public class ModTests
     }
 
     [Fact]
+    public void Scenes_AreDetectedFromThePalettesWhileTheGamePlays()
+    {
+        Scene scene = Harness.LoadRom(PaletteRom(Harness.NewTempDir()), 3);
+        ModUIManager mod = OpenProject(scene, "Two");
+        Click(mod.mainButtons[4]);
+        Click(scene.addSceneButton);        // Scene1 from the red palette, Scene2 from the green one
+        Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
+        EngineLoop.RunFrames(60);
+        Click(scene.addSceneButton);
+        Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
+
+        scene.ui.ResetGame();
+        EngineLoop.RunFrames(3);
+        Assert.Equal("Detected: Scene1  CurScene: Scene1", scene.gameStateUI.textScene.text);
+        EngineLoop.RunFrames(60);
+        Assert.Equal("Detected: Scene2  CurScene: Scene2", scene.gameStateUI.textScene.text);
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
     public void Audio_CapturedSample_IsReplacedByImportedWav_AndExportsItsSamples()
     {
         string dir = Harness.NewTempDir();
