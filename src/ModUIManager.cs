@@ -122,7 +122,8 @@ public class ModUIManager : MonoBehaviour
         mainMenuManager.modData = project.modData;
         mainMenuManager.uiInterface.SetModData(project.modData);
         _editScene = project.modData.sceneData[0];
-        saveProject.SetActive(false);
+        // Save stays shown while a project is open: not every edit marks the project dirty.
+        saveProject.SetActive(true);
         RefreshProjectList();
         SetState(State.Loaded);
     }
@@ -140,7 +141,6 @@ public class ModUIManager : MonoBehaviour
             FileHelper.WriteBytesToFile(GetProjectsPath() + FileHelper.PathGetSeparator() + name, ms.ToArray());
         }
         _loadedProject = name;
-        saveProject.SetActive(false);
         RefreshProjectList();
     }
 

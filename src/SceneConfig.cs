@@ -155,7 +155,6 @@ public class SceneConfig : MonoBehaviour
         m7adjustbutton.enabled = editScene.sceneInfo.mode7Perspective;
         m7dualscreen.transform.parent.gameObject.SetActive(editScene.sceneInfo.mode7Perspective);
         m7dualscreenoptions.SetActive(editScene.sceneInfo.mode7Perspective && editScene.sceneInfo.m7dualScreen);
-        SetDirty();
     }
 
     public void Mode7DualScreenToggle()
@@ -165,7 +164,6 @@ public class SceneConfig : MonoBehaviour
 
         m7dualscreen.transform.parent.gameObject.SetActive(editScene.sceneInfo.mode7Perspective);
         m7dualscreenoptions.SetActive(editScene.sceneInfo.mode7Perspective && editScene.sceneInfo.m7dualScreen);
-        SetDirty();
     }
 
     /// <summary>
@@ -182,7 +180,6 @@ public class SceneConfig : MonoBehaviour
         editScene.sceneInfo.m7dsscrn2miny = GetIntVal(m7minYS2.text);
         editScene.sceneInfo.m7dsscrn2maxy = GetIntVal(m7maxYS2.text);
         editScene.sceneInfo.m7scrn2center = GetIntVal(m7ofsYS2.text);
-        SetDirty();
     }
 
     int GetIntVal(string st)
@@ -198,14 +195,12 @@ public class SceneConfig : MonoBehaviour
     {
         ModData.SceneData editScene = GetEditScene();
         editScene.sceneInfo.hiResWindow = hireswindow.isOn;
-        SetDirty();
     }
 
     public void InternalWideToggle()
     {
         ModData.SceneData editScene = GetEditScene();
         editScene.wideReuseInsideVisuals = internalWide.isOn;
-        SetDirty();
     }
 
     /// <summary>

@@ -105,7 +105,6 @@ public class ModTests
         Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
         Assert.Equal("Scene1", mod.GetCurScene().sceneName);
         Click(mod.saveProject.GetComponent<MainMenuEntry>());
-        Assert.False(mod.saveProject.activeSelf);
 
         // The program restarted: the game shows red first, and the project is picked from the list.
         scene = Harness.LoadRom(rom, 3, dir);
@@ -166,17 +165,22 @@ public class ModTests
             Assert.InRange(imported[i] - wave[i], -1, 1);
         }
 
-        // Played again, the voice keyed on with that sample gets the imported wave.
-        scene.ui.ResetGame();
-        EngineLoop.RunFrames(10);
-        var voices = (DSPAudio.VoiceState[])typeof(DSPAudio).GetField("voices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.dsp);
-        Assert.Same(imported, voices[0].mod_wave_data);
-
         Click(scene.exportButton);
         AudioClip exported = WavUtility.ToAudioClip(Path.Combine(dir, source.audioName + ".wav"));
         float[] read = new float[exported.samples];
         exported.GetData(read, 0);
         Assert.Equal(scene.ui.GetBRRDecodedData(source.brrData, source.brrLoopData), Array.ConvertAll(read, f => (int)(f * 32768)));
+        Assert.Empty(EngineLoop.Errors);
+
+        // Saved with the project and opened again after a restart, the voice keyed on with that
+        // sample gets the imported wave.
+        Click(scene.modUIManager.saveProject.GetComponent<MainMenuEntry>());
+        scene = Harness.LoadRom(DSPTests.BuildRom(), 1, dir);
+        OpenProject(scene, "Sound");
+        scene.ui.ResetGame();
+        EngineLoop.RunFrames(10);
+        var voices = (DSPAudio.VoiceState[])typeof(DSPAudio).GetField("voices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.dsp);
+        Assert.Equal(imported, voices[0].mod_wave_data);
         Assert.Empty(EngineLoop.Errors);
     }
 
@@ -223,18 +227,17 @@ public class ModTests
     }
 
     [Fact]
-    public void SceneEditors_MarkEditsUnsaved_KeepWidescreenInRange_AndOpenEveryPanel()
+    public void SceneEditors_ShowSaveWhileOpen_KeepWidescreenInRange_AndOpenEveryPanel()
     {
         Scene scene = Harness.LoadRom(PaletteRom(Harness.NewTempDir()), 3);
         ModUIManager mod = OpenProject(scene, "Edits");
-        Assert.False(mod.saveProject.activeSelf);
+        Assert.True(mod.saveProject.activeSelf);
 
         Click(mod.mainButtons[0]);
         SceneConfig config = mod.SceneConfig.GetComponent<SceneConfig>();
         config.m7perspective.isOn = true;
         config.Mode7PerspectiveToggle();
         Assert.True(mod.GetEditScene().sceneInfo.mode7Perspective);
-        Assert.True(mod.saveProject.activeSelf);
 
         // The widescreen steppers stay within 0..7.
         WideScreenWidget wide = config.wideScreenWidgets[0];
