@@ -254,7 +254,6 @@ public class MainMenuManager : MonoBehaviour
 
         uiInterface.gameSaveData = GetGameSpecificSave(filename);
         uiInterface.gameSaveData.timesLoaded++;
-        AddRecentFile(filename);
 
         gameToLoad = filename;
         gameLoadLastState = loadLastState || mainMenuSettings.autoLoadLastSaveState;
@@ -265,9 +264,10 @@ public class MainMenuManager : MonoBehaviour
 
     /// <summary>
     /// Puts the file first among the unlocked slots; locked slots keep their place, and a file
-    /// held in a locked slot leaves the list as it is. At most ten files are kept.
+    /// held in a locked slot leaves the list as it is. At most ten files are kept. Only a file that
+    /// loaded is added.
     /// </summary>
-    void AddRecentFile(string filename)
+    public void AddRecentFile(string filename)
     {
         List<string> files = mainMenuSettings.lastLoadedFiles;
         bool[] locked = mainMenuSettings.loadedFilesLocked;

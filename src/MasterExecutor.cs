@@ -673,6 +673,7 @@ public class MasterExecutor : MonoBehaviour
 
         if (RomLoader.Instance.StartLoadRom(fileName))
         {
+            mainMenuManager.AddRecentFile(fileName);
             if (enableTraceLog && traceWriter == null)
             {
                 traceWriter = new StreamWriter("trace.log");

@@ -83,7 +83,7 @@ public class RomLoader : MonoBehaviour
                     }
 
                     if (!bRomFound)
-                        return false;
+                        throw new System.IO.InvalidDataException(message);
 
                     // Order matters: the patch applies to the headerless image, mirroring pads the
                     // patched result, and header parsing reads offsets from the final image.
@@ -158,12 +158,14 @@ public class RomLoader : MonoBehaviour
             else
             {
                 Debug.LogError("Unable to load rom: " + fileName);
+                throw new System.IO.FileNotFoundException(message);
             }
         }
         catch (Exception)
         {
-            // Any exception returns to the menu and shows the message for the last stage reached,
-            // which is the zip-specific text once a zip has been read.
+            // Any exception, a missing file or a zip without a ROM included, returns to the menu and
+            // shows the message for the last stage reached, which is the zip-specific text once a zip
+            // has been read.
             masterExecutor.EscapeBackToMenu(true);
             MainMenuManager.Instance.gameStateUI.SetGameUIString(message);
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -135,19 +136,22 @@ public class ShellTests
         List<string> files = new List<string>();
         for (int i = 0; i < 10; i++)
         {
-            files.Add(Path.Combine(dir, "f" + i + ".sfc"));
+            files.Add(SaveRom(dir, "f" + i + ".sfc"));
         }
         settings.lastLoadedFiles = new List<string>(files);
         settings.loadedFilesLocked[1] = true;
 
-        string newFile = Path.Combine(dir, "new.sfc");
+        string newFile = SaveRom(dir, "new.sfc");
         scene.menu.LoadGame(newFile, false);
+        EngineLoop.RunFrames(1);
         Assert.Equal(new List<string>() { newFile, files[1], files[0], files[2], files[3], files[4], files[5], files[6], files[7], files[8] },
             settings.lastLoadedFiles);
+        Press(Key.Escape);
         scene.menu.LoadGame(files[1], false);
+        EngineLoop.RunFrames(1);
         Assert.Equal(newFile, settings.lastLoadedFiles[0]);
 
-        scene.menu.OpenMenu();
+        Press(Key.Escape);
         Press(Key.DownArrow, 2);    // Load > Recent shows its list
         Press(Key.RightArrow);      // and takes the keys
         EngineLoop.RunFrames(15);
@@ -155,5 +159,27 @@ public class ShellTests
         Press(Key.Enter);
         Assert.Equal(files[0], settings.lastLoadedFiles[0]);
         Assert.False(scene.menu.menuBase.activeSelf);
+    }
+
+    [Fact]
+    public void Loading_AZipWithoutARomOrAMissingRecentFile_ShowsTheMenuWithTheMessage()
+    {
+        string dir = Harness.NewTempDir();
+        string zip = Path.Combine(dir, "empty.zip");
+        ZipFile.Open(zip, ZipArchiveMode.Create).Dispose();
+        Scene scene = Harness.LoadRom(zip, 2);
+        Assert.True(scene.menu.menuBase.activeSelf);
+        Assert.Equal("Unable to load ZIP File. Try decompressing the file.", scene.gameStateUI.text.text);
+        Assert.Empty(scene.menu.mainMenuSettings.lastLoadedFiles);
+
+        string gone = Path.Combine(dir, "gone.sfc");
+        scene.menu.mainMenuSettings.lastLoadedFiles = new List<string>() { gone };
+        Press(Key.DownArrow, 2);    // Load > Recent
+        Press(Key.RightArrow);
+        EngineLoop.RunFrames(15);
+        Press(Key.Enter);
+        Assert.True(scene.menu.menuBase.activeSelf);
+        Assert.Equal("Unable to load ROM " + gone, scene.gameStateUI.text.text);
+        Assert.Equal(new List<string>() { gone }, scene.menu.mainMenuSettings.lastLoadedFiles);
     }
 }
