@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 public class ModTests
@@ -16,11 +15,6 @@ public class ModTests
             0x9C, 0x21, 0x21, 0xA9, 0x1F, 0x8D, 0x22, 0x21, 0x9C, 0x22, 0x21,
             0xA0, 0x04, 0x00, 0xA2, 0x00, 0x00, 0xCA, 0xD0, 0xFD, 0x88, 0xD0, 0xF7,
             0x9C, 0x21, 0x21, 0xA9, 0xE0, 0x8D, 0x22, 0x21, 0xA9, 0x03, 0x8D, 0x22, 0x21, 0x80, 0xFE).Save(dir, "palette.sfc");
-    }
-
-    static void Click(Component c)
-    {
-        ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
     }
 
     /// <summary>Opens the mod editor and types a project name, as Enter in the name field does.</summary>
@@ -40,18 +34,18 @@ public class ModTests
     static AudioModLine CaptureSample(Scene scene, string project)
     {
         ModUIManager mod = OpenProject(scene, project);
-        Click(mod.mainButtons[2]);
-        Click(scene.captureButton);
+        Harness.Click(mod.mainButtons[2]);
+        Harness.Click(scene.captureButton);
         scene.ui.ResetGame();
         EngineLoop.RunFrames(10);
-        Click(mod.mainButtons[2]);
-        Click(mod.mainButtons[2]);
+        Harness.Click(mod.mainButtons[2]);
+        Harness.Click(mod.mainButtons[2]);
         return Assert.Single(scene.modAudio.modLine.transform.parent.GetComponentsInChildren<AudioModLine>());
     }
 
     static AudioReplaceEntry OpenReplace(Scene scene, AudioModLine line)
     {
-        Click(line.transform.Find("Replace"));
+        Harness.Click(line.transform.Find("Replace"));
         return Assert.Single(scene.audioReplace.replaceEntry.transform.parent.GetComponentsInChildren<AudioReplaceEntry>());
     }
 
@@ -59,11 +53,11 @@ public class ModTests
     static void Import(Scene scene, AudioReplaceEntry entry, string dir, string file, bool stereo)
     {
         scene.menu.mainMenuSettings.loadPath = dir;
-        Click(entry.transform.Find("Import"));
+        Harness.Click(entry.transform.Find("Import"));
         LoadGameOverlay open = scene.menu.genericOpenOverlay;
         open.audioStereoToggle.isOn = stereo;
         open.fileControl._curEntry = open.fileControl.entries.FindIndex(row => row.text.text == file);
-        Click(open.fileControl.entries[open.fileControl._curEntry]);
+        Harness.Click(open.fileControl.entries[open.fileControl._curEntry]);
     }
 
     static void WriteWav(string path, int channels, short[] samples)
@@ -100,11 +94,11 @@ public class ModTests
         Scene scene = Harness.LoadRom(rom, 60, dir);
         Assert.Equal(0x03E0, scene.ui.GetColorPalettes()[0]);
         ModUIManager mod = OpenProject(scene, "MyMod");
-        Click(mod.mainButtons[4]);
-        Click(scene.addSceneButton);
-        Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
+        Harness.Click(mod.mainButtons[4]);
+        Harness.Click(scene.addSceneButton);
+        Harness.Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
         Assert.Equal("Scene1", mod.GetCurScene().sceneName);
-        Click(mod.saveProject.GetComponent<MainMenuEntry>());
+        Harness.Click(mod.saveProject.GetComponent<MainMenuEntry>());
 
         // The program restarted: the game shows red first, and the project is picked from the list.
         scene = Harness.LoadRom(rom, 3, dir);
@@ -113,13 +107,13 @@ public class ModTests
         mod.gameObject.SetActive(true);
         ScrollViewEntry project = Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>());
         Assert.Equal("MyMod", project.text.text);
-        Click(project);
+        Harness.Click(project);
         Assert.Equal(0x03E0, scene.menu.modProject.sceneSources[0].colorDetectSets[0][0][0]);
-        Click(mod.mainButtons[4]);
+        Harness.Click(mod.mainButtons[4]);
         Assert.Null(mod.GetCurScene());
-        Click(mod.mainButtons[4]);
+        Harness.Click(mod.mainButtons[4]);
         EngineLoop.RunFrames(60);
-        Click(mod.mainButtons[4]);
+        Harness.Click(mod.mainButtons[4]);
         Assert.Equal("Scene1", mod.GetCurScene().sceneName);
         ScrollViewEntry[] list = scene.sceneDetect.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>();
         Assert.True(Array.Find(list, e => e.text.text == "Scene1").image1.enabled);
@@ -131,12 +125,12 @@ public class ModTests
     {
         Scene scene = Harness.LoadRom(PaletteRom(Harness.NewTempDir()), 3);
         ModUIManager mod = OpenProject(scene, "Two");
-        Click(mod.mainButtons[4]);
-        Click(scene.addSceneButton);        // Scene1 from the red palette, Scene2 from the green one
-        Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
+        Harness.Click(mod.mainButtons[4]);
+        Harness.Click(scene.addSceneButton);        // Scene1 from the red palette, Scene2 from the green one
+        Harness.Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
         EngineLoop.RunFrames(60);
-        Click(scene.addSceneButton);
-        Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
+        Harness.Click(scene.addSceneButton);
+        Harness.Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
 
         scene.ui.ResetGame();
         EngineLoop.RunFrames(3);
@@ -165,7 +159,7 @@ public class ModTests
             Assert.InRange(imported[i] - wave[i], -1, 1);
         }
 
-        Click(scene.exportButton);
+        Harness.Click(scene.exportButton);
         AudioClip exported = WavUtility.ToAudioClip(Path.Combine(dir, source.audioName + ".wav"));
         float[] read = new float[exported.samples];
         exported.GetData(read, 0);
@@ -174,7 +168,7 @@ public class ModTests
 
         // Saved with the project and opened again after a restart, the voice keyed on with that
         // sample gets the imported wave.
-        Click(scene.modUIManager.saveProject.GetComponent<MainMenuEntry>());
+        Harness.Click(scene.modUIManager.saveProject.GetComponent<MainMenuEntry>());
         scene = Harness.LoadRom(DSPTests.BuildRom(), 1, dir);
         OpenProject(scene, "Sound");
         scene.ui.ResetGame();
@@ -233,7 +227,7 @@ public class ModTests
         ModUIManager mod = OpenProject(scene, "Edits");
         Assert.True(mod.saveProject.activeSelf);
 
-        Click(mod.mainButtons[0]);
+        Harness.Click(mod.mainButtons[0]);
         SceneConfig config = mod.SceneConfig.GetComponent<SceneConfig>();
         config.m7perspective.isOn = true;
         config.Mode7PerspectiveToggle();
@@ -251,7 +245,7 @@ public class ModTests
         // Every panel opens on the scene's objects.
         foreach (MainMenuEntry button in mod.mainButtons)
         {
-            Click(button);
+            Harness.Click(button);
         }
         Assert.True(mod.SceneDetect.activeSelf);
         Assert.Empty(EngineLoop.Errors);

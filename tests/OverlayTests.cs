@@ -22,20 +22,12 @@ public class OverlayTests
         return Harness.LoadRom(rom.Save(dir, "game.sfc"), frames);
     }
 
-    static void Press(Key key, int frames = 1)
-    {
-        Keyboard.current[key].SetPressed(true);
-        EngineLoop.RunFrames(frames);
-        Keyboard.current[key].SetPressed(false);
-        EngineLoop.RunFrames(1);
-    }
-
     [Fact]
     public void SlotSelect_SavesSlot3AndLoadsItBackWhileTheGameWaits()
     {
         Scene scene = LoadCounterRom(out string dir);
         byte[] ram = scene.memory.GetRam();
-        Press(Key.F3);
+        Harness.Press(Key.F3);
         Assert.True(scene.slotSelect.gameObject.activeSelf);
         byte frozen = ram[0];
         EngineLoop.RunFrames(10);
@@ -48,7 +40,7 @@ public class OverlayTests
         EngineLoop.RunFrames(10);
         Assert.NotEqual(frozen, ram[0]);
 
-        Press(Key.F3);
+        Harness.Press(Key.F3);
         Assert.Equal("Slot 3", scene.slotSelect.slotWidgets[3].text.text.Split('\n')[0]);
         scene.slotSelect.SetSaveMode(false);
         Harness.Click(scene.slotSelect.slotWidgets[3]);
@@ -61,7 +53,7 @@ public class OverlayTests
     {
         Scene scene = LoadCounterRom(out string dir);
         byte[] ram = scene.memory.GetRam();
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         byte atMenu = ram[0];
         ram[0] = (byte)(atMenu + 100);
         scene.menu.slotSelectOverlay.SetActive(true);
@@ -78,7 +70,7 @@ public class OverlayTests
         Scene scene = LoadCounterRom(out string dir);
         byte[] ram = scene.memory.GetRam();
         Assert.NotEqual(0x42, ram[3]);
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Cheat_Manager);
         CheatEntry[] rows = scene.cheatOverlay.cheatEntry.transform.parent.GetComponentsInChildren<CheatEntry>();
         Assert.Equal(6, rows.Length);
@@ -89,11 +81,11 @@ public class OverlayTests
             Harness.Click(row.favoriteImage);
         }
         Assert.False(rows[5].cheatCode.favorite);   // the menu has five favourite rows
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Assert.False(scene.cheatOverlay.gameObject.activeSelf);
         Assert.Equal("Forty two", scene.menu.cheatMenu.entries[1].text.text);
 
-        Press(Key.Escape);      // back to the game
+        Harness.Press(Key.Escape);      // back to the game
         EngineLoop.RunFrames(3);
         Assert.Equal(0x42, ram[3]);
 
@@ -111,18 +103,18 @@ public class OverlayTests
     {
         Scene scene = LoadCounterRom(out string dir);
         byte[] ram = scene.memory.GetRam();
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Config_Input);
         UIInputEntry rowA = Array.Find(scene.inputOverlay.entries, e => e.inputData == ZInputSystem.GameInput.A);
         Harness.Click(rowA.text1);
         EngineLoop.RunFrames(1);
-        Press(Key.Z);
+        Harness.Press(Key.Z);
         Assert.False(scene.inputOverlay.pressAnyDialog.activeSelf);
         Assert.Equal("Z", rowA.text1.text);
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Assert.False(scene.inputOverlay.gameObject.activeSelf);
 
-        Press(Key.Escape);      // back to the game
+        Harness.Press(Key.Escape);      // back to the game
         Keyboard.current[Key.Z].SetPressed(true);
         EngineLoop.RunFrames(3);
         Assert.Equal(0x80, ram[2] & 0x80);
@@ -149,7 +141,7 @@ public class OverlayTests
                 saved.Add(counter);
             }
         }
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
 
         ScrubberWidget scrubber = scene.widgetManager.rewindScrubber.GetComponent<ScrubberWidget>();
         Assert.True(scrubber.gameObject.activeInHierarchy);
@@ -216,7 +208,7 @@ public class OverlayTests
             }
         }
         Assert.Equal(new[] { 21, 41 }, seconds);
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
 
         HistoryWidget[] strip = scene.widgetManager.historyStrip.GetComponentsInChildren<HistoryWidget>();
         Assert.Equal(2, strip.Length);
@@ -228,7 +220,7 @@ public class OverlayTests
         Assert.True(scene.ui.IsGameRunning());
 
         // Loading the game again from the menu reads the history back from its file.
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         scene.menu.LoadGame(RomLoader.Instance.romInfo.filename, false);
         EngineLoop.RunFrames(2);
         Assert.True(scene.master.GetFrameNo() < 10);      // the game started again

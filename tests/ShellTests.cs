@@ -6,7 +6,6 @@ using UnityEngine.InputSystem;
 using Xunit;
 using UnityEngine.UI;
 using EntryType = MainMenuMenuEntry.EntryType;
-using GameInput = ZInputSystem.GameInput;
 
 public class ShellTests
 {
@@ -20,17 +19,6 @@ public class ShellTests
         return rom.Save(dir, name);
     }
 
-    static void Press(Key key, int times = 1)
-    {
-        for (int i = 0; i < times; i++)
-        {
-            Keyboard.current[key].SetPressed(true);
-            EngineLoop.RunFrames(1);
-            Keyboard.current[key].SetPressed(false);
-            EngineLoop.RunFrames(1);
-        }
-    }
-
     [Fact]
     public void Options_SetThroughTheirControlsAreReadInTheNextRun()
     {
@@ -40,7 +28,7 @@ public class ShellTests
         Harness.ClickMenu(scene, EntryType.Config_Options);
         scene.optionsOverlay.transform.Find("VolumeGame").GetComponent<Slider>().value = 0.75f;
         Harness.Click(scene.optionsOverlay.transform.Find("SNESRumble"));
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Assert.False(scene.optionsOverlay.gameObject.activeSelf);
         Harness.ClickMenu(scene, EntryType.Config_LoadOptions);
         Harness.Type(scene.menu.loadOptionsDialog.transform.Find("SRMFile"), srm);
@@ -62,7 +50,7 @@ public class ShellTests
     }
 
     [Fact]
-    public void Menu_BrowsesLoadsEscapesAndRunsWithCheats()
+    public void Menu_BrowsesLoadsEscapesAndRuns()
     {
         string dir = Harness.NewTempDir();
         SaveRom(dir, "a.sfc");
@@ -75,17 +63,17 @@ public class ShellTests
 
         // The press that closes a message box does not also act in the menu.
         scene.menu.ShowBasicDialog("Note", "Text");
-        Press(Key.Enter);
+        Harness.Press(Key.Enter);
         Assert.False(scene.menu.basicDialog.gameObject.activeSelf);
         Assert.False(scene.loadGameOverlay.gameObject.activeSelf);
 
-        Press(Key.Enter);       // Load > Open file
+        Harness.Press(Key.Enter);       // Load > Open file
         LoadGameOverlay browser = scene.loadGameOverlay;
         Assert.True(browser.gameObject.activeSelf);
         Assert.Equal(new[] { "[..]", "a.sfc", "b.sfc" }, browser.fileControl.entries.ConvertAll(e => e.text.text));
-        Press(Key.DownArrow, 2);
+        Harness.Press(Key.DownArrow, 2);
         Assert.Equal("TEST ROM".PadRight(21), browser.gameTitle.text);
-        Press(Key.Enter);
+        Harness.Press(Key.Enter);
         EngineLoop.RunFrames(2);
         Assert.Equal(romB, RomLoader.Instance.romInfo.filename);
         Assert.True(scene.master.IsExecuting());
@@ -99,18 +87,13 @@ public class ShellTests
         Gamepad.current.buttonWest.SetPressed(false);
         Assert.False(scene.menu.menuBase.activeSelf);
 
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         Assert.True(scene.menu.menuBase.activeSelf);
         Assert.False(scene.master.IsExecuting());
-        scene.ui.cheatCodes.Add(new EmuUIInterface.CheatCode()
-        {
-            cheatCodes = new List<string>() { "7E001042" }, description = "Forty two", enabled = true
-        });
-        Press(Key.DownArrow, 3);
-        Press(Key.Enter);       // Load > Run
+        Harness.Press(Key.DownArrow, 3);
+        Harness.Press(Key.Enter);       // Load > Run
         EngineLoop.RunFrames(3);
         Assert.True(scene.master.IsExecuting());
-        Assert.Equal(0x42, scene.memory.GetRam()[3]);
         Assert.Empty(EngineLoop.Errors);
     }
 
@@ -118,11 +101,11 @@ public class ShellTests
     public void GameSpecificDialog_ChangesInaccurateModeOfTheRunningGame()
     {
         Scene scene = Harness.LoadRom(SaveRom(Harness.NewTempDir(), "game.sfc"), 15);
-        Press(Key.Escape);
-        Press(Key.RightArrow, 2);
-        Press(Key.DownArrow, 3);
+        Harness.Press(Key.Escape);
+        Harness.Press(Key.RightArrow, 2);
+        Harness.Press(Key.DownArrow, 3);
         EngineLoop.RunFrames(12);
-        Press(Key.Enter);       // Config > Game specific
+        Harness.Press(Key.Enter);       // Config > Game specific
         Assert.True(scene.menu.gameSpecificDialog.activeSelf);
         Assert.False(scene.menu.GetGameSettings("").inaccurateEmuMode);
         scene.perGameConfigOverlay.inaccurateMode.isOn = true;
@@ -150,17 +133,17 @@ public class ShellTests
         EngineLoop.RunFrames(1);
         Assert.Equal(new List<string>() { newFile, files[1], files[0], files[2], files[3], files[4], files[5], files[6], files[7], files[8] },
             settings.lastLoadedFiles);
-        Press(Key.Escape);
+        Harness.Press(Key.Escape);
         scene.menu.LoadGame(files[1], false);
         EngineLoop.RunFrames(1);
         Assert.Equal(newFile, settings.lastLoadedFiles[0]);
 
-        Press(Key.Escape);
-        Press(Key.DownArrow, 2);    // Load > Recent shows its list
-        Press(Key.RightArrow);      // and takes the keys
+        Harness.Press(Key.Escape);
+        Harness.Press(Key.DownArrow, 2);    // Load > Recent shows its list
+        Harness.Press(Key.RightArrow);      // and takes the keys
         EngineLoop.RunFrames(15);
-        Press(Key.DownArrow, 2);
-        Press(Key.Enter);
+        Harness.Press(Key.DownArrow, 2);
+        Harness.Press(Key.Enter);
         Assert.Equal(files[0], settings.lastLoadedFiles[0]);
         Assert.False(scene.menu.menuBase.activeSelf);
     }
@@ -178,10 +161,10 @@ public class ShellTests
 
         string gone = Path.Combine(dir, "gone.sfc");
         scene.menu.mainMenuSettings.lastLoadedFiles = new List<string>() { gone };
-        Press(Key.DownArrow, 2);    // Load > Recent
-        Press(Key.RightArrow);
+        Harness.Press(Key.DownArrow, 2);    // Load > Recent
+        Harness.Press(Key.RightArrow);
         EngineLoop.RunFrames(15);
-        Press(Key.Enter);
+        Harness.Press(Key.Enter);
         Assert.True(scene.menu.menuBase.activeSelf);
         Assert.Equal("Unable to load ROM " + gone, scene.gameStateUI.text.text);
         Assert.Equal(new List<string>() { gone }, scene.menu.mainMenuSettings.lastLoadedFiles);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -34,11 +33,6 @@ public class TileEditTests
         return rom.Save(dir, "tiles.sfc");
     }
 
-    static void Click(Component c)
-    {
-        ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-    }
-
     /// <summary>
     /// Loads the tile ROM, opens (or starts) the project, opens the tiles panel and shows BG1 in the
     /// preview.
@@ -50,7 +44,7 @@ public class TileEditTests
         mod.gameObject.SetActive(true);
         mod.projectName.text = project;
         mod.projectName.onSubmit.Invoke(project);
-        Click(mod.mainButtons[1]);
+        Harness.Click(mod.mainButtons[1]);
         scene.previewWidget.SetLayer(layer);
         return scene;
     }
@@ -61,7 +55,7 @@ public class TileEditTests
     /// </summary>
     static void Paint(Scene scene, Color col, float x)
     {
-        Click(scene.tileEditor.colorWidgets.Find(w => w.gameObject.activeSelf && w.colorImage.color == col));
+        Harness.Click(scene.tileEditor.colorWidgets.Find(w => w.gameObject.activeSelf && w.colorImage.color == col));
         scene.tileEditor.OnLeftMouseDown(new Vector3(x, 1.1f, 0));
         scene.tileEditor.OnLeftMouseUp(new Vector3(x, 1.1f, 0));
     }
@@ -83,9 +77,9 @@ public class TileEditTests
         scene.tileEditor.SetEditBounds(tile.transform.position, tile.transform.position, true);
         Paint(scene, new Color(0, 0, 1), -3.2f);
         uint crc = tile.tileData.crcValue;
-        Click(scene.tileApply);
+        Harness.Click(scene.tileApply);
         Assert.True(scene.modUIManager.saveProject.activeSelf);
-        Click(scene.modUIManager.saveProject.GetComponent<MainMenuEntry>());
+        Harness.Click(scene.modUIManager.saveProject.GetComponent<MainMenuEntry>());
 
         scene = Harness.LoadRom(TileRom(dir), 1, dir);
         scene.modUIManager.gameObject.SetActive(true);
@@ -116,12 +110,12 @@ public class TileEditTests
         Paint(scene, white, 1.8f);                                // the palette 1 copy takes it
         Assert.Equal(new Color32(255, 255, 255, 255), EditTexel(scene));
         Paint(scene, new Color(0, 0, 1), 1.8f);
-        Click(scene.tileUndo);
+        Harness.Click(scene.tileUndo);
         Assert.Equal(new Color32(255, 255, 255, 255), EditTexel(scene));
 
-        Click(scene.tileApply);
+        Harness.Click(scene.tileApply);
         Assert.True(scene.menu.modData.tileUVModData.ContainsKey(left.tileData.crcValue));
-        Click(scene.tileRevert);
+        Harness.Click(scene.tileRevert);
         Assert.False(scene.menu.modData.tileUVModData.ContainsKey(left.tileData.crcValue));
         Assert.Equal(new Color32(255, 0, 0, 255), EditTexel(scene));
     }
@@ -149,25 +143,25 @@ public class TileEditTests
         Assert.True(mod.gameObject.activeSelf);
         mod.projectName.text = "look";
         mod.projectName.onSubmit.Invoke("look");
-        Click(mod.mainButtons[0]);
+        Harness.Click(mod.mainButtons[0]);
         Harness.Type(mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock, "1.5");
-        Click(mod.mainButtons[3]);
+        Harness.Click(mod.mainButtons[3]);
         MaterialEditor materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
-        Click(mod.EditMaterialsBase.transform.Find("AddMaterial"));
-        Click(materials.colorDispTexture);
-        Click(materials.pickerOverlay.GetComponentsInChildren<TexturePickerWidget>()[2]);
-        Click(mod.saveProject.GetComponent<MainMenuEntry>());
+        Harness.Click(mod.EditMaterialsBase.transform.Find("AddMaterial"));
+        Harness.Click(materials.colorDispTexture);
+        Harness.Click(materials.pickerOverlay.GetComponentsInChildren<TexturePickerWidget>()[2]);
+        Harness.Click(mod.saveProject.GetComponent<MainMenuEntry>());
 
         scene = Harness.LoadRom(TileRom(dir), 3, dir);
         Harness.Press(Key.Escape);
         Harness.ClickMenu(scene, MainMenuMenuEntry.EntryType.Misc_Enhancement);
         mod = scene.modUIManager;
-        Click(Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>()));
-        Click(mod.mainButtons[0]);
+        Harness.Click(Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>()));
+        Harness.Click(mod.mainButtons[0]);
         Assert.Equal("1.5", mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock.text);
-        Click(mod.mainButtons[3]);
+        Harness.Click(mod.mainButtons[3]);
         materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
-        Click(Assert.Single(materials.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>()));
+        Harness.Click(Assert.Single(materials.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>()));
         Assert.Equal("TextureMap2", materials.colorDispTexture.texture.name);
         Assert.Empty(EngineLoop.Errors);
     }
