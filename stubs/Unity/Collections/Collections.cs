@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: Unity.Collections (allocator kinds).
+// Stand-in for the Unity engine: Unity.Collections (the namespace only).
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class Application
     {
         internal static bool quitRequested;
-        static readonly System.Collections.Generic.Dictionary<LogType, StackTraceLogType> stackTraceTypes = new();
 
         // Under the user's home, unless UNITY_PERSISTENT_DATA_PATH names another folder.
         public static string persistentDataPath
@@ -26,9 +25,7 @@ namespace UnityEngine
 
         public static void Quit() => quitRequested = true;
         public static void OpenURL(string url) { } // no browser here
-        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => stackTraceTypes[logType] = stackTraceType;
-        public static StackTraceLogType GetStackTraceLogType(LogType logType)
-            => stackTraceTypes.TryGetValue(logType, out var t) ? t : StackTraceLogType.ScriptOnly;
+        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { } // the log writes no stack traces
     }
 
     public static class Time
@@ -36,44 +33,37 @@ namespace UnityEngine
         // A non-zero captureDeltaTime is the time each frame takes, as when Unity captures frames.
         public static float captureDeltaTime { get; set; }
         public static float deltaTime => captureDeltaTime > 0 ? captureDeltaTime : 1f / 60f;
-        public static float unscaledDeltaTime => 1f / 60f;
-        public static float time => frameCount / 60f;
-        public static float realtimeSinceStartup => time;
-        public static int frameCount { get; internal set; }
     }
 
     public struct Resolution
     {
         public int width, height;
-        public override string ToString() => width + " x " + height;
     }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum FullScreenMode { Windowed }
+    public enum ScreenOrientation { Portrait = 1, LandscapeLeft = 3 }
 
     public static class Screen
     {
         public static int width { get; private set; } = 1280;
         public static int height { get; private set; } = 720;
         public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         // The one display this stand-in has.
         public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720 } };
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode)
         {
-            width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed;
+            width = w; height = h; fullScreen = mode != FullScreenMode.Windowed;
         }
-        internal static void Reset() { width = 1280; height = 720; fullScreen = false; fullScreenMode = FullScreenMode.Windowed; }
+        internal static void Reset() { width = 1280; height = 720; fullScreen = false; }
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static Texture2D texture { get; private set; }
-        public static void SetCursor(Texture2D tex, Vector2 hotspot, CursorMode mode) => texture = tex;
+        public static void SetCursor(Texture2D tex, Vector2 hotspot, CursorMode mode) { } // no pointer is drawn
     }
 
     public static class SystemInfo

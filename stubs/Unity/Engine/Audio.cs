@@ -10,7 +10,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         // lengthSamples counts sample frames; the clip holds lengthSamples * channels values.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -30,15 +29,9 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public int playCount { get; private set; }
 
-        public void Play() { isPlaying = clip != null; playCount++; }
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => playCount++;
+        public void Play() { }
     }
 
     // Immediate-mode GUI style: nothing is drawn here.

@@ -3,13 +3,12 @@ using System;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum StackTraceLogType { None, ScriptOnly, Full }
+    public enum LogType { Log }
+    public enum StackTraceLogType { None }
 
     public static class Debug
     {
         public static void Log(object message) => Write("[Log] ", message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogError(object message) => Write("[Error] ", message, true);
         public static void LogException(Exception e) => Write("[Exception] ", e, true);

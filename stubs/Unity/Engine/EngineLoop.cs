@@ -7,11 +7,10 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        public const int AudioRate = 48000, AudioChannels = 2, AudioFramesPerVideoFrame = 800;
+        public const int AudioChannels = 2, AudioFramesPerVideoFrame = 800;
 
         // Errors and exceptions logged so far (Debug.LogError, Debug.LogException).
         public static readonly List<string> Errors = new List<string>();
-        public static int ErrorCount => Errors.Count;
 
         // Raised each frame with the interleaved stereo mix pulled through OnAudioFilterRead.
         public static event Action<float[]> AudioMixed;
@@ -51,7 +50,6 @@ namespace UnityEngine
         {
             Input.AdvanceFrame();
             InputSystem.InputSystem.AdvanceFrame();
-            Time.frameCount++;
             List<MonoBehaviour> running = Running();
             foreach (MonoBehaviour b in running)
                 if (b && b.engineOn && !b.engineStarted) { b.engineStarted = true; Call(b, "Start"); }
@@ -78,8 +76,6 @@ namespace UnityEngine
             return Application.quitRequested;
         }
 
-        public static bool QuitRequested => Application.quitRequested;
-
         // The end of the program: OnApplicationQuit on every component, then everything is destroyed.
         public static void Shutdown()
         {
@@ -93,7 +89,6 @@ namespace UnityEngine
         public static void Reset()
         {
             DestroyAll();
-            Time.frameCount = 0;
             Time.captureDeltaTime = 0;
             Application.quitRequested = false;
             Errors.Clear();

@@ -13,7 +13,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -62,9 +61,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
             if (typeof(Transform).IsAssignableFrom(type))
             {
                 if (type.IsInstanceOfType(transform)) return transform;
@@ -85,11 +81,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponents<T>() => components.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -109,18 +100,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) result.Add(t);
             foreach (Transform child in transform.children) child.gameObject.Collect(result, includeInactive);
         }
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    T c = t.gameObject.GetComponent<T>();
-                    if (c != null) return c;
-                }
-            return default;
-        }
-
-        public bool CompareTag(string t) => tag == t;
 
         // Destroys this object, its components and its children (OnDisable, then OnDestroy).
         internal override void DestroyNow()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Backspace = 8, Return = 13, Escape = 27, Space = 32 }
+    public enum KeyCode { Backspace = 8, Escape = 27 }
 
     public static class Input
     {
@@ -14,9 +14,7 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get; set; }
 
         public static void SetKey(KeyCode key, bool down) { if (down) next.Add(key); else next.Remove(key); }
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !before.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && before.Contains(key);
 
         internal static void AdvanceFrame()
         {

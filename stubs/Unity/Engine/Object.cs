@@ -6,8 +6,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Include }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -17,7 +17,6 @@ namespace UnityEngine
         string nameField = "";
 
         public virtual string name { get => nameField; set => nameField = value; }
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -31,7 +30,6 @@ namespace UnityEngine
         public override int GetHashCode() => id;
 
         public static void Destroy(Object obj) { if (obj) obj.DestroyNow(); }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
         internal virtual void DestroyNow() { destroyed = true; }
         internal Object CloneRaw()
         {
@@ -40,7 +38,6 @@ namespace UnityEngine
             return clone;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {

@@ -34,16 +34,14 @@ namespace UnityEngine
         {
             float halfHeight = orthographic ? orthographicSize : v.z * MathF.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             var local = new Vector3((v.x * 2f - 1f) * halfHeight * aspect, (v.y * 2f - 1f) * halfHeight, v.z);
-            return transform.position + transform.rotation * local;
+            return transform.position + local;
         }
     }
 
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static void SetGlobalFloat(string name, float value) => globals[name] = value;
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(name, out float v) ? v : 0f;
-        static readonly Dictionary<string, float> globals = new Dictionary<string, float>();
+        public static void SetGlobalFloat(string name, float value) { } // no shader reads it here
     }
 
     public class Material : Object
@@ -56,13 +54,8 @@ namespace UnityEngine
 
         T Get<T>(string key) => values.TryGetValue(key, out object v) ? (T)v : default;
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void SetFloat(string key, float v) => values[key] = v;
-        public float GetFloat(string key) => Get<float>(key);
-        public void SetColor(string key, Color v) => values[key] = v;
-        public Color GetColor(string key) => Get<Color>(key);
         public void SetVector(string key, Vector4 v) => values[key] = v;
-        public Vector4 GetVector(string key) => Get<Vector4>(key);
         public void SetTexture(string key, Texture v) => values[key] = v;
         public Texture GetTexture(string key) => Get<Texture>(key);
     }
@@ -132,9 +125,7 @@ namespace UnityEngine
     {
         Material[] mats = new Material[0];
         bool instanced;
-        public bool enabled { get; set; } = true;
-        public Material[] sharedMaterials { get => mats; set { mats = value; instanced = false; } }
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => sharedMaterials = new[] { value }; }
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = new[] { value }; instanced = false; } }
 
         // As in the engine, the first use of material(s) gives this renderer its own copies.
         public Material[] materials
@@ -152,8 +143,5 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class MeshFilter : Component
-    {
-        public Mesh mesh { get; set; }
-    }
+    public class MeshFilter : Component { }
 }

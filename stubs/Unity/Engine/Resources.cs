@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public class TextAsset : Object
     {
-        public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text)) { }
         internal TextAsset(byte[] data) { bytes = data; }
         public byte[] bytes { get; }
         public string text => Encoding.UTF8.GetString(bytes);
@@ -59,21 +58,13 @@ namespace UnityEngine
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { SerializedFieldsOnly } },
         };
 
-        // As the engine serialises: public fields and [SerializeField] ones, no properties, no [NonSerialized].
+        // As the engine serialises: public fields, no properties, no [NonSerialized].
         static void SerializedFieldsOnly(JsonTypeInfo info)
         {
             if (info.Kind != JsonTypeInfoKind.Object) return;
             for (int i = info.Properties.Count - 1; i >= 0; i--)
                 if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsDefined(typeof(NonSerializedAttribute)))
                     info.Properties.RemoveAt(i);
-            foreach (FieldInfo f in info.Type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-                if (f.IsDefined(typeof(SerializeField)))
-                {
-                    JsonPropertyInfo p = info.CreateJsonPropertyInfo(f.FieldType, f.Name);
-                    p.Get = f.GetValue;
-                    p.Set = f.SetValue;
-                    info.Properties.Add(p);
-                }
         }
 
         public static string ToJson(object obj, bool prettyPrint = false)

@@ -1,16 +1,14 @@
-// Stand-in for the Unity engine: Transform and RectTransform (hierarchy, position, rotation, scale).
-using System.Collections;
+// Stand-in for the Unity engine: Transform and RectTransform (hierarchy, position, scale; nothing rotates).
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentField;
         internal List<Transform> children = new List<Transform>();
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
         internal void ResetCopy(GameObject owner)
@@ -26,7 +24,6 @@ namespace UnityEngine
             t.parentField = parentField;
             t.children = children;
             t.localPosition = localPosition;
-            t.localRotation = localRotation;
             t.localScale = localScale;
             foreach (Transform c in children) c.parentField = t;
             if (parentField != null) parentField.children[parentField.children.IndexOf(this)] = t;
@@ -38,7 +35,6 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
             bool was = go.activeInHierarchy;
             parentField?.children.Remove(this);
             parentField = p;
@@ -46,7 +42,6 @@ namespace UnityEngine
             if (worldPositionStays)
             {
                 position = pos;
-                rotation = rot;
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
             }
@@ -54,9 +49,7 @@ namespace UnityEngine
             else if (was && !go.activeInHierarchy) go.Deactivate();
         }
 
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         // Finds a child by name, or by a path of names separated by '/'; inactive children included.
         public Transform Find(string path)
@@ -75,22 +68,16 @@ namespace UnityEngine
             get => parentField == null ? localPosition : parentField.TransformPoint(localPosition);
             set => localPosition = parentField == null ? value : parentField.InverseTransformPoint(value);
         }
-        public Quaternion rotation
-        {
-            get => parentField == null ? localRotation : parentField.rotation * localRotation;
-            set => localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
-        }
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 local = localRotation * Vector3.Scale(localScale, p) + localPosition;
+            Vector3 local = Vector3.Scale(localScale, p) + localPosition;
             return parentField == null ? local : parentField.TransformPoint(local);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 q = (parentField == null ? p : parentField.InverseTransformPoint(p)) - localPosition;
-            q = Quaternion.Inverse(localRotation) * q;
             return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z);
         }
     }
@@ -113,22 +100,6 @@ namespace UnityEngine
                 Vector2 size = sizeDelta + new Vector2(ps.x * (anchorMax.x - anchorMin.x), ps.y * (anchorMax.y - anchorMin.y));
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
-        }
-
-        // The pivot's position relative to the anchor reference point in the parent's rectangle.
-        Vector2 AnchorPoint
-        {
-            get
-            {
-                Rect pr = ParentRect;
-                return new Vector2(pr.x + pr.width * Mathf.Lerp(anchorMin.x, anchorMax.x, pivot.x),
-                                   pr.y + pr.height * Mathf.Lerp(anchorMin.y, anchorMax.y, pivot.y));
-            }
-        }
-        public Vector2 anchoredPosition
-        {
-            get => (Vector2)localPosition - AnchorPoint;
-            set { Vector2 p = value + AnchorPoint; localPosition = new Vector3(p.x, p.y, localPosition.z); }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (uGUI event system): selection, event data, event triggers and delivery of
+// Stands in for the Unity engine (uGUI event system): the current system, event data, event triggers and delivery of
 // events to the handlers on a GameObject. Nothing raycasts: pointer events are sent with ExecuteEvents.Execute.
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
-        GameObject selected;
 
         public static EventSystem current
         {
@@ -18,18 +17,6 @@ namespace UnityEngine.EventSystems
                 systems.Remove(value);
                 systems.Insert(0, value);
             }
-        }
-
-        public GameObject currentSelectedGameObject => selected;
-
-        public void SetSelectedGameObject(GameObject selection)
-        {
-            if (selection == selected)
-                return;
-            BaseEventData data = new BaseEventData(this);
-            ExecuteEvents.Execute(selected, data, ExecuteEvents.deselectHandler);
-            selected = selection;
-            ExecuteEvents.Execute(selected, data, ExecuteEvents.selectHandler);
         }
 
         void OnEnable() => systems.Add(this);
@@ -67,7 +54,7 @@ namespace UnityEngine.EventSystems
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
-    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp }
+    public enum EventTriggerType { PointerDown, PointerUp }
 
     // Calls the callbacks of its entries for the pointer events it is sent.
     public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
@@ -98,12 +85,9 @@ namespace UnityEngine.EventSystems
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
         public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter((PointerEventData)d);
-        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
         public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
         public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
         public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick((PointerEventData)d);
-        public static readonly EventFunction<IPointerMoveHandler> pointerMoveHandler = (h, d) => h.OnPointerMove((PointerEventData)d);
-        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, d) => h.OnBeginDrag((PointerEventData)d);
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
         public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
 

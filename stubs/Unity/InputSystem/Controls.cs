@@ -1,6 +1,5 @@
 // Stands in for the Unity engine (Input System package): controls. A value set through SetValue/SetPressed
 // becomes current at the next InputSystem.AdvanceFrame(), as a queued input event would.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
@@ -72,7 +71,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => current >= pressPoint;
         public bool wasPressedThisFrame => current >= pressPoint && previous < pressPoint;
-        public bool wasReleasedThisFrame => current < pressPoint && previous >= pressPoint;
 
         /// <summary>Stand-in hook: pressed or released from the next frame on.</summary>
         public void SetPressed(bool pressed) => SetValue(pressed ? 1f : 0f);
@@ -100,13 +98,6 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override Vector2 ReadValue() => new Vector2(x.ReadValue(), y.ReadValue());
-
-        /// <summary>Stand-in hook: the value from the next frame on.</summary>
-        public virtual void SetValue(Vector2 v)
-        {
-            x.SetValue(v.x);
-            y.SetValue(v.y);
-        }
     }
 
     public class StickControl : Vector2Control
@@ -122,15 +113,6 @@ namespace UnityEngine.InputSystem.Controls
             down = new ButtonControl("down", this);
             left = new ButtonControl("left", this);
             right = new ButtonControl("right", this);
-        }
-
-        public override void SetValue(Vector2 v)
-        {
-            base.SetValue(v);
-            up.SetValue(Math.Max(0f, v.y));
-            down.SetValue(Math.Max(0f, -v.y));
-            left.SetValue(Math.Max(0f, -v.x));
-            right.SetValue(Math.Max(0f, v.x));
         }
     }
 
@@ -150,13 +132,5 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override Vector2 ReadValue() => new Vector2(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue());
-
-        public override void SetValue(Vector2 v)
-        {
-            up.SetPressed(v.y > 0);
-            down.SetPressed(v.y < 0);
-            left.SetPressed(v.x < 0);
-            right.SetPressed(v.x > 0);
-        }
     }
 }

@@ -1,5 +1,5 @@
 // Stands in for the Unity engine (Input System package): devices. Their states are set through the
-// controls' stand-in hooks (ButtonControl.SetPressed, AxisControl.SetValue, Vector2Control.SetValue).
+// controls' stand-in hooks (ButtonControl.SetPressed, AxisControl.SetValue).
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
@@ -45,25 +45,6 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => keys[(int)key - 1];
     }
 
-    public class Mouse : InputDevice
-    {
-        public Mouse() : base("Mouse")
-        {
-            position = new Vector2Control("position", this);
-            scroll = new Vector2Control("scroll", this);
-            leftButton = new ButtonControl("leftButton", this);
-            rightButton = new ButtonControl("rightButton", this);
-            middleButton = new ButtonControl("middleButton", this);
-        }
-
-        public static Mouse current => InputSystem.mouse;
-        public Vector2Control position { get; }
-        public Vector2Control scroll { get; }
-        public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
-    }
-
     public class Gamepad : InputDevice
     {
         public Gamepad() : base("Gamepad")
@@ -104,15 +85,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftTrigger { get; }
         public ButtonControl rightTrigger { get; }
 
-        // The rumble is kept, and read by tests; nothing shakes.
-        public float lowFrequencyMotorSpeed { get; private set; }
-        public float highFrequencyMotorSpeed { get; private set; }
-
-        public void SetMotorSpeeds(float lowFrequency, float highFrequency)
-        {
-            lowFrequencyMotorSpeed = lowFrequency;
-            highFrequencyMotorSpeed = highFrequency;
-        }
+        public void SetMotorSpeeds(float lowFrequency, float highFrequency) { } // nothing shakes
     }
 
     /// <summary>A generic HID joystick: trigger, stick, then button2..button12.</summary>
@@ -120,15 +93,13 @@ namespace UnityEngine.InputSystem
     {
         public Joystick() : base("Joystick")
         {
-            trigger = new ButtonControl("trigger", this);
+            new ButtonControl("trigger", this);
             stick = new StickControl("stick", this);
             for (int i = 2; i <= 12; i++)
                 new ButtonControl("button" + i, this);
         }
 
-        public static Joystick current => InputSystem.joystick;
         public static IReadOnlyList<Joystick> all => InputSystem.joysticks;
-        public ButtonControl trigger { get; }
         public StickControl stick { get; }
     }
 }

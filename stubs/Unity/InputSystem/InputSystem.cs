@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected }
+    public enum InputDeviceChange { Added, Removed, Disconnected }
 
     public static class InputSystem
     {
@@ -13,11 +13,8 @@ namespace UnityEngine.InputSystem
         internal static readonly List<Gamepad> gamepads = new List<Gamepad>();
         internal static readonly List<Joystick> joysticks = new List<Joystick>();
         internal static Keyboard keyboard;
-        internal static Mouse mouse;
         internal static Gamepad gamepad;
-        internal static Joystick joystick;
 
-        public static IReadOnlyList<InputDevice> devices => s_Devices;
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
         static InputSystem()
@@ -35,9 +32,8 @@ namespace UnityEngine.InputSystem
             switch (device)
             {
                 case Keyboard k: keyboard = k; break;
-                case Mouse m: mouse = m; break;
                 case Gamepad g: gamepads.Add(g); gamepad = g; break;
-                case Joystick j: joysticks.Add(j); joystick = j; break;
+                case Joystick j: joysticks.Add(j); break;
             }
             onDeviceChange?.Invoke(device, InputDeviceChange.Added);
             return device;
@@ -53,19 +49,16 @@ namespace UnityEngine.InputSystem
                     control.Advance();
         }
 
-        /// <summary>Stand-in hook: fresh devices (one keyboard, mouse and gamepad, no joystick), no listeners.</summary>
+        /// <summary>Stand-in hook: fresh devices (one keyboard and gamepad, no joystick), no listeners.</summary>
         public static void ResetForTests()
         {
             s_Devices.Clear();
             gamepads.Clear();
             joysticks.Clear();
             keyboard = null;
-            mouse = null;
             gamepad = null;
-            joystick = null;
             onDeviceChange = null;
             AddDevice<Keyboard>();
-            AddDevice<Mouse>();
             AddDevice<Gamepad>();
         }
     }
@@ -73,12 +66,12 @@ namespace UnityEngine.InputSystem
     public static class InputControlExtensions
     {
         [Flags]
-        public enum Enumerate { IgnoreControlsInDefaultState = 1, IgnoreControlsInCurrentState = 2, IncludeSyntheticControls = 4, IncludeNoisyControls = 8, IncludeNonLeafControls = 16 }
+        public enum Enumerate { IgnoreControlsInCurrentState = 2 }
 
-        // An event of the stand-in lists only the controls it changes.
+        // The stand-in sends no input events, so there are no controls to list.
         public static IEnumerable<InputControl> EnumerateControls(this InputEventPtr eventPtr, Enumerate flags, InputDevice device = null, float magnitudeThreshold = 0)
         {
-            return eventPtr.controls ?? Array.Empty<InputControl>();
+            return Array.Empty<InputControl>();
         }
     }
 }

@@ -1,15 +1,7 @@
-// Stands in for the Unity engine (Input System package): an input event.
-using System.Collections.Generic;
-
+// Stands in for the Unity engine (Input System package): an input event (the stand-in sends none).
 namespace UnityEngine.InputSystem.LowLevel
 {
     public struct InputEventPtr
     {
-        internal readonly IReadOnlyList<InputControl> controls;
-
-        public InputEventPtr(IReadOnlyList<InputControl> changedControls)
-        {
-            controls = changedControls;
-        }
     }
 }

@@ -13,6 +13,5 @@ namespace Unity.Mathematics
         public bool Equals(uint2 o) => this == o;
         public override bool Equals(object o) => o is uint2 v && this == v;
         public override int GetHashCode() => (int)(x * 0x9E3779B1u ^ y);
-        public override string ToString() => $"uint2({x}, {y})";
     }
 }

@@ -11,7 +11,6 @@ namespace TMPro
     public class TMP_Text : Graphic
     {
         public string text = "";
-        public float fontSize = 36f;
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -42,8 +41,6 @@ namespace TMPro
             }
         }
 
-        public void SetTextWithoutNotify(string input) => value = input ?? "";
-
         public void ActivateInputField() => isFocused = true;
 
         /// <summary>Ends the edit: onEndEdit with the text, as when the field loses focus.</summary>
@@ -73,7 +70,6 @@ namespace TMPro
         public class OptionData
         {
             public string text;
-            public Sprite image;
 
             public OptionData(string text)
             {
@@ -83,11 +79,9 @@ namespace TMPro
 
         int current;
         public List<OptionData> options = new List<OptionData>();
-        public TMP_Text captionText;
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
         public int value { get => current; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
 
         // As in the engine: ignored while there are no options, clamped to them otherwise.
         void Set(int input, bool notify)
@@ -95,29 +89,8 @@ namespace TMPro
             if (input == current || options.Count == 0)
                 return;
             current = Mathf.Clamp(input, 0, options.Count - 1);
-            RefreshShownValue();
             if (notify)
                 onValueChanged.Invoke(current);
-        }
-
-        public void AddOptions(List<string> texts)
-        {
-            foreach (string t in texts)
-                options.Add(new OptionData(t));
-            RefreshShownValue();
-        }
-
-        public void ClearOptions()
-        {
-            options.Clear();
-            current = 0;
-            RefreshShownValue();
-        }
-
-        public void RefreshShownValue()
-        {
-            if (captionText != null)
-                captionText.text = options.Count > 0 ? options[current].text : "";
         }
     }
 }

@@ -13,12 +13,6 @@ namespace UnityEngine.UI
         {
             return eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable;
         }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject);
-        }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -62,11 +56,9 @@ namespace UnityEngine.UI
         bool whole;
         public UnityEvent<float> onValueChanged = new UnityEvent<float>();
 
-        public float minValue { get => min; set { min = value; Set(val, true); } }
         public float maxValue { get => max; set { max = value; Set(val, true); } }
         public bool wholeNumbers { get => whole; set { whole = value; Set(val, true); } }
         public float value { get => val; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
 
         void Set(float input, bool notify)
         {
@@ -84,8 +76,6 @@ namespace UnityEngine.UI
     // No layout runs in the stand-in, so the scroll position is kept as it is given.
     public class ScrollRect : MonoBehaviour
     {
-        public RectTransform content;
-        public RectTransform viewport;
         public float verticalNormalizedPosition { get; set; }
     }
 }

@@ -1,9 +1,7 @@
-// Stand-in for the Unity engine: UnityEngine.Profiling (no profiler: samples are ignored).
+// Stand-in for the Unity engine: UnityEngine.Profiling (no profiler: the namespace only).
 namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: UnityEngine.Rendering (settings kept, nothing drawn).
+// Stand-in for the Unity engine: UnityEngine.Rendering (the namespace only).
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { }
 }

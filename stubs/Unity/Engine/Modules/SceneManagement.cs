@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: UnityEngine.SceneManagement (one scene, built by the player).
+// Stand-in for the Unity engine: UnityEngine.SceneManagement (one scene, built by the player: the namespace only).
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { }
 }

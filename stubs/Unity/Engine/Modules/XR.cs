@@ -1,8 +1,7 @@
-// Stand-in for the Unity engine: UnityEngine.XR (no headset here).
+// Stand-in for the Unity engine: UnityEngine.XR (no headset here: the namespace only).
 namespace UnityEngine.XR
 {
     public static class XRSettings
     {
-        public static bool enabled => false;
     }
 }
