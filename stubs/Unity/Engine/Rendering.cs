@@ -78,47 +78,12 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
 
-        // Each vertex normal is the normalised sum of the normals of the triangles that use it.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-                n[a] += face; n[b] += face; n[c] += face;
-            }
-            normals = Array.ConvertAll(n, v => v.normalized);
-        }
-
-        // Tangents along the u direction of the texture coordinates, w giving the bitangent's side.
-        public void RecalculateTangents()
-        {
-            var t = new Vector3[vertices.Length];
-            var b = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int i0 = triangles[i], i1 = triangles[i + 1], i2 = triangles[i + 2];
-                Vector3 e1 = vertices[i1] - vertices[i0], e2 = vertices[i2] - vertices[i0];
-                Vector2 d1 = uv[i1] - uv[i0], d2 = uv[i2] - uv[i0];
-                float det = d1.x * d2.y - d2.x * d1.y;
-                float r = det == 0f ? 0f : 1f / det;
-                Vector3 tu = (e1 * d2.y - e2 * d1.y) * r, tv = (e2 * d1.x - e1 * d2.x) * r;
-                foreach (int k in new[] { i0, i1, i2 }) { t[k] += tu; b[k] += tv; }
-            }
-            tangents = new Vector4[vertices.Length];
-            for (int k = 0; k < vertices.Length; k++)
-            {
-                Vector3 n = k < normals.Length ? normals[k] : Vector3.zero;
-                Vector3 tan = (t[k] - n * Vector3.Dot(n, t[k])).normalized;
-                tangents[k] = new Vector4(tan.x, tan.y, tan.z, Vector3.Dot(Vector3.Cross(n, tan), b[k]) < 0f ? -1f : 1f);
-            }
-        }
+        // Nothing is drawn here, so the normals and tangents a renderer would light with are not worked out.
+        public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
     }
 
     public class Renderer : Component
