@@ -28,10 +28,7 @@ public partial class Scene
         menu.audioButtonClick = menuObject.AddComponent<AudioSource>();
 
         menu.menuBase = NewClosedObject("MenuBase", menuObject);
-        Image background = NewObject("Background", menu.menuBase).AddComponent<Image>();
-        UIVisualCustomizer customizer = background.gameObject.AddComponent<UIVisualCustomizer>();
-        customizer.graphic = background;
-        customizer.replaceType = UIVisualCustomizer.ReplaceType.Background;
+        Customize(NewObject("Background", menu.menuBase).AddComponent<Image>(), UIVisualCustomizer.ReplaceType.Background);
 
         List<(EntryType, int)> quickRows = new List<(EntryType, int)>();
         List<(EntryType, int)> recentRows = new List<(EntryType, int)>();
@@ -94,6 +91,7 @@ public partial class Scene
     MainMenuMenu NewMenu(string name, GameObject parent, bool isSubMenu, List<(EntryType, int)> rows)
     {
         GameObject menuGO = NewClosedObject(name, parent);
+        Customize(menuGO.AddComponent<Image>(), UIVisualCustomizer.ReplaceType.Panel);
         MainMenuMenu mainMenuMenu = menuGO.AddComponent<MainMenuMenu>();
         mainMenuMenu.mainMenuManager = menu;
         mainMenuMenu.isSubMenu = isSubMenu;
@@ -105,9 +103,9 @@ public partial class Scene
             entry.menuMenu = mainMenuMenu;
             entry.entryType = row.Item1;
             entry.entryIndex = row.Item2;
-            entry.text = NewText("Text", rowGO);
-            entry.text2 = NewText("Text2", rowGO);
-            entry.highlight = NewObject("Highlight", rowGO);
+            entry.text = Customize(NewText("Text", rowGO), UIVisualCustomizer.ReplaceType.Text);
+            entry.text2 = Customize(NewText("Text2", rowGO), UIVisualCustomizer.ReplaceType.Text);
+            entry.highlight = Customize(NewObject("Highlight", rowGO).AddComponent<Image>(), UIVisualCustomizer.ReplaceType.Highlight).gameObject;
             entry.image = NewObject("Lock", rowGO).AddComponent<Image>();
             rowGO.AddComponent<Button>().onClick.AddListener(entry.Enter);
             if (row.Item1 == EntryType.QuickLoad_Entry)
@@ -117,6 +115,15 @@ public partial class Scene
             return entry;
         }).ToArray();
         return mainMenuMenu;
+    }
+
+    /// <summary>Gives the graphic the user's colour for its kind of UI element.</summary>
+    static T Customize<T>(T graphic, UIVisualCustomizer.ReplaceType type) where T : Graphic
+    {
+        UIVisualCustomizer customizer = graphic.gameObject.AddComponent<UIVisualCustomizer>();
+        customizer.graphic = graphic;
+        customizer.replaceType = type;
+        return graphic;
     }
 
     /// <summary>

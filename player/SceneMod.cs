@@ -56,6 +56,7 @@ public partial class Scene
             wide.sceneConfig = config;
             wide.widgetNo = i;
             wide.inputField = NewInputField(wide.gameObject);
+            wide.inputField.text = "0";
             wide.inputField.onEndEdit.AddListener(_ => wide.ValueChanged());
             NewButton("Plus", wide.gameObject, wide.Increment);
             NewButton("Minus", wide.gameObject, wide.Decrement);
@@ -128,6 +129,7 @@ public partial class Scene
             zOverlay.widgets.Add(widget);
         }
         NewButton("ZPositions", mod.EditMaterialsBase, () => zOverlay.gameObject.SetActive(true));
+        NewButton("Close", zOverlay.gameObject, () => zOverlay.gameObject.SetActive(false));
         NewButton("AddMaterial", mod.EditMaterialsBase, materials.AddMaterial);
         NewButton("DupMaterial", mod.EditMaterialsBase, materials.DupMaterial);
         NewButton("DeleteMaterial", mod.EditMaterialsBase, materials.DeleteMaterial);
@@ -180,6 +182,7 @@ public partial class Scene
         NewButton("Import", entry.gameObject, entry.ImportAudio);
         NewFields(entry);
         exportButton = NewButton("Export", audioReplace.gameObject, audioReplace.Export);
+        NewButton("Close", audioReplace.gameObject, audioReplace.OnClose);
         NewFields(audioReplace);
     }
 

@@ -330,8 +330,9 @@ public class MainMenuManager : MonoBehaviour
 
     public void OpenMenu()
     {
-        menuBase.SetActive(true);
+        // The dropdown's OnEnable shows the highlighted row's submenu, which ButtonPressed would hide.
         ButtonPressed(menuButtons[_curButton]);
+        menuBase.SetActive(true);
         foreach (MainMenuMenu menu in menuBase.GetComponentsInChildren<MainMenuMenu>(true))
         {
             menu.RefreshAllEntries();

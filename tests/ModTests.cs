@@ -212,7 +212,8 @@ public class ModTests
 
         entry.adsrFilters.text = "8f";
         entry.UpdateText();
-        scene.audioReplace.OnClose();
+        Harness.Click(scene.audioReplace.transform.Find("Close"));
+        Assert.False(scene.audioReplace.gameObject.activeSelf);
         entry = OpenReplace(scene, line);
         Assert.Equal("8F", entry.adsrFilters.text);
         entry.UpdateText();

@@ -35,8 +35,10 @@ public class ShellTests
         Harness.Click(scene.menu.loadOptionsDialog.transform.Find("Button1"));
         Harness.ClickMenu(scene, EntryType.Config_GUIOptions);
         Harness.Type(scene.menu.guiOptionsDialog.transform.Find("Background/Hex"), "FF0000");
-        Image background = scene.menu.menuBase.transform.Find("Background").GetComponent<Image>();
-        Assert.Equal(Color.red, background.color);
+        Harness.Type(scene.menu.guiOptionsDialog.transform.Find("Panel/Hex"), "0000FF");
+        Harness.Type(scene.menu.guiOptionsDialog.transform.Find("Highlight/Hex"), "FFFF00");
+        Harness.Type(scene.menu.guiOptionsDialog.transform.Find("Text/Hex"), "00FF00");
+        AssertMenuColors(scene);
         Harness.Click(scene.menu.guiOptionsDialog.transform.Find("Button1"));
         EngineLoop.RunFrames(1);    // closing the last dialog saves
 
@@ -45,8 +47,17 @@ public class ShellTests
         Assert.Equal(0.75f, scene.dsp.volume);
         Assert.True(scene.menu.mainMenuSettings.snesRumble);
         Assert.Equal(srm, scene.menu.mainMenuSettings.srmPath);
-        Assert.Equal(Color.red, scene.menu.menuBase.transform.Find("Background").GetComponent<Image>().color);
+        AssertMenuColors(scene);
         Assert.Empty(EngineLoop.Errors);
+    }
+
+    static void AssertMenuColors(Scene scene)
+    {
+        Transform menuBase = scene.menu.menuBase.transform;
+        Assert.Equal(Color.red, menuBase.Find("Background").GetComponent<Image>().color);
+        Assert.Equal(new Color(0, 0, 1), menuBase.Find("LoadMenu").GetComponent<Image>().color);
+        Assert.Equal(new Color(1, 1, 0), menuBase.Find("LoadMenu/Load_OpenFile0/Highlight").GetComponent<Image>().color);
+        Assert.Equal(Color.green, menuBase.Find("LoadMenu/Load_OpenFile0/Text").GetComponent<TMPro.TextMeshProUGUI>().color);
     }
 
     [Fact]
@@ -94,6 +105,20 @@ public class ShellTests
         Harness.Press(Key.Enter);       // Load > Run
         EngineLoop.RunFrames(3);
         Assert.True(scene.master.IsExecuting());
+
+        // The highlighted row's submenu shows again when the menu reopens, and takes the keys.
+        Harness.Press(Key.Escape);
+        Harness.Press(Key.UpArrow);     // Load > Recent
+        Harness.Press(Key.Escape);
+        Harness.Press(Key.Escape);
+        Assert.True(scene.menu.menuBase.transform.Find("RecentMenu").gameObject.activeSelf);
+        Harness.Press(Key.RightArrow);
+        EngineLoop.RunFrames(15);
+        Assert.False(scene.menu.quickButton.menuDropdownObject.activeSelf);
+        Harness.Press(Key.Enter);
+        EngineLoop.RunFrames(2);
+        Assert.True(scene.master.IsExecuting());
+        Assert.False(scene.menu.menuBase.activeSelf);
         Assert.Empty(EngineLoop.Errors);
     }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -144,9 +146,19 @@ public class TileEditTests
         mod.projectName.text = "look";
         mod.projectName.onSubmit.Invoke("look");
         Harness.Click(mod.mainButtons[0]);
-        Harness.Type(mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock, "1.5");
+        SceneConfig config = mod.SceneConfig.GetComponent<SceneConfig>();
+        Harness.Type(config.cpuOverclock, "1.5");
+        string[] lengths = { "2", "2", "7", "0" };
+        for (int i = 0; i < 4; i++)
+        {
+            Harness.Type(config.wideScreenWidgets[i].inputField, lengths[i]);
+        }
         Harness.Click(mod.mainButtons[3]);
         MaterialEditor materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
+        Harness.Click(mod.EditMaterialsBase.transform.Find("ZPositions"));
+        Assert.True(materials.zPositionOverlay.gameObject.activeSelf);
+        Harness.Click(materials.zPositionOverlay.transform.Find("Close"));
+        Assert.False(materials.zPositionOverlay.gameObject.activeSelf);
         Harness.Click(mod.EditMaterialsBase.transform.Find("AddMaterial"));
         Harness.Click(materials.colorDispTexture);
         Harness.Click(materials.pickerOverlay.GetComponentsInChildren<TexturePickerWidget>()[2]);
@@ -158,7 +170,11 @@ public class TileEditTests
         mod = scene.modUIManager;
         Harness.Click(Assert.Single(mod.projectScrollViewContent.GetComponentsInChildren<ScrollViewEntry>()));
         Harness.Click(mod.mainButtons[0]);
-        Assert.Equal("1.5", mod.SceneConfig.GetComponent<SceneConfig>().cpuOverclock.text);
+        config = mod.SceneConfig.GetComponent<SceneConfig>();
+        Assert.Equal("1.5", config.cpuOverclock.text);
+        Assert.Equal(lengths, Array.ConvertAll(config.wideScreenWidgets, w => w.inputField.text));
+        Harness.Click(config.wideScreenWidgets[0].transform.Find("Plus"));
+        Assert.Equal(new List<int>() { 3, 2, 7, 0 }, mod.GetEditScene().wideScreenLengths);
         Harness.Click(mod.mainButtons[3]);
         materials = mod.EditMaterialsBase.GetComponent<MaterialEditor>();
         Harness.Click(Assert.Single(materials.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>()));
