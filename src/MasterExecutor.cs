@@ -996,7 +996,7 @@ public class MasterExecutor : MonoBehaviour
             stateInfo.lastWriteTime = System.IO.File.GetLastWriteTime(filename);
 
             byte[] fileData = FileHelper.ReadBytesFromFile(filename);
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
             MemoryStream ms = new MemoryStream(fileData);
             BinaryReader reader = new BinaryReader(ms);
             SaveStateMaster stateMaster = (SaveStateMaster)formatter.Deserialize(ms);
@@ -1040,7 +1040,7 @@ public class MasterExecutor : MonoBehaviour
             if (FileHelper.FileExists(fileName))
             {
                 byte[] fileData = FileHelper.ReadBytesFromFile(fileName);
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
                 MemoryStream ms = new MemoryStream(fileData);
                 BinaryReader reader = new BinaryReader(ms);
 
@@ -1060,7 +1060,7 @@ public class MasterExecutor : MonoBehaviour
         if (FileHelper.FileExists(saveName))
         {
             byte[] fileData = FileHelper.ReadBytesFromFile(saveName);
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
             MemoryStream ms = new MemoryStream(fileData);
             BinaryReader reader = new BinaryReader(ms);
             SaveStateMaster stateMaster = (SaveStateMaster)formatter.Deserialize(ms);

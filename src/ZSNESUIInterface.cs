@@ -1024,7 +1024,7 @@ public class ZSNESUIInterface : EmuUIInterface
             {
                 byte[] loadData = FileHelper.ReadBytesFromFile(fileIn);
 
-                var binaryFormatter = new BinaryFormatter();
+                var binaryFormatter = new BinaryFormatter { Binder = new SaveStateBinder() };
                 var memoryStream = new MemoryStream(loadData);
                 var binaryReader = new BinaryReader(memoryStream);
 

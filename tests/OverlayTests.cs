@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -123,6 +125,33 @@ public class OverlayTests
         EngineLoop.RunFrames(3);
         Assert.Equal(0, ram[2] & 0x80);
         Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Serializable]
+    class OtherData
+    {
+        public static bool made;
+
+        [OnDeserializing]
+        void Made(StreamingContext context) => made = true;
+    }
+
+    [Fact]
+    public void SaveState_FileHoldingAnotherTypeIsRefusedAndARealOneLoads()
+    {
+        Scene scene = LoadCounterRom(out string dir);
+        byte[] ram = scene.memory.GetRam();
+        scene.master.SaveState("1");
+        byte saved = ram[0];
+        using (FileStream file = File.Create(Path.Combine(scene.ui.GetSaveDataPathForSave(Path.Combine(dir, "game.sfc")), "game.szst2")))
+        {
+            new BinaryFormatter().Serialize(file, new OtherData());
+        }
+        EngineLoop.RunFrames(3);
+        Assert.Throws<SerializationException>(() => scene.master.LoadState("2"));
+        Assert.False(OtherData.made);
+        scene.master.LoadState("1");
+        Assert.Equal(saved, ram[0]);
     }
 
     [Fact]
