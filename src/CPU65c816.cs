@@ -4978,10 +4978,6 @@ private string GetSPCString()
                 if (flagX)
                 {
                     regX = ((int)regS & 0xFF);
-                    // In emulation mode, TSX with 8-bit index registers puts the page bit back, so
-                    // X reads as 0x1xx.
-                    if (flagE)
-                        regX |= 0x100;
                     flagN = ((regX & 0x80) != 0);
                 }
                 else
@@ -7341,11 +7337,13 @@ private string GetSPCString()
         }
     
 		CheckForWAI();
-        // The NMI entry always pushes the program bank, even in emulation mode; only the extra
-        // cycle depends on E.
+        // As for IRQ, only native mode takes the extra cycle and pushes the program bank; RTI
+        // in emulation mode pulls none.
         if (!flagE)
+        {
 		    ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
-        PushStack((byte)(regPB >> 16)); 
+            PushStack((byte)(regPB >> 16));
+        }
         PushStack16((int)regPC);
         PHP();
         
