@@ -42,6 +42,7 @@ public class GSU : ISpecialChip
         public byte pipelineBuffer;
         public ushort nextR15;
         public bool r15LatchPending;
+        [System.Runtime.Serialization.OptionalField] public byte stallState;   // GsuStallState; Running (0) in states saved before it was kept
     }
 
     public ushort[] gsuRegs = new ushort[16];
@@ -75,7 +76,7 @@ public class GSU : ISpecialChip
     private ushort lastFetchedWordLogged;
 
     private string currentInstr;
-    private StreamWriter gsuWriter;
+    private static StreamWriter gsuWriter;
 
     private void TriggerROMDRReload()
     {
@@ -103,8 +104,8 @@ public class GSU : ISpecialChip
     {
         if (gsuWriter == null)
         {
-            // The log file is opened on first use and kept open for the life of this object.
-            // AutoFlush keeps it complete if the process ends abruptly.
+            // The log file is opened on first use and kept open for the rest of the run, shared by
+            // the GSU objects of later loads. AutoFlush keeps it complete if the process ends abruptly.
             gsuWriter = new StreamWriter("gsu.log");
             gsuWriter.AutoFlush = true;
         }
@@ -352,9 +353,10 @@ public class GSU : ISpecialChip
                 if (regIdx == 15) {
                     sfr |= 0x20; // G = 1
                     // Starting through R15 primes the pipeline with the first opcode byte. If that
-                    // fetch stalls, pipelinePC is left unchanged.
+                    // fetch stalls, R15 is latched behind a NOP instead, so once the bus is granted
+                    // the NOP's prefetch reads the first opcode again.
                     pipelineBuffer = ReadGSUData(gsuRegs[15], true);
-                    if (isStalledThisStep) return;
+                    if (isStalledThisStep) { pipelineBuffer = 0x01; nextR15 = gsuRegs[15]; r15LatchPending = true; return; }
 
                     pipelinePC = gsuRegs[15];
                 }
@@ -375,7 +377,7 @@ public class GSU : ISpecialChip
             }
             if (!oldGo && newGo) {
                 pipelineBuffer = ReadGSUData(gsuRegs[15], true);
-                if (isStalledThisStep) return;
+                if (isStalledThisStep) { pipelineBuffer = 0x01; nextR15 = gsuRegs[15]; r15LatchPending = true; return; }
 
                 pipelinePC = gsuRegs[15];
                 Debug.Log($"GSU start execution: Bank {pbr:X2}, R15 {gsuRegs[15]:X4}");
@@ -893,17 +895,17 @@ public class GSU : ISpecialChip
                         }
 
                         bool shouldPlot = true;
-                        // With POR bit 0 clear, a zero color in the active bit depth is
-                        // transparent and skips the write. In bpp 3 with POR bit 3 set, only the
-                        // low nibble is tested.
+                        // With POR bit 0 clear, a zero color (after dithering) in the active bit
+                        // depth is transparent and skips the write. In bpp 3 with POR bit 3 set,
+                        // only the low nibble is tested.
                         if ((porRegister & 0x01) == 0) // Transparency check
                         {
-                            if (bpp == 0) shouldPlot = (colorRegister & 0x03) != 0;
-                            else if (bpp == 1) shouldPlot = (colorRegister & 0x0F) != 0;
-                            else shouldPlot = (colorRegister != 0);
+                            if (bpp == 0) shouldPlot = (pcolor & 0x03) != 0;
+                            else if (bpp == 1) shouldPlot = (pcolor & 0x0F) != 0;
+                            else shouldPlot = (pcolor != 0);
 
                             if (bpp == 3 && (porRegister & 0x08) != 0)
-                                shouldPlot = (colorRegister & 0x0F) != 0;
+                                shouldPlot = (pcolor & 0x0F) != 0;
                         }
 
                         if (shouldPlot)
@@ -2108,7 +2110,8 @@ public class GSU : ISpecialChip
             gsuRam = mainMM.gsuRam != null ? (byte[])mainMM.gsuRam.Clone() : null,
             pipelineBuffer = pipelineBuffer,
             nextR15 = nextR15,
-            r15LatchPending = r15LatchPending
+            r15LatchPending = r15LatchPending,
+            stallState = (byte)stallState
         };
     }
 
@@ -2142,6 +2145,7 @@ public class GSU : ISpecialChip
         pipelineBuffer = s.pipelineBuffer;
         nextR15 = s.nextR15;
         r15LatchPending = s.r15LatchPending;
+        stallState = (GsuStallState)s.stallState;
         lastSyncCycles = s.lastSyncCycles;
         accumulatedSnesCycles = s.accumulatedSnesCycles;
         if (s.codeCache != null) {

@@ -68,9 +68,9 @@ public class GSUMemoryMap : MemoryMap
         {
             if (offset >= 0x8000)
             {
-                // Only the low four bank bits count, so 0x40 and 0x50 alias. Bank 0x41, offset
+                // The low five bank bits count, so 0x40-0x5F reach 2 MB. Bank 0x41, offset
                 // 0x8000 gives ROM offset 0x18000, using the whole 64 KB bank.
-                uint romOffset = ((bank & 0x0F) << 16) | offset;
+                uint romOffset = ((bank & 0x1F) << 16) | offset;
                 return mainMM.ReadROMDirect(romOffset);
             }
             return 0;

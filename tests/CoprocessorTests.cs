@@ -1,3 +1,4 @@
+using UnityEngine;
 using Xunit;
 
 public class CoprocessorTests
@@ -21,6 +22,26 @@ public class CoprocessorTests
         Assert.IsType<GSU>(scene.memory.activeChip);
         byte[] ram = scene.memory.GetRam();
         Assert.Equal(new byte[] { 36, 36, 0xFF, 0x00 }, new[] { ram[0], ram[1], ram[2], ram[3] });
+    }
+
+    [Fact]
+    public void Gsu_StartedBeforeTheBusIsGranted_DithersTransparency_MapsRomPast1MB()
+    {
+        RomBuilder rom = new RomBuilder(chipset: 0x13, size: 0x200000);
+        // COLOR $10 with dithering and transparency: (0,0) takes the low nibble 0 and is skipped,
+        // (1,0) takes the high nibble 1; RPIX writes the plots out.
+        rom.Put(0x100, new byte[] { 0xA0, 0x10, 0x4E, 0xA0, 0x02, 0x3D, 0x4E, 0xA1, 0x00, 0xA2, 0x00,   // COLOR; CMODE #2
+            0x4C, 0x4C, 0x3D, 0x4C, 0x00, 0x01 });                                                     // PLOT x2; RPIX; STOP
+        rom.Put(0x108000, new byte[] { 0xA5 });
+        rom.Emit(0x78, 0x9C, 0x34, 0x30, 0xA9, 0x01, 0x8D, 0x38, 0x30,                                 // PBR 0, SCBR $0400
+            0x9C, 0x1E, 0x30, 0xA9, 0x81, 0x8D, 0x1F, 0x30, 0xA9, 0x19, 0x8D, 0x3A, 0x30,             // R15 = $8100, then SCMR: ROM+RAM, 4bpp
+            0xAD, 0x30, 0x30, 0x29, 0x20, 0xD0, 0xF9, 0xAD, 0x00, 0x64, 0x85, 0x00, 0x80, 0xFE);     // wait for STOP; plane 0 of row 0
+        Scene scene = Harness.LoadRom(rom.Save(Harness.NewTempDir(), "gsu2.sfc"), 2);
+
+        Assert.Equal(0x40, scene.memory.GetRam()[0]);
+        GSUMemoryMap gsuMap = new GameObject("GSU bus").AddComponent<GSUMemoryMap>();
+        gsuMap.Initialize((GSU)scene.memory.activeChip, scene.memory);
+        Assert.Equal(0xA5, gsuMap.ReadMem(0x508000));
     }
 
     [Fact]
