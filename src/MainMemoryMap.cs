@@ -542,9 +542,9 @@ public class MainMemoryMap : MemoryMap
 
                         for (int j = 0; j < 16; j++)
                         {
-                            // S-DD1 takes all ROM areas: banks 0xC0 - 0xFF, 0x40 - 0x7D and the
-                            // upper half of the low banks.
-                            if (i >= 0xC0 || (i >= 0x40 && i <= 0x7D) || ((i <= 0x3f || (i >= 0x80 && i <= 0xBF)) && j >= 8))
+                            // S-DD1 takes all ROM areas: banks 0xC0 - 0xFF, 0x40 - 0x7D but for the
+                            // SRAM banks 0x70 - 0x73, and the upper half of the low banks.
+                            if (i >= 0xC0 || (i >= 0x40 && i <= 0x7D && (i < 0x70 || i > 0x73)) || ((i <= 0x3f || (i >= 0x80 && i <= 0xBF)) && j >= 8))
                             {
                                 readBankReference[index + j] = null;
                                 writeBankReference[index + j] = null;

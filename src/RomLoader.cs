@@ -650,8 +650,8 @@ public class RomLoader : MonoBehaviour
                     {
                         case 0x00: coprocessor = COProcessorType.SPC7110; break;
                         case 0x01: coprocessor = COProcessorType.DSP; break;
-                        case 0x02: coprocessor = COProcessorType.DSP; break;
-                        case 0x03: coprocessor = COProcessorType.CX4; break;
+                        case 0x02: coprocessor = COProcessorType.ST018; break;
+                        case 0x10: coprocessor = COProcessorType.CX4; break;
                         default: coprocessor = COProcessorType.None; break;
                     }
                     break;

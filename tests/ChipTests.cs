@@ -182,22 +182,24 @@ public class ChipTests
     }
 
     [Fact]
-    public void Sdd1_DmaDecompressesBlockIntoVram()
+    public void Sdd1_DmaDecompressesBlockIntoVram_SramInBank70()
     {
         string dir = Harness.NewTempDir();
         byte[] data = Pattern(64, 1);
-        RomBuilder rom = new RomBuilder(chipset: 0x43);
+        RomBuilder rom = new RomBuilder(chipset: 0x45, ramSizeLog: 3);
         rom.Put(0x10000, Sdd1Compress(data, 0, 0));                                     // $C1:0000
         rom.Emit(0x78, 0xA9, 0x80, 0x8D, 0x00, 0x21, 0x8D, 0x15, 0x21, 0x9C, 0x16, 0x21, 0x9C, 0x17, 0x21,
             0xA9, 0x01, 0x8D, 0x00, 0x48, 0x8D, 0x01, 0x48, 0x8D, 0x00, 0x43,          // decompress on channel 0, mode 1
             0xA9, 0x18, 0x8D, 0x01, 0x43, 0x9C, 0x02, 0x43, 0x9C, 0x03, 0x43, 0xA9, 0xC1, 0x8D, 0x04, 0x43,
             0xA9, 0x40, 0x8D, 0x05, 0x43, 0x9C, 0x06, 0x43, 0xA9, 0x01, 0x8D, 0x0B, 0x42,
-            0xAD, 0x01, 0x48, 0x49, 0xFF, 0x85, 0x00, 0x80, 0xFE);                  // ~$4801 to $0000
+            0xAD, 0x01, 0x48, 0x49, 0xFF, 0x85, 0x00,                              // ~$4801 to $0000
+            0xA9, 0xA5, 0x8F, 0x01, 0x00, 0x70, 0x80, 0xFE);                        // $A5 to SRAM byte 1 at $70:0001
         Scene scene = Harness.LoadRom(rom.Save(dir, "sdd1.sfc"), 2);
 
         Assert.IsType<SDD1>(scene.memory.activeChip);
         Assert.Equal(data, new ArraySegment<byte>(scene.ppu.GetPPUMemory(), 0, 64).ToArray());
         Assert.Equal(0xFF, scene.memory.GetRam()[0]);                                  // $4801 cleared after the DMA
+        Assert.Equal(0xA5, scene.memory.GetSram()[1]);
     }
 
     [Fact]

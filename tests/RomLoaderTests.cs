@@ -3,7 +3,7 @@ using Xunit;
 public class RomLoaderTests
 {
     [Fact]
-    public void StartLoadRom_ReadsHeaderOfLoRomWithCopierHeaderAndHiRom()
+    public void StartLoadRom_ReadsHeaderOfLoRomWithCopierHeaderHiRomAndCustomChip()
     {
         string dir = Harness.NewTempDir();
         Scene scene = Harness.NewScene();
@@ -21,5 +21,14 @@ public class RomLoaderTests
         Assert.Equal(RomLoader.MemoryMapMode.HiROM, info.memMapMode);
         Assert.Equal("HIROM TITLE", info.cartridgeTitle.TrimEnd());
         Assert.Equal(0x8456, info.ResetVec);
+
+        // Chipset $F3 names the chip in the byte below the header: $10 is a Cx4, $02 an ST018.
+        foreach ((byte subtype, RomLoader.COProcessorType chip) in new[] { ((byte)0x10, RomLoader.COProcessorType.CX4), ((byte)0x02, RomLoader.COProcessorType.ST018) })
+        {
+            RomBuilder custom = new RomBuilder(chipset: 0xF3);
+            custom.data[custom.HeaderOffset - 1] = subtype;
+            Assert.True(scene.romLoader.StartLoadRom(custom.Save(dir, "custom.sfc")));
+            Assert.Equal(chip, scene.romLoader.romInfo.coprocessorType);
+        }
     }
 }
