@@ -118,9 +118,10 @@ public static class FileHelper
     public static void WriteBytesToFile(string path, byte[] data)
     {
         // FileMode.Create replaces any existing file.
-        FileStream file = File.Open(path, FileMode.Create);
-        file.Write(data, 0, data.Length);
-        file.Close();
+        using (FileStream file = File.Open(path, FileMode.Create))
+        {
+            file.Write(data, 0, data.Length);
+        }
     }
 
     static void CreateCallback(string path)
@@ -131,12 +132,13 @@ public static class FileHelper
     public static byte[] ReadBytesFromFile(string path)
     {
 
-        FileStream file = File.Open(path, FileMode.Open, FileAccess.Read);
-        byte[] resultData = new byte[file.Length];
-        // One Read call is assumed to fill the whole buffer.
-        file.Read(resultData, 0, resultData.Length);
-        file.Close();
-        return resultData;
+        using (FileStream file = File.Open(path, FileMode.Open, FileAccess.Read))
+        {
+            byte[] resultData = new byte[file.Length];
+            // One Read call is assumed to fill the whole buffer.
+            file.Read(resultData, 0, resultData.Length);
+            return resultData;
+        }
 
     }
 

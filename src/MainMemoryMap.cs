@@ -170,8 +170,10 @@ public class MainMemoryMap : MemoryMap
                     Debug.Log("SRAM SAVE: " + sram.Length);
                     FileHelper.WriteBytesToFile(filename, sram);
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    Debug.LogError("Exception saving SRAM: " + ex);
+                    masterExecutor.gameStateUI.SetGameUIString("Battery save failed.");
                 }
             }
         }

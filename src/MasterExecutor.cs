@@ -1331,6 +1331,8 @@ public class MasterExecutor : MonoBehaviour
 
         if (traceWriter != null)
             traceWriter.Close();
+        if (spcTraceWriter != null)
+            spcTraceWriter.Close();
     }
 
     private void UpdateHistoryState()

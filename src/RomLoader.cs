@@ -336,6 +336,7 @@ public class RomLoader : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError(e.Message);
+            masterExecutor.gameStateUI.SetGameUIString("Unable to parse .bps file for patching.");
         }
     }
 
