@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Only the pc flag is checked, so the other flags never have any effect.
+/// Disables the object on Awake when it runs on a flagged platform (pc is Windows).
 /// </summary>
 public class DisableOnPlatform : MonoBehaviour
 {
@@ -10,7 +10,12 @@ public class DisableOnPlatform : MonoBehaviour
 
     void Awake()
     {
-        if (pc)
+        RuntimePlatform platform = Application.platform;
+        if ((pc && (platform == RuntimePlatform.WindowsPlayer || platform == RuntimePlatform.WindowsEditor))
+            || (mac && (platform == RuntimePlatform.OSXPlayer || platform == RuntimePlatform.OSXEditor))
+            || (linux && (platform == RuntimePlatform.LinuxPlayer || platform == RuntimePlatform.LinuxEditor))
+            || (android && platform == RuntimePlatform.Android)
+            || (ios && platform == RuntimePlatform.IPhonePlayer))
             gameObject.SetActive(false);
     }
 }

@@ -36,9 +36,9 @@ using UnityEngine;
 	private void Start()
 	{
 
-		// With mobileOnly set the control is always hidden here and never registers a listener, so
-		// it never reads or writes its setting.
-		if (mobileOnly)
+		// A mobileOnly control is hidden off mobile and never registers a listener there, so it
+		// never reads or writes its setting.
+		if (mobileOnly && !Application.isMobilePlatform)
 		{
 			this.gameObject.SetActive(false);
 			return;

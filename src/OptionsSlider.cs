@@ -23,8 +23,8 @@ public class OptionsSlider : MonoBehaviour
     void Start()
 	{
 
-		// As with the checkbox, mobileOnly hides the slider on Start and no listener is added.
-		if (mobileOnly)
+		// As with the checkbox, mobileOnly hides the slider off mobile and no listener is added.
+		if (mobileOnly && !Application.isMobilePlatform)
         {
 			this.gameObject.SetActive(false);
 			return;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -193,5 +194,23 @@ public class ShellTests
         Assert.True(scene.menu.menuBase.activeSelf);
         Assert.Equal("Unable to load ROM " + gone, scene.gameStateUI.text.text);
         Assert.Equal(new List<string>() { gone }, scene.menu.mainMenuSettings.lastLoadedFiles);
+    }
+
+    [Fact]
+    public void DisableOnPlatform_HidesTheObjectOnlyWhereItsPlatformIsFlagged()
+    {
+        Harness.NewScene();
+        foreach (bool here in new[] { false, true })
+        {
+            GameObject go = new GameObject("Flagged");
+            go.SetActive(false);
+            DisableOnPlatform flags = go.AddComponent<DisableOnPlatform>();
+            flags.pc = OperatingSystem.IsWindows() == here;
+            flags.mac = OperatingSystem.IsMacOS() == here;
+            flags.linux = OperatingSystem.IsLinux() == here;
+            flags.android = flags.ios = !here;
+            go.SetActive(true);
+            Assert.Equal(!here, go.activeSelf);
+        }
     }
 }

@@ -22,11 +22,16 @@ namespace UnityEngine
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), "Data");
         public static bool isFocused => true;
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
+            : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
 
         public static void Quit() => quitRequested = true;
         public static void OpenURL(string url) { } // no browser here
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { } // the log writes no stack traces
     }
+
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
 
     public static class Time
     {
