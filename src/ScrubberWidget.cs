@@ -47,7 +47,7 @@ public class ScrubberWidget : MonoBehaviour, IPointerEnterHandler, IPointerExitH
     void ProcessScrub(PointerEventData eventData)
     {
         // Points that fail to map onto the rect are skipped, so no report is sent for them.
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out var localPoint))
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.enterEventCamera, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(rect.rect, localPoint);
             widgetManager.ScrubberReport(widgetNo, normalizedPoint, rect.TransformPoint(localPoint));
