@@ -181,6 +181,11 @@ public class ZInputSystem : MonoBehaviour
         InputSystem.onDeviceChange += OnDeviceChange;
     }
 
+    void OnDestroy()
+    {
+        InputSystem.onDeviceChange -= OnDeviceChange;
+    }
+
     /// <summary>
     /// Key (input, 0) holds global functions, and (input, N) holds pad N's buttons. Pad 1 takes
     /// both keyboard and gamepad 1, and pad 2 takes gamepad 2 only.
@@ -370,7 +375,7 @@ public class ZInputSystem : MonoBehaviour
                 }
             }
         }
-        return Keyboard.current[Key.Escape].wasPressedThisFrame || ButtonPressedThisFrame(0, GameInput.Run);
+        return (Keyboard.current != null && Keyboard.current[Key.Escape].wasPressedThisFrame) || ButtonPressedThisFrame(0, GameInput.Run);
     }
     
     private void CheckDirectionsHeld()
@@ -735,7 +740,7 @@ public class ZInputSystem : MonoBehaviour
         switch (input.ctrlType)
         {
             case ControllerType.Keyboard:
-                return Keyboard.current[input.keyCode].isPressed;
+                return Keyboard.current != null && Keyboard.current[input.keyCode].isPressed;
             case ControllerType.Gamepad:
                 return IsButtonPressed(input);
             default:
@@ -758,7 +763,7 @@ public class ZInputSystem : MonoBehaviour
         switch (input.ctrlType)
         {
             case ControllerType.Keyboard:
-                return Keyboard.current[input.keyCode].isPressed ? 1f : 0f;
+                return Keyboard.current != null && Keyboard.current[input.keyCode].isPressed ? 1f : 0f;
             case ControllerType.Gamepad:
                 return ButtonPressedStrength(input);
             default:
@@ -890,7 +895,7 @@ public class ZInputSystem : MonoBehaviour
         switch (input.ctrlType)
         {
             case ControllerType.Keyboard:
-                return Keyboard.current[input.keyCode].wasPressedThisFrame;
+                return Keyboard.current != null && Keyboard.current[input.keyCode].wasPressedThisFrame;
             case ControllerType.Gamepad:
                 return IsButtonPressedThisFrame(input);
             default:
@@ -1509,6 +1514,10 @@ public class ZInputSystem : MonoBehaviour
             }
         }
         
+        if (Keyboard.current == null)
+        {
+            return false;
+        }
         foreach (UnityEngine.InputSystem.Controls.KeyControl keyControl in Keyboard.current.allKeys)
         {
             if (keyControl != null && keyControl.keyCode != Key.None && keyControl.wasPressedThisFrame)

@@ -162,6 +162,7 @@ public class OverlayTests
     public void Touch_SaveStateHeldForThreeFramesSavesOnceAndAPressesA()
     {
         Scene scene = LoadCounterRom(out string dir);
+        InputSystem.RemoveDevice(Keyboard.current);     // a phone: touch controls and no keyboard
         string file = Path.Combine(scene.ui.GetSaveDataPathForSave(Path.Combine(dir, "game.sfc")), "game.szst0");
         GameObject saveState = scene.touch.transform.Find("SaveState").gameObject;
         PointerEventData pointer = new PointerEventData(EventSystem.current);
@@ -185,6 +186,7 @@ public class OverlayTests
         ExecuteEvents.Execute(scene.touch.transform.Find("A").gameObject, pointer, ExecuteEvents.pointerDownHandler);
         EngineLoop.RunFrames(3);
         Assert.Equal(0x80, scene.memory.GetRam()[2] & 0x80);
+        Assert.Empty(EngineLoop.Errors);
     }
 
     [Fact]

@@ -39,6 +39,16 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
+        public static void RemoveDevice(InputDevice device)
+        {
+            s_Devices.Remove(device);
+            gamepads.Remove(device as Gamepad);
+            joysticks.Remove(device as Joystick);
+            if (keyboard == device) keyboard = null;
+            if (gamepad == device) gamepad = gamepads.Count > 0 ? gamepads[gamepads.Count - 1] : null;
+            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
+        }
+
         /// <summary>Stand-in hook: the frame loop calls this at the start of each frame. The states set
         /// since the last call become current and the current ones become the previous frame's, as the
         /// engine applies queued input events before the frame's updates.</summary>
