@@ -334,7 +334,7 @@ public class ZSNESUIInterface : EmuUIInterface
             }
 
         }
-        if (cnt >= 1000)
+        if (cnt > 5000)
         {
             return (null, false);
         }
@@ -1842,7 +1842,7 @@ public class ZSNESUIInterface : EmuUIInterface
                     int pltVal = (cgMemo[tn + 1] << 8) + cgMemo[tn];
                     tilesInt[x + y * 8] = pltVal;
                     tilesPal[x + y * 8] = GetColorFromPalette(pltVal);
-                    colIdx[y + x * 8] = address;
+                    colIdx[x + y * 8] = address;
                     hasData = true;
                 }
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
 
@@ -175,6 +176,13 @@ public class ModTests
         EngineLoop.RunFrames(10);
         var voices = (DSPAudio.VoiceState[])typeof(DSPAudio).GetField("voices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.dsp);
         Assert.Equal(imported, voices[0].mod_wave_data);
+
+        // A sample of 1000 blocks, the last with the end flag, is captured whole.
+        byte[] aram = new byte[0x10000];
+        aram[999 * 9] = 0x01;
+        scene.ui.StartAudioCapture();
+        scene.ui.GotAudioStart(voices[1], 1, new uint2(1, 0), aram, 0, 0, 0x1000, 0x8F, 0, 0);
+        Assert.Equal(9000, scene.menu.modProject.audioSources[new uint2(1, 0)].brrData.Length);
         Assert.Empty(EngineLoop.Errors);
     }
 

@@ -135,6 +135,18 @@ public class TileEditTests
     }
 
     [Fact]
+    public void Mode7Tile_ColourIndicesLieOnTheirPixels()
+    {
+        // Read as Mode 7 (pixels in the odd bytes), the ROM's VRAM colours only row 1 of tile 0.
+        Scene scene = OpenTiles(Harness.NewTempDir(), "mode7", 5);
+        EmuUIInterface.TileData tile = scene.tilePreviewCamera.tiles[0].tileData;
+        for (int i = 0; i < 64; i++)
+        {
+            Assert.Equal(i / 8 == 1, tile.colIdx[i] != 0);
+        }
+    }
+
+    [Fact]
     public void Enhancement_OpensTheModEditor_SceneValueAndMaterialMapSurviveSaveAndReopen()
     {
         string dir = Harness.NewTempDir();
