@@ -17,13 +17,16 @@ public class BasicOverlay : MonoBehaviour
         if (MainMenuManager.Instance != null)
         {
             MainMenuManager.Instance.AudioOpenOverlay();
+            MainMenuManager.Instance.overlays.Add(gameObject);
         }
-        MainMenuManager.Instance.overlays.Add(gameObject);
     }
 
     void OnDisable()
     {
-        MainMenuManager.Instance.overlays.Remove(gameObject);
+        if (MainMenuManager.Instance != null)
+        {
+            MainMenuManager.Instance.overlays.Remove(gameObject);
+        }
     }
 
     void Update()

@@ -85,8 +85,7 @@ public class OptionsOverlay : MonoBehaviour
             return;
         }
         Debug.Log("Set Full Screen: " + scrollViewControlEntry.value1.ToString() + " x " + scrollViewControlEntry.value2.ToString());
-        // Keeps the current fullscreen state rather than forcing one.
-        Screen.SetResolution(scrollViewControlEntry.value1, scrollViewControlEntry.value2, Screen.fullScreen);
+        Screen.SetResolution(scrollViewControlEntry.value1, scrollViewControlEntry.value2, true);
     }
 
     private void OnDisable()

@@ -26,11 +26,14 @@ public class SaveStateSlotWidget : MonoBehaviour
         scrollEntry.Init(idx);
 
         indexNo = idx;
-        // A missing screenshot shows as black. The colour is never set back here, so a reused
-        // widget stays black.
+        // A missing screenshot shows as black; a screenshot shows untinted, also in a reused widget.
         if (texture == null)
         {
             textureImage.color = Color.black;
+        }
+        else
+        {
+            textureImage.color = Color.white;
         }
         textureImage.texture = texture;
         this.text.text = text;

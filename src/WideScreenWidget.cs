@@ -18,8 +18,8 @@ public class WideScreenWidget : MonoBehaviour
 
     public void Increment()
     {
-        // int.Parse throws if the field does not hold an integer.
-        int val = int.Parse(inputField.text);
+        // A field that does not hold an integer counts as 0.
+        int.TryParse(inputField.text, out int val);
         val++;
         val = Mathf.Min(7,val);
         inputField.text = "" + val;
@@ -29,7 +29,7 @@ public class WideScreenWidget : MonoBehaviour
     }
     public void Decrement()
     {
-        int val = int.Parse(inputField.text);
+        int.TryParse(inputField.text, out int val);
         val--;
         val = Mathf.Max(0,val);
         inputField.text = "" + val;
@@ -38,7 +38,7 @@ public class WideScreenWidget : MonoBehaviour
     }
     public void ValueChanged()
     {
-        int val = int.Parse(inputField.text);
+        int.TryParse(inputField.text, out int val);
         // Typed values are limited to 0 through 7.
         val = Mathf.Clamp(val, 0, 7);
         inputField.text = "" + val;
