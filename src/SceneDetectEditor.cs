@@ -41,8 +41,8 @@ public class SceneDetectEditor : MonoBehaviour
     {
         if(mainMenuManager.modData != null)
         {
-            UpdateScene();
             UpdateSceneList();
+            UpdateScene();
         }
     }
 

@@ -124,7 +124,11 @@ public class ModTests
     public void Scenes_AreDetectedFromThePalettesWhileTheGamePlays()
     {
         Scene scene = Harness.LoadRom(PaletteRom(Harness.NewTempDir()), 3);
-        ModUIManager mod = OpenProject(scene, "Two");
+        ModUIManager mod = OpenProject(scene, "One");    // a saved project with one scene of its own
+        Harness.Click(mod.mainButtons[4]);
+        Harness.Click(scene.addSceneButton);
+        Harness.Click(mod.saveProject.GetComponent<MainMenuEntry>());
+        OpenProject(scene, "Two");
         Harness.Click(mod.mainButtons[4]);
         Harness.Click(scene.addSceneButton);        // Scene1 from the red palette, Scene2 from the green one
         Harness.Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
@@ -137,6 +141,11 @@ public class ModTests
         Assert.Equal("Detected: Scene1  CurScene: Scene1", scene.gameStateUI.textScene.text);
         EngineLoop.RunFrames(60);
         Assert.Equal("Detected: Scene2  CurScene: Scene2", scene.gameStateUI.textScene.text);
+
+        // Opened again, the project with fewer scenes lists just its own two.
+        OpenProject(scene, "One");
+        Harness.Click(mod.mainButtons[4]);
+        Assert.Equal(2, scene.sceneDetect.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>().Length);
         Assert.Empty(EngineLoop.Errors);
     }
 
