@@ -108,9 +108,8 @@ public class AudioReplaceEntry : MonoBehaviour
     }
 
     /// <summary>
-    /// Rebuilds every numeric value and filter list from the fields; int.Parse and float.Parse
-    /// throw on empty or non-numeric text, which leaves updating stuck at true and blocks later
-    /// edits.
+    /// Rebuilds every numeric value and filter list from the fields; a field with empty or
+    /// non-numeric text keeps its previous value.
     /// </summary>
     public void UpdateText()
     {
@@ -119,18 +118,18 @@ public class AudioReplaceEntry : MonoBehaviour
 
         updating = true;
 
-        data.maxPitchDet = int.Parse(maxPitch.text);
-        data.minPitchDet = int.Parse(minPitch.text);
-        data.pitchAdj = float.Parse(pitchAdj.text);
-        data.echoOff = float.Parse(echoOff.text);
-        data.volAdj = float.Parse(volume.text);
-        data.brrVol = float.Parse(brrVolume.text);
+        SetValue(maxPitch.text, ref data.maxPitchDet);
+        SetValue(minPitch.text, ref data.minPitchDet);
+        SetValue(pitchAdj.text, ref data.pitchAdj);
+        SetValue(echoOff.text, ref data.echoOff);
+        SetValue(volume.text, ref data.volAdj);
+        SetValue(brrVolume.text, ref data.brrVol);
 
-        data.loopPoint = int.Parse(loopOfs.text);
-        data.loopBlend = int.Parse(loopBlend.text);
+        SetValue(loopOfs.text, ref data.loopPoint);
+        SetValue(loopBlend.text, ref data.loopBlend);
 
 
-        data.sustainAdd = float.Parse(addSustain.text);
+        SetValue(addSustain.text, ref data.sustainAdd);
 
         // Restarts the preview so the new pitch and volume values are heard at once; it always
         // restarts at multiplier 1, even if a note preview was playing.
@@ -193,9 +192,23 @@ public class AudioReplaceEntry : MonoBehaviour
         updating = false;
     }
 
+    void SetValue(string text, ref int val)
+    {
+        int newVal;
+        if (int.TryParse(text, out newVal))
+            val = newVal;
+    }
+
+    void SetValue(string text, ref float val)
+    {
+        float newVal;
+        if (float.TryParse(text, out newVal))
+            val = newVal;
+    }
+
     /// <summary>
     /// Parses space-separated hex into filters. Characters other than 0-9 and A-F, in either case,
-    /// are dropped. A double space passes an empty string to Convert.ToInt32, which throws.
+    /// are dropped, and runs of spaces yield no empty entries.
     /// </summary>
     void UpdateFilters(List<int> filters, string text)
     {
@@ -207,7 +220,7 @@ public class AudioReplaceEntry : MonoBehaviour
             {
                 hContainer += c;
             }
-            if(c == ' ' )
+            if(c == ' ' && !string.IsNullOrEmpty(hContainer))
             {
                 filters.Add(Convert.ToInt32(hContainer, 16));
                 hContainer = "";
@@ -409,9 +422,9 @@ public class AudioReplaceEntry : MonoBehaviour
     /// </summary>
     public void UpdateLoopBlend()
     {
-        if (data == null || dataSrc == null ||  data.audioData == null)
+        if (data == null || dataSrc == null || dataSrc.audioData == null ||  data.audioData == null)
             return;
-        data.loopBlend = int.Parse(loopBlend.text);
+        SetValue(loopBlend.text, ref data.loopBlend);
 
         //Update loop audio
 
@@ -431,8 +444,11 @@ public class AudioReplaceEntry : MonoBehaviour
             if(data.loopBlend <= data.loopPoint && data.loopBlend <= (data.audioData.Length - (data.loopPoint)))
             {
                 Debug.Log("UPDATE BLEND:  " + data.loopBlend.ToString());
-                // Only the tail is written here; samples earlier in the clip keep any earlier
-                // blend, since they are not restored first.
+                // The data is restored first, so no earlier, longer blend stays in the clip.
+                for (int i = 0; i < dataSrc.audioData.Length; i++)
+                {
+                    data.audioData[i] = (short)dataSrc.audioData[i];
+                }
                 for (int i = 0; i < data.loopBlend; i++)
                 {
                     float a = (float)i / data.loopBlend;               

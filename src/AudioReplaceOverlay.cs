@@ -68,13 +68,17 @@ public class AudioReplaceOverlay : MonoBehaviour
             AudioReplaceDataSrc replaceDataSrc = new AudioReplaceDataSrc();
             dataSrc.audioReplaceData.Add(replaceDataSrc);
         }
-        // The list is only ever padded, never trimmed, so it is at least as long as the source
-        // list after this.
+        // The lists are only ever padded, never trimmed, so they are as long as each other after
+        // this.
         while (replaceData.data.Count < dataSrc.audioReplaceData.Count)
         {
             ModData.AudioReplace dataReplace = new ModData.AudioReplace();
             replaceData.data.Add(dataReplace);
             dataReplace.InitDefault();
+        }
+        while (dataSrc.audioReplaceData.Count < replaceData.data.Count)
+        {
+            dataSrc.audioReplaceData.Add(new AudioReplaceDataSrc());
         }
         // replaceEntry is a hidden template; RefreshList shows clones of it.
         replaceEntry.gameObject.SetActive(false);
@@ -148,6 +152,7 @@ public class AudioReplaceOverlay : MonoBehaviour
         tex.SetPixels(colors);
         tex.Apply();
 
+        Destroy(waveImage.texture);
         waveImage.texture = tex;
     }
 

@@ -150,13 +150,15 @@ public class ModAudioManager : MonoBehaviour
     /// </summary>
     void OnAudioFilterRead(float[] data, int channels)
     {
-        if (_audioReplacePlayback != null && _audioReplacePlayback.audioData != null)
+        // Read once: the main thread may stop or change playback while this runs.
+        ModData.AudioReplace audioReplacePlayback = _audioReplacePlayback;
+        if (audioReplacePlayback != null && audioReplacePlayback.audioData != null)
         {
-            if (_audioReplacePlayback.brrVol > 0)
+            if (audioReplacePlayback.brrVol > 0)
             {
                 MainMenuManager.Instance.uiInterface.PopulateAudio(data, channels);
                 for (int i = 0; i < data.Length; i++)
-                    data[i] = data[i] * _audioReplacePlayback.brrVol;
+                    data[i] = data[i] * audioReplacePlayback.brrVol;
             }
             else
             {
@@ -171,39 +173,39 @@ public class ModAudioManager : MonoBehaviour
                 // earlier sample without interpolation.
                 int pos = (int)_audioReplaceOfs;
 
-                if (_audioReplacePlayback.isStereo != 0)
+                if (audioReplacePlayback.isStereo != 0)
                 {
-                    if (pos < _audioReplacePlayback.audioData.Length / 2)
+                    if (pos < audioReplacePlayback.audioData.Length / 2)
                     {
                         // Samples are 16-bit and scaled to -1..1 by 32768, then halved so the
                         // replacement leaves headroom in the mix.
-                        data[i] += _audioReplacePlayback.audioData[(pos * 2)] * _audioReplacePlayback.volAdj * 0.5f / 32768f;
-                        data[i + 1] += _audioReplacePlayback.audioData[(pos * 2) + 1] * _audioReplacePlayback.volAdj * 0.5f / 32768f;
-                        float pitch = Mathf.Pow(1.059462f, _audioReplacePlayback.pitchAdj - _audioBRRPitchAdjust) * _audioPitchAdjust;
+                        data[i] += audioReplacePlayback.audioData[(pos * 2)] * audioReplacePlayback.volAdj * 0.5f / 32768f;
+                        data[i + 1] += audioReplacePlayback.audioData[(pos * 2) + 1] * audioReplacePlayback.volAdj * 0.5f / 32768f;
+                        float pitch = Mathf.Pow(1.059462f, audioReplacePlayback.pitchAdj - _audioBRRPitchAdjust) * _audioPitchAdjust;
                         // The step is relative to a 48 kHz output, e.g. a 24 kHz source at
                         // pitch 1 advances 0.5 frames per output frame, mono or stereo.
-                        _audioReplaceOfs += pitch * (float)_audioReplacePlayback.sampleRate / 48000f;
+                        _audioReplaceOfs += pitch * (float)audioReplacePlayback.sampleRate / 48000f;
                     }
 
                     // At the end it wraps back to the loop point; with a negative loop point
                     // playback stops and stays silent.
-                    if ((int)_audioReplaceOfs >= _audioReplacePlayback.audioData.Length / 2 && _audioReplacePlayback.loopPoint >= 0)
-                        _audioReplaceOfs -= (_audioReplacePlayback.audioData.Length / 2 - _audioReplacePlayback.loopPoint);
+                    if ((int)_audioReplaceOfs >= audioReplacePlayback.audioData.Length / 2 && audioReplacePlayback.loopPoint >= 0)
+                        _audioReplaceOfs -= (audioReplacePlayback.audioData.Length / 2 - audioReplacePlayback.loopPoint);
                 }
                 else
                 {
-                    if (pos < _audioReplacePlayback.audioData.Length)
+                    if (pos < audioReplacePlayback.audioData.Length)
                     {
-                        data[i] += _audioReplacePlayback.audioData[pos] * _audioReplacePlayback.volAdj * 0.5f / 32768f;
+                        data[i] += audioReplacePlayback.audioData[pos] * audioReplacePlayback.volAdj * 0.5f / 32768f;
                         // Mono data is written to both channels, so this assumes at least two
                         // output channels.
-                        data[i + 1] += _audioReplacePlayback.audioData[pos] * _audioReplacePlayback.volAdj * 0.5f / 32768f;
-                        float pitch = Mathf.Pow(1.059462f, _audioReplacePlayback.pitchAdj - _audioBRRPitchAdjust) * _audioPitchAdjust;
-                        _audioReplaceOfs += pitch * (float)_audioReplacePlayback.sampleRate / 48000f;
+                        data[i + 1] += audioReplacePlayback.audioData[pos] * audioReplacePlayback.volAdj * 0.5f / 32768f;
+                        float pitch = Mathf.Pow(1.059462f, audioReplacePlayback.pitchAdj - _audioBRRPitchAdjust) * _audioPitchAdjust;
+                        _audioReplaceOfs += pitch * (float)audioReplacePlayback.sampleRate / 48000f;
                     }
 
-                    if ((int)_audioReplaceOfs >= _audioReplacePlayback.audioData.Length && _audioReplacePlayback.loopPoint >= 0)
-                        _audioReplaceOfs -= (_audioReplacePlayback.audioData.Length - _audioReplacePlayback.loopPoint);
+                    if ((int)_audioReplaceOfs >= audioReplacePlayback.audioData.Length && audioReplacePlayback.loopPoint >= 0)
+                        _audioReplaceOfs -= (audioReplacePlayback.audioData.Length - audioReplacePlayback.loopPoint);
                 }
 
             }

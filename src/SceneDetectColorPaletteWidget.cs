@@ -78,7 +78,7 @@ public class SceneDetectColorPaletteWidget : MonoBehaviour
 
     void FoundColor(int col, int idx)
     {
-        if (!isDetectPalette)
+        if (!isDetectPalette && detectColor != null)
         {
             detectColor.color = (idx >= startIndexVal && idx < startIndexVal + 16) ? Color.green : Color.black;
         }

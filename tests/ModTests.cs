@@ -168,6 +168,19 @@ public class ModTests
             Assert.InRange(imported[i] - wave[i], -1, 1);
         }
 
+        // Looped at 4, a blend of 4 and then of 2 leaves only the last 2 samples blended.
+        AudioReplaceEntry entry = scene.audioReplace.replaceEntry.transform.parent.GetComponentInChildren<AudioReplaceEntry>();
+        entry.loopOfs.text = "4";
+        entry.loopBlend.text = "4";
+        entry.UpdateText();
+        entry.loopBlend.text = "2";
+        entry.UpdateText();
+        for (int i = 0; i < 7; i++)
+        {
+            Assert.InRange(imported[i] - wave[i], -1, 1);
+        }
+        Assert.InRange(imported[7], -1, 1);
+
         Harness.Click(scene.exportButton);
         AudioClip exported = WavUtility.ToAudioClip(Path.Combine(dir, source.audioName + ".wav"));
         float[] read = new float[exported.samples];
@@ -227,6 +240,27 @@ public class ModTests
         Assert.Equal("8F", entry.adsrFilters.text);
         entry.UpdateText();
         Assert.Equal(new List<int>() { 0x8F }, replace.adsrFilters);
+
+        // A cleared number keeps its value, and spaces around or between hex filters are skipped.
+        int minPitch = replace.minPitchDet;
+        entry.minPitch.text = "";
+        entry.loopBlend.text = "";
+        entry.pcFilters.text = " 1234  abcd ";
+        entry.UpdateText();
+        Assert.Equal(minPitch, replace.minPitchDet);
+        Assert.Equal(new List<int>() { 0x1234, 0xABCD }, replace.spcPCFilters);
+        Assert.Equal("1234 ABCD", entry.pcFilters.text);
+
+        // With its source rows made afresh (one blank row), the sample shows both saved rows, and
+        // the first, whose source wave is gone, still takes edits.
+        scene.audioReplace.NewEntry();
+        line.GetAudioSourceData().audioReplaceData = null;
+        Harness.Click(line.transform.Find("Replace"));
+        AudioReplaceEntry[] rows = scene.audioReplace.replaceEntry.transform.parent.GetComponentsInChildren<AudioReplaceEntry>();
+        Assert.Equal(2, rows.Length);
+        rows[0].volume.text = "2";
+        rows[0].UpdateText();
+        Assert.Equal(2f, replace.volAdj);
         Assert.Empty(EngineLoop.Errors);
     }
 
