@@ -125,7 +125,11 @@ public class ModTests
     public void Scenes_AreDetectedFromThePalettesWhileTheGamePlays()
     {
         Scene scene = Harness.LoadRom(PaletteRom(Harness.NewTempDir()), 3);
-        ModUIManager mod = OpenProject(scene, "Two");
+        ModUIManager mod = OpenProject(scene, "One");    // a saved project with one scene of its own
+        Harness.Click(mod.mainButtons[4]);
+        Harness.Click(scene.addSceneButton);
+        Harness.Click(mod.saveProject.GetComponent<MainMenuEntry>());
+        OpenProject(scene, "Two");
         Harness.Click(mod.mainButtons[4]);
         Harness.Click(scene.addSceneButton);        // Scene1 from the red palette, Scene2 from the green one
         Harness.Click(scene.sceneDetect.curPalWidget.transform.parent.GetComponentsInChildren<SceneDetectColorPaletteWidget>()[0]);
@@ -138,6 +142,11 @@ public class ModTests
         Assert.Equal("Detected: Scene1  CurScene: Scene1", scene.gameStateUI.textScene.text);
         EngineLoop.RunFrames(60);
         Assert.Equal("Detected: Scene2  CurScene: Scene2", scene.gameStateUI.textScene.text);
+
+        // Opened again, the project with fewer scenes lists just its own two.
+        OpenProject(scene, "One");
+        Harness.Click(mod.mainButtons[4]);
+        Assert.Equal(2, scene.sceneDetect.scrollEntry.transform.parent.GetComponentsInChildren<ScrollViewEntry>().Length);
         Assert.Empty(EngineLoop.Errors);
     }
 
@@ -159,6 +168,19 @@ public class ModTests
         {
             Assert.InRange(imported[i] - wave[i], -1, 1);
         }
+
+        // Looped at 4, a blend of 4 and then of 2 leaves only the last 2 samples blended.
+        AudioReplaceEntry entry = scene.audioReplace.replaceEntry.transform.parent.GetComponentInChildren<AudioReplaceEntry>();
+        entry.loopOfs.text = "4";
+        entry.loopBlend.text = "4";
+        entry.UpdateText();
+        entry.loopBlend.text = "2";
+        entry.UpdateText();
+        for (int i = 0; i < 7; i++)
+        {
+            Assert.InRange(imported[i] - wave[i], -1, 1);
+        }
+        Assert.InRange(imported[7], -1, 1);
 
         Harness.Click(scene.exportButton);
         AudioClip exported = WavUtility.ToAudioClip(Path.Combine(dir, source.audioName + ".wav"));
@@ -226,6 +248,27 @@ public class ModTests
         Assert.Equal("8F", entry.adsrFilters.text);
         entry.UpdateText();
         Assert.Equal(new List<int>() { 0x8F }, replace.adsrFilters);
+
+        // A cleared number keeps its value, and spaces around or between hex filters are skipped.
+        int minPitch = replace.minPitchDet;
+        entry.minPitch.text = "";
+        entry.loopBlend.text = "";
+        entry.pcFilters.text = " 1234  abcd ";
+        entry.UpdateText();
+        Assert.Equal(minPitch, replace.minPitchDet);
+        Assert.Equal(new List<int>() { 0x1234, 0xABCD }, replace.spcPCFilters);
+        Assert.Equal("1234 ABCD", entry.pcFilters.text);
+
+        // With its source rows made afresh (one blank row), the sample shows both saved rows, and
+        // the first, whose source wave is gone, still takes edits.
+        scene.audioReplace.NewEntry();
+        line.GetAudioSourceData().audioReplaceData = null;
+        Harness.Click(line.transform.Find("Replace"));
+        AudioReplaceEntry[] rows = scene.audioReplace.replaceEntry.transform.parent.GetComponentsInChildren<AudioReplaceEntry>();
+        Assert.Equal(2, rows.Length);
+        rows[0].volume.text = "2";
+        rows[0].UpdateText();
+        Assert.Equal(2f, replace.volAdj);
         Assert.Empty(EngineLoop.Errors);
     }
 
