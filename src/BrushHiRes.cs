@@ -101,6 +101,7 @@ public class BrushHiRes : BrushBase
             cur_texture.Apply(false);
             Graphics.Blit(cur_texture, texture);
             RenderTexture.active = old;
+            UnityEngine.Object.Destroy(cur_texture);
 
             // Each texture appears in modifiedTextures at most once.
             if (!editor.modifiedTextures.Contains(texture))
@@ -144,6 +145,7 @@ public class BrushHiRes : BrushBase
 
         //Turn into data
         uvData.GenDiffData(origTex, resTex, textureToTileData[m].tilesPal);
+        UnityEngine.Object.Destroy(resTex);
 
         //Compress data and store it as a string
         uvData.GenUVData();
@@ -205,6 +207,7 @@ public class BrushHiRes : BrushBase
 
         // The texture shown in the scene is the processed mod texture, while createdTex keeps the
         // unmodded pixels used as the base for later difference data.
+        UnityEngine.Object.Destroy(t);
         t = editor.enhancementManager.ProcessModTexture(c.tileData.tiles, c.tileData.tilesPal, mainMenuManager.modData, c.tileData.crcValue, true);
 
         camTile.ren.material.mainTexture = t;

@@ -35,6 +35,7 @@ public class EnhancementManager : MonoBehaviour
             // The active target is cleared after the blit so later rendering does not land in this
             // texture.
             RenderTexture.active=null;
+            Destroy(inputTexture);
             return copyTexture;
         }
 
@@ -79,6 +80,7 @@ public class EnhancementManager : MonoBehaviour
             // The reported res matches the output width: 8 becomes 64.
             res=(int)res*8;
 
+            Destroy(ofsColorTexture);
             return outputTexture;
         }
 
@@ -89,6 +91,7 @@ public class EnhancementManager : MonoBehaviour
         RenderTexture.active=copyTexture2;
         Graphics.Blit(ofsColorTexture,copyTexture2);
         RenderTexture.active=null;
+        Destroy(ofsColorTexture);
         // Without compute support the 32×32 remap is returned as is, so res grows only ×4 (8
         // becomes 32).
         res=(int)res*4;
@@ -123,6 +126,7 @@ public class EnhancementManager : MonoBehaviour
         int threadGroupsX=Mathf.CeilToInt(outputWidth/8.0f);
         int threadGroupsY=Mathf.CeilToInt(outputHeight/8.0f);
         upscaleComputeShader.Dispatch(kernel,threadGroupsX,threadGroupsY,1);
+        Destroy(inputTexture);
         return outputTexture;
     }
 
@@ -176,6 +180,7 @@ public class EnhancementManager : MonoBehaviour
                 RenderTexture.active=tempTexture;
                 Graphics.Blit(cstexture,tempTexture);
                 RenderTexture.active=null;
+                Destroy(cstexture);
 
                 return tempTexture;
             }
@@ -193,6 +198,7 @@ public class EnhancementManager : MonoBehaviour
             RenderTexture.active=copyTexture;
             Graphics.Blit(inputTexture,copyTexture);
             RenderTexture.active=null;
+            Destroy(inputTexture);
             return copyTexture;
         }
 
@@ -217,6 +223,7 @@ public class EnhancementManager : MonoBehaviour
         RenderTexture.active=copyTexture2;
         Graphics.Blit(ofsColorTexture,copyTexture2);
         RenderTexture.active=null;
+        Destroy(ofsColorTexture);
         return copyTexture2;
     }
     /// <summary>

@@ -85,8 +85,8 @@ public class MaterialEditor : MonoBehaviour
             if (!foundMatch)
                 curMat = null;
 
-            UpdateMaterial();
             UpdateMaterialList();
+            UpdateMaterial();
         }
     }
 
@@ -315,6 +315,8 @@ public class MaterialEditor : MonoBehaviour
 
             curMat.materialName = str;
             UpdateMaterialList();
+            foreach (ScrollViewEntry entry in scrollEntries)
+                entry.SetLoaded(entry.text.text == curMat.materialName);
             SetDirty();
         }
     }

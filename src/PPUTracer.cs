@@ -353,8 +353,8 @@ public class PPUTracer : MonoBehaviour
 
         // Waits at most one second. If Update has not drained the queue by then, imgData is still
         // null and the reply is 500. The queued capture may still run later, but its result is not
-        // used.
-        waitEvent.WaitOne(1000);
+        // used; as it still sets the event, the event is disposed only once it has been set.
+        if (waitEvent.WaitOne(1000)) waitEvent.Dispose();
 
         if (imgData != null)
         {
@@ -542,7 +542,7 @@ public class PPUTracer : MonoBehaviour
         function updateTable() {
             const displayEvents = events.slice(-500).reverse();
             tableBody.innerHTML = displayEvents.map((ev, i) => {
-                const color = ev.a >= 0x4218 ? '#6f6' : (ev.w ? '#f66' : '#66f');
+                const color = (ev.a >= 0x4218 && ev.a <= 0x421F) ? '#6f6' : (ev.w ? '#f66' : '#66f');
                 const rowStyle = ev.f === selectedFrame ? 'background: #333;' : '';
                 return '<tr id=\'row-' + i + '\' style=\'' + rowStyle + '\' onclick=\'selectRow(this, ' + i + ', ' + ev.f + ')\'>' +
                     '<td>' + ev.f + '</td>' +

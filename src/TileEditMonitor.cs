@@ -79,21 +79,27 @@ public class TileEditMonitor : MonoBehaviour, IPointerEnterHandler, IPointerExit
         // Any button release ends panning, even a left or right one.
         middlePressed = false;
         var pos = GetScreenPos(eventData);
-        // A release outside the image does not clear the held flag, so painting resumes when the
-        // pointer comes back with the button up.
+        // A release clears its held flag even where no point is found, so painting does not resume
+        // when the pointer moves on with the button up; only a found point is painted.
+        if(eventData.button == PointerEventData.InputButton.Right)
+        {
+            rightHeld = false;
+        }
+        else if(eventData.button == PointerEventData.InputButton.Left)
+        {
+            leftHeld = false;
+        }
         if(pos.Item1)
         {
             if(eventData.button == PointerEventData.InputButton.Right)
             {
 
                 tileEditor.OnRightMouseUp(pos.Item2);
-                rightHeld = false;
             }
             else if(eventData.button == PointerEventData.InputButton.Left)
             {
 
                 tileEditor.OnLeftMouseUp(pos.Item2);
-                leftHeld = false;
             }
         }
     }

@@ -65,11 +65,13 @@ public class TilePickerWidget : MonoBehaviour
 
     void RefreshList()
     {
-        // All widgets are destroyed and rebuilt; entries are destroyed but stay in the list.
+        // All widgets are destroyed with their textures and rebuilt; entries are destroyed but stay
+        // in the list.
         foreach(var widget in tileWidgets)
         {
             if(widget != null)
             {
+                Destroy(widget.image.texture);
                 Destroy(widget.gameObject);
             }
         }

@@ -54,16 +54,17 @@ public class Upscalers
     }
 
     /// <summary>
-    /// Each colour fills four consecutive entries. The length grows ×4 while res doubles, giving
-    /// (2·res)² entries.
+    /// Each colour fills a 2×2 block, laid out as in ProcessEnhanceHSV2x. The length grows ×4
+    /// while res doubles, giving (2·res)² entries.
     /// </summary>
     public Color[] CopyColors(Color[] colors,ref int res){
         Color[] colors2=new Color[colors.Length*4];
         for (int i=0;i<colors.Length;i++){
-            colors2[i*4]=colors[i];
-            colors2[i*4+1]=colors[i];
-            colors2[i*4+2]=colors[i];
-            colors2[i*4+3]=colors[i];
+            int idx=(i%res)*2+(i/res)*res*4;
+            colors2[idx]=colors[i];
+            colors2[idx+1]=colors[i];
+            colors2[idx+res*2]=colors[i];
+            colors2[idx+res*2+1]=colors[i];
         }
         res=res*2;
         return colors2;
@@ -86,10 +87,10 @@ public class Upscalers
         }else{
             if(c.r>c2.r){
                 c.r-=1;
-                c.r=Mathf.PingPong(Mathf.Lerp(c.r,c2.r,t),1);
+                c.r=Mathf.Repeat(Mathf.Lerp(c.r,c2.r,t),1);
             }else{
                 c2.r-=1;
-                c.r=Mathf.PingPong(Mathf.Lerp(c.r,c2.r,t),1);
+                c.r=Mathf.Repeat(Mathf.Lerp(c.r,c2.r,t),1);
             }
         }
         c.g=(c.g+c2.g)/2;
@@ -112,10 +113,10 @@ public class Upscalers
         }else{
             if(c.r>c2.r){
                 c.r-=1;
-                c.r=Mathf.PingPong(Mathf.Lerp(c.r,c2.r,t),1);
+                c.r=Mathf.Repeat(Mathf.Lerp(c.r,c2.r,t),1);
             }else{
                 c2.r-=1;
-                c.r=Mathf.PingPong(Mathf.Lerp(c.r,c2.r,t),1);
+                c.r=Mathf.Repeat(Mathf.Lerp(c.r,c2.r,t),1);
             }
         }
         c.g=Mathf.Lerp(c.g,c2.g,t);

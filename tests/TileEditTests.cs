@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -64,10 +65,15 @@ public class TileEditTests
 
     static Color32 EditTexel(Scene scene)
     {
+        return EditPixels(scene)[26 + 12 * 32];
+    }
+
+    static Color32[] EditPixels(Scene scene)
+    {
         RenderTexture.active = (RenderTexture)scene.tileEditor.GetComponentInChildren<PreviewCameraTile>().ren.material.mainTexture;
         Texture2D pixels = new Texture2D(32, 32);
         pixels.ReadPixels(new Rect(0, 0, 32, 32), 0, 0);
-        return pixels.GetPixel(26, 12);
+        return pixels.GetPixels32();
     }
 
     [Fact]
@@ -120,6 +126,50 @@ public class TileEditTests
         Harness.Click(scene.tileRevert);
         Assert.False(scene.menu.modData.tileUVModData.ContainsKey(left.tileData.crcValue));
         Assert.Equal(new Color32(255, 0, 0, 255), EditTexel(scene));
+    }
+
+    [Fact]
+    public void EditView_AReleaseWhosePointIsNotFoundStillEndsTheStroke()
+    {
+        Scene scene = OpenTiles(Harness.NewTempDir(), "release");
+        PreviewCameraTile tile = scene.tilePreviewCamera.tiles[0];
+        scene.tileEditor.SetEditBounds(tile.transform.position, tile.transform.position, true);
+        Harness.Click(scene.tileEditor.colorWidgets.Find(w => w.gameObject.activeSelf && w.colorImage.color == new Color(0, 0, 1)));
+        Color32[] before = EditPixels(scene);
+        TileEditMonitor monitor = scene.tileEditMonitor;
+        PointerEventData pointer = new PointerEventData(EventSystem.current) { position = monitor.image.rectTransform.position };
+        monitor.OnPointerDown(pointer);                           // paints the centre of the tile
+        Color32[] painted = EditPixels(scene);
+        Assert.NotEqual(before, painted);
+
+        Camera cam = scene.tileEditor.tileEditCam;
+        float size = cam.orthographicSize;
+        cam.orthographicSize = 0;                                 // the view sized down to nothing
+        monitor.OnPointerUp(pointer);
+        cam.orthographicSize = size;
+        pointer.position += new Vector2(20, 0);                   // a red texel right of the centre
+        monitor.OnPointerMove(pointer);
+        Assert.Equal(painted, EditPixels(scene));
+    }
+
+    /// <summary>
+    /// A 2×2 tile of hues (r) at full saturation (g) and half lightness (b).
+    /// </summary>
+    [Fact]
+    public void Upscalers_BlendHuesAcrossTheWrapAndCopyEachPixelToA2x2Block()
+    {
+        Upscalers upscalers = new Upscalers();
+        Color[] Hues(params float[] h) => Array.ConvertAll(h, v => new Color(v, 1, 0.5f, 1));
+        int res = 2;
+        Color[] hsv = upscalers.ProcessEnhanceHSV2x(Hues(0.8f, 0.6f, 0.05f, 0.9f), ref res);
+        Assert.Equal(4, res);
+        Assert.Equal(0.8125, hsv[5].r, 4);       // 0.6 and 0.05 meet at 0.825, then halfway to 0.8
+        Assert.Equal(0.95, hsv[9].r, 4);         // 0.9 and 0.8 give 0.85, then halfway to 0.05 over 0
+
+        res = 2;
+        Color[] copy = upscalers.CopyColors(Hues(0.1f, 0.2f, 0.3f, 0.4f), ref res);
+        Assert.Equal(4, res);
+        Assert.Equal(Hues(0.1f, 0.1f, 0.2f, 0.2f, 0.1f, 0.1f, 0.2f, 0.2f, 0.3f, 0.3f, 0.4f, 0.4f, 0.3f, 0.3f, 0.4f, 0.4f), copy);
     }
 
     [Fact]
