@@ -236,7 +236,7 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
             return (false, Vector3.zero);
         }
 
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.pressEventCamera, out var localPoint))
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.enterEventCamera, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(image.rectTransform.rect, localPoint);
             var previewTexture = previewWidget.manager.mainMenuManager.GetMainScreenRenderTexture();
@@ -281,7 +281,7 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
             return;
         }
 
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.pressEventCamera, out var localPoint))
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.enterEventCamera, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(image.rectTransform.rect, localPoint);
             var previewTexture = previewWidget.manager.mainMenuManager.GetMainScreenRenderTexture();

@@ -222,7 +222,7 @@ public class TileEditMonitor : MonoBehaviour, IPointerEnterHandler, IPointerExit
         if(RectTransformUtility.ScreenPointToLocalPointInRectangle(
             image.rectTransform,
             eventData.position,
-            eventData.pressEventCamera,
+            eventData.enterEventCamera,
             out Vector2 pos
             ))
         {

@@ -40,7 +40,6 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Camera pressEventCamera { get; set; }
         public Camera enterEventCamera { get; set; }
     }
 
