@@ -180,9 +180,29 @@ public partial class Scene
         entry.modAudioManager = modAudio;
         entry.modAudioOverlay = audioReplace;
         NewButton("Import", entry.gameObject, entry.ImportAudio);
+        NewButton("Play", entry.gameObject, entry.PlayAudio);
+        NewButton("PitchUp", entry.gameObject, entry.PitchUp);
+        NewButton("PitchDown", entry.gameObject, entry.PitchDown);
         NewFields(entry);
+        OnEndEdit(entry.UpdateText, entry.minPitch, entry.maxPitch, entry.pitchAdj, entry.volume, entry.loopOfs, entry.echoOff,
+            entry.loopBlend, entry.adsrFilters, entry.sceneFilters, entry.brrVolume, entry.pcFilters, entry.spFilters, entry.addSustain);
+        OnToggle(entry.envToggle, entry.EnvToggleSet);
+        OnToggle(entry.loopToggle, entry.EnvToggleSet);
         exportButton = NewButton("Export", audioReplace.gameObject, audioReplace.Export);
         NewButton("Close", audioReplace.gameObject, audioReplace.OnClose);
+        NewButton("NewEntry", audioReplace.gameObject, audioReplace.NewEntry);
+        NewButton("DelEntry", audioReplace.gameObject, audioReplace.DelEntry);
+        NewButton("Play", audioReplace.gameObject, audioReplace.PlayAudio);
+        // A keyboard of seven octaves: PlayNote reads the note from "NoteN" and the octave from its "OctN" parent.
+        for (int octave = 0; octave < 7; octave++)
+        {
+            GameObject keys = NewObject("Oct" + octave, audioReplace.gameObject);
+            for (int note = 0; note < 12; note++)
+            {
+                GameObject key = NewObject("Note" + note, keys);
+                key.AddComponent<Button>().onClick.AddListener(() => audioReplace.PlayNote(key));
+            }
+        }
         NewFields(audioReplace);
     }
 

@@ -171,11 +171,10 @@ public class ModTests
 
         // Looped at 4, a blend of 4 and then of 2 leaves only the last 2 samples blended.
         AudioReplaceEntry entry = scene.audioReplace.replaceEntry.transform.parent.GetComponentInChildren<AudioReplaceEntry>();
-        entry.loopOfs.text = "4";
-        entry.loopBlend.text = "4";
-        entry.UpdateText();
-        entry.loopBlend.text = "2";
-        entry.UpdateText();
+        Harness.Click(entry.loopToggle);
+        Harness.Type(entry.loopOfs, "4");
+        Harness.Type(entry.loopBlend, "4");
+        Harness.Type(entry.loopBlend, "2");
         for (int i = 0; i < 7; i++)
         {
             Assert.InRange(imported[i] - wave[i], -1, 1);
@@ -236,39 +235,40 @@ public class ModTests
                 left.Add(mix[i]);
             }
         };
-        entry.PlayAudio();
+        Harness.Click(entry.transform.Find("Play"));
         EngineLoop.RunFrames(1);
         Assert.InRange(left.FindLastIndex(v => v > 0.2f), 598, 600);
 
-        entry.adsrFilters.text = "8f";
-        entry.UpdateText();
+        Harness.Type(entry.adsrFilters, "8f");
         Harness.Click(scene.audioReplace.transform.Find("Close"));
         Assert.False(scene.audioReplace.gameObject.activeSelf);
         entry = OpenReplace(scene, line);
         Assert.Equal("8F", entry.adsrFilters.text);
-        entry.UpdateText();
+        Harness.Type(entry.maxPitch, entry.maxPitch.text);
         Assert.Equal(new List<int>() { 0x8F }, replace.adsrFilters);
 
         // A cleared number keeps its value, and spaces around or between hex filters are skipped.
         int minPitch = replace.minPitchDet;
-        entry.minPitch.text = "";
-        entry.loopBlend.text = "";
-        entry.pcFilters.text = " 1234  abcd ";
-        entry.UpdateText();
+        Harness.Type(entry.minPitch, "");
+        Harness.Type(entry.loopBlend, "");
+        Harness.Type(entry.pcFilters, " 1234  abcd ");
         Assert.Equal(minPitch, replace.minPitchDet);
         Assert.Equal(new List<int>() { 0x1234, 0xABCD }, replace.spcPCFilters);
         Assert.Equal("1234 ABCD", entry.pcFilters.text);
 
         // With its source rows made afresh (one blank row), the sample shows both saved rows, and
         // the first, whose source wave is gone, still takes edits.
-        scene.audioReplace.NewEntry();
+        Harness.Click(scene.audioReplace.transform.Find("NewEntry"));
         line.GetAudioSourceData().audioReplaceData = null;
         Harness.Click(line.transform.Find("Replace"));
         AudioReplaceEntry[] rows = scene.audioReplace.replaceEntry.transform.parent.GetComponentsInChildren<AudioReplaceEntry>();
         Assert.Equal(2, rows.Length);
-        rows[0].volume.text = "2";
-        rows[0].UpdateText();
+        Harness.Type(rows[0].volume, "2");
         Assert.Equal(2f, replace.volAdj);
+
+        // The keyboard's key of octave 3, note 0 plays the sample at its own pitch.
+        Harness.Click(scene.audioReplace.transform.Find("Oct3/Note0"));
+        Assert.StartsWith("BRR Pitch: 1024 ", scene.audioReplace.noteOutputText.text);
         Assert.Empty(EngineLoop.Errors);
     }
 

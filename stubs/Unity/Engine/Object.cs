@@ -80,8 +80,10 @@ namespace UnityEngine
             {
                 Delegate result = null;
                 foreach (Delegate part in d.GetInvocationList())
-                    result = Delegate.Combine(result, part.Target != null && map.TryGetValue(part.Target, out object target)
-                        ? Delegate.CreateDelegate(part.GetType(), target, part.Method) : part);
+                {
+                    object target = CopyTarget(part.Target, map);
+                    result = Delegate.Combine(result, target != part.Target ? Delegate.CreateDelegate(part.GetType(), target, part.Method) : part);
+                }
                 return result;
             }
             if (v is Array a)
@@ -118,6 +120,26 @@ namespace UnityEngine
                 return copy;
             }
             return v;
+        }
+
+        // A listener on a copied object, or a lambda's captured objects and listeners, point at the copies,
+        // as the copied persistent listeners of a copied object do. A lambda that reaches none stays as it is.
+        static object CopyTarget(object target, Dictionary<object, object> map)
+        {
+            if (target == null) return null;
+            if (map.TryGetValue(target, out object done)) return done;
+            if (!target.GetType().IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false)) return target;
+            FieldInfo[] fields = target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            map[target] = target;   // a lambda that reaches itself
+            object[] values = Array.ConvertAll(fields, f => f.GetValue(target));
+            object[] copies = Array.ConvertAll(values, v => v is Delegate ? CopyValue(v, map) : v != null && map.TryGetValue(v, out object mapped) ? mapped : v);
+            map.Remove(target);
+            int i = 0;
+            while (i < fields.Length && ReferenceEquals(values[i], copies[i])) i++;
+            if (i == fields.Length) return target;
+            object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(target.GetType());
+            for (i = 0; i < fields.Length; i++) fields[i].SetValue(copy, copies[i]);
+            return copy;
         }
 
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
