@@ -1996,14 +1996,14 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         }
     }
 
-    private void ASR(uint addr)
+    private void LSR(uint addr)
     {
         if (flagM)
         {
             byte oldVal = mm.ReadMem(addr);
             ConsumeCycles(ref numCycles, GetMemCycles(addr));
 
-            int newVal = ASRImm(oldVal);
+            int newVal = LSRImm(oldVal);
             mm.WriteMem(addr, (byte)newVal);
             ConsumeCycles(ref numCycles, GetMemCycles(addr));
         }
@@ -2015,7 +2015,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
             ConsumeCycles(ref numCycles, GetMemCycles(addr+1));
             int oldVal = (val2 << 8) | val1;
             
-            int newVal = ASRImm(oldVal);
+            int newVal = LSRImm(oldVal);
             mm.WriteMem(addr, (byte)(newVal));
             mm.WriteMem(addr + 1, (byte)(newVal >> 8));
             ConsumeCycles(ref numCycles, GetMemCycles(addr));
@@ -2023,13 +2023,13 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         }
     }
 
-    private int ASRImm(int val)
+    private int LSRImm(int val)
     {
         if (flagM)
         {
             flagC = ((val & 1) != 0);
-            // Despite the name, this is a logical shift right: bit 0 goes to carry and 0 enters at
-            // the top, so N always ends clear.
+            // A logical shift right: bit 0 goes to carry and 0 enters at the top, so N always ends
+            // clear.
             int newval = (((val & 0xFF) >> 1) & 0xFF);
             flagN = (newval & 0x80) != 0;
             flagZ = (newval & 0xFF) == 0;
@@ -3900,7 +3900,7 @@ private string GetSPCString()
 
             // LSR dp
             case 0x46:
-            	ASR(GetBytesDC_direct());
+            	LSR(GetBytesDC_direct());
 				ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
@@ -3908,29 +3908,29 @@ private string GetSPCString()
             case 0x4a:
                 if (flagM) {
                     int oldR = regA;
-                    regA = (ASRImm(regA) | (oldR & 0xFF00));
+                    regA = (LSRImm(regA) | (oldR & 0xFF00));
                 }
                 else
-                    regA = ASRImm(regA);
+                    regA = LSRImm(regA);
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
             // LSR addr
             case 0x4e:
-                ASR(GetBytesDC_addr());
+                LSR(GetBytesDC_addr());
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
             // LSR dp, X
             case 0x56:
-            	ASR(GetBytesDC_direct_x());
+            	LSR(GetBytesDC_direct_x());
 				ConsumeCycles(ref numCycles, kNonMemoryCycle, false);
 				ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
             // LSR addr, X
             case 0x5E:
-                ASR(GetBytesDC_addr_x());
+                LSR(GetBytesDC_addr_x());
 				ConsumeCycles(ref numCycles, kNonMemoryCycle, false);
 				ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
