@@ -3675,15 +3675,15 @@ private string GetSPCString()
                 // In emulation mode the three pushes may go below page 1 (masked only to 16 bits).
                 // S is folded back into page 1 only at the end.
                 if (flagE) {
-                    int tmpVal2 = (int)(regPC + 2);
+                    int returnAddr = (int)(regPC + 2);
                     mm.WriteMem(regS, (byte)((regPB >> 16)));
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                 
                     uint newaddr = (regS - 1) & 0xFFFF;
-                    mm.WriteMem(newaddr, (byte)((tmpVal2 & 0xFF00) >> 8));
+                    mm.WriteMem(newaddr, (byte)((returnAddr & 0xFF00) >> 8));
                     ConsumeCycles(ref numCycles, GetMemCycles(newaddr));
                     uint newaddrb = (newaddr - 1) & 0xFFFF;
-                    mm.WriteMem(newaddrb, (byte)(tmpVal2 & 0xFF));
+                    mm.WriteMem(newaddrb, (byte)(returnAddr & 0xFF));
                     ConsumeCycles(ref numCycles, GetMemCycles(newaddrb));
                     // S is moved past the three bytes, then the page bit is forced on.
                     regS = (newaddrb - 1) & 0xFFFF;
@@ -3700,11 +3700,11 @@ private string GetSPCString()
             // JSR(addr, X)
             case 0xfc:
                 if (flagE) {
-                    int tmpVal2 = (int)(regPC + 1);
-                    mm.WriteMem(regS, (byte)((tmpVal2 & 0xFF00) >> 8));
+                    int returnAddr = (int)(regPC + 1);
+                    mm.WriteMem(regS, (byte)((returnAddr & 0xFF00) >> 8));
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                     uint newaddr = (regS - 1) & 0xFFFF;
-                    mm.WriteMem(newaddr, (byte)(tmpVal2 & 0xFF));
+                    mm.WriteMem(newaddr, (byte)(returnAddr & 0xFF));
                     ConsumeCycles(ref numCycles, GetMemCycles(newaddr));
                     regS = (newaddr - 1) & 0xFFFF;
                     regS = 0x100 | (regS & 0xFF);
@@ -4254,41 +4254,41 @@ private string GetSPCString()
             case 0xab:
                 // In emulation mode PLB reads from S+1 before S is folded back into page 1, so it
                 // may read just above page 1.
-                byte val333;
+                byte pulledBank;
                 if (flagE) {
                     regS = (regS + 1) & 0xFFFF;
-                    val333 = mm.ReadMem(regS);
+                    pulledBank = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                     regS = 0x100 | (regS & 0xFF);
                 } else {
-                    val333 = PopStack();
+                    pulledBank = PopStack();
                 }
-                flagZ = (val333 == 0);
-                flagN = ((val333 & 0x80) != 0);
-                regDB = (uint)val333 << 16;
+                flagZ = (pulledBank == 0);
+                flagN = ((pulledBank & 0x80) != 0);
+                regDB = (uint)pulledBank << 16;
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
             // PLD
             case 0x2b:
-                int val21;
-                byte val22;
+                int pulledD;
+                byte highByte;
                 if (flagE) {
                     regS = (regS + 1) & 0xFFFF;
-                    byte val23 = mm.ReadMem(regS);
+                    byte lowByte = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                     regS = (regS + 1) & 0xFFFF;
-                    val22 = mm.ReadMem(regS);
+                    highByte = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
-                    val21 = val23 | (val22 << 8);
+                    pulledD = lowByte | (highByte << 8);
                     regS = 0x100 | (regS & 0xFF);
                 } else 
-                    val21 =  PopStack16();
+                    pulledD =  PopStack16();
                 
-                regD = (uint)val21;
-                flagZ = (val21 == 0);
-                flagN = ((val21 & 0x8000) != 0);
+                regD = (uint)pulledD;
+                flagZ = (pulledD == 0);
+                flagN = ((pulledD & 0x8000) != 0);
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
@@ -4371,40 +4371,40 @@ private string GetSPCString()
 
             // REP #const
             case 0xc2:
-                byte val24 = FetchNextDeductCycle(false);
+                byte repBits = FetchNextDeductCycle(false);
 
-                if ((val24 & 0x1) != 0)
+                if ((repBits & 0x1) != 0)
                     flagC = false;
 
-                if ((val24 & 0x2) != 0)
+                if ((repBits & 0x2) != 0)
                     flagZ = false;
 
-                if ((val24 & 0x4) != 0) 
+                if ((repBits & 0x4) != 0) 
                 {
 			       	if (flagI)
 		    		   delayInterrupts = true;
                     flagI = false;
         		}
 
-                if ((val24 & 0x8) != 0)
+                if ((repBits & 0x8) != 0)
                     flagD = false;
 
 
-                if ((val24 & 0x40) != 0)
+                if ((repBits & 0x40) != 0)
                     flagV = false;
 
 
-                if ((val24 & 0x80) != 0)
+                if ((repBits & 0x80) != 0)
                     flagN = false;
 
                 // In emulation mode REP and SEP cannot change M or X.
                 if (!flagE)
                 {
-                    if ((val24 & 0x20) != 0)
+                    if ((repBits & 0x20) != 0)
                         flagM = false;
 
 
-                    if ((val24 & 0x10) != 0)
+                    if ((repBits & 0x10) != 0)
                         flagX = false;
                 }
                                                     
@@ -4487,17 +4487,17 @@ private string GetSPCString()
 
             // RTI
             case 0x40:
-                byte val11 = PopStack();
+                byte pulledFlags = PopStack();
                 bool tmpi1 = flagI;
 
-                flagC = ((val11 & 0x1) != 0);
-                flagZ = ((val11 & 0x2) != 0);
-                flagI = ((val11 & 0x4) != 0);
-                flagD = ((val11 & 0x8) != 0);
-                flagX = ((val11 & 0x10) != 0);
-                flagM = ((val11 & 0x20) != 0);
-                flagV = ((val11 & 0x40) != 0);
-                flagN = ((val11 & 0x80) != 0);
+                flagC = ((pulledFlags & 0x1) != 0);
+                flagZ = ((pulledFlags & 0x2) != 0);
+                flagI = ((pulledFlags & 0x4) != 0);
+                flagD = ((pulledFlags & 0x8) != 0);
+                flagX = ((pulledFlags & 0x10) != 0);
+                flagM = ((pulledFlags & 0x20) != 0);
+                flagV = ((pulledFlags & 0x40) != 0);
+                flagN = ((pulledFlags & 0x80) != 0);
 
 		       	if (tmpi1 && !flagI)
 		    	   delayInterrupts = true;
@@ -4519,17 +4519,17 @@ private string GetSPCString()
             case 0x6b:
                 if (flagE) {
                     regS = (regS + 1) & 0xFFFF;
-                    byte val25 = mm.ReadMem(regS);
+                    byte pcLow = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                     regS = (regS + 1) & 0xFFFF;
-                    byte val26 = mm.ReadMem(regS);
+                    byte pcHigh = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
                     regS = (regS + 1) & 0xFFFF;
-                    byte val27 = mm.ReadMem(regS);
+                    byte pcBank = mm.ReadMem(regS);
                     ConsumeCycles(ref numCycles, GetMemCycles(regS));
-                    regPC = (((uint)val25) | (((uint)val26) << 8));
+                    regPC = (((uint)pcLow) | (((uint)pcHigh) << 8));
                     regPC = (regPC + 1) & 0xFFFF;
-                    regPB = ((uint)val27 << 16);
+                    regPB = ((uint)pcBank << 16);
                     regS = 0x100 | (regS & 0xFF);
                 } else {
                     // RTL pulls PC then bank, and adds 1 to the pulled PC, just as the JSL push
@@ -4649,23 +4649,23 @@ private string GetSPCString()
 
             // SEP
             case 0xe2:
-                byte val28 = FetchNextDeductCycle(false);
+                byte sepBits = FetchNextDeductCycle(false);
 
-                if ((val28 & 0x1) != 0)
+                if ((sepBits & 0x1) != 0)
                     flagC = true;
-                if ((val28 & 0x2) != 0)
+                if ((sepBits & 0x2) != 0)
                     flagZ = true;
-                if ((val28 & 0x4) != 0)
+                if ((sepBits & 0x4) != 0)
                     flagI = true;
-                if ((val28 & 0x8) != 0)
+                if ((sepBits & 0x8) != 0)
                     flagD = true;
-                if ((val28 & 0x40) != 0)
+                if ((sepBits & 0x40) != 0)
                     flagV = true;
-                if ((val28 & 0x80) != 0) 
+                if ((sepBits & 0x80) != 0) 
                     flagN = true;
                 if (!flagE)
                 {
-                    if ((val28 & 0x10) != 0)
+                    if ((sepBits & 0x10) != 0)
                     {
                         // SEP with X truncates the index registers at once; SEP with M leaves the
                         // high byte of A unchanged.
@@ -4674,7 +4674,7 @@ private string GetSPCString()
                         regY &= 0xFF;
                     }
 
-                    if ((val28 & 0x20) != 0) 
+                    if ((sepBits & 0x20) != 0) 
                         flagM = true;
                 }
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
@@ -5096,9 +5096,9 @@ private string GetSPCString()
 
             // XCE
             default:
-                bool tmp2 = flagC;
+                bool oldCarry = flagC;
                 flagC = flagE;
-                flagE = tmp2;
+                flagE = oldCarry;
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 // Entering emulation mode forces 8-bit registers and a page-1 stack. Leaving it
                 // changes nothing else.
