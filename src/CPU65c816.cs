@@ -1175,13 +1175,13 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 	{
 	    masterExecutor.CorePPU.irqNMIChanged = false;
 		int lineNo = masterExecutor.GetLineNo();
-		int temp = masterExecutor.CorePPU.GetNmiIrqValue();
+		int nmiIrqValue = masterExecutor.CorePPU.GetNmiIrqValue();
 		int irqV = masterExecutor.CorePPU.GetIrqVValue();
 		int irqH = masterExecutor.CorePPU.GetIrqHValue();
 
-        if (((temp & 0x20) != 0) && irqV == lineNo) {
+        if (((nmiIrqValue & 0x20) != 0) && irqV == lineNo) {
 			irqActive = true;
-		} else if (((temp & 0x10) != 0) && ((temp & 0x20) == 0)) {
+		} else if (((nmiIrqValue & 0x10) != 0) && ((nmiIrqValue & 0x20) == 0)) {
 			irqActive = true;
 		} else {
 			irqActive = false;
@@ -1195,7 +1195,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 	/// </summary>
 	public void ProcessIRQLineExecution (int lineNo, ref int hval, int curhval)
 	{
-		// the core executor had its nmiIrqChanged flag set
+		// the core executor had its irqNMIChanged flag set
 		// on a write to $4200
 		if (masterExecutor.CorePPU.irqNMIChanged)
 		{
@@ -1207,7 +1207,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 	            return;
 		}
 		
-		int temp = masterExecutor.CorePPU.GetNmiIrqValue();
+		int nmiIrqValue = masterExecutor.CorePPU.GetNmiIrqValue();
 		int irqV = masterExecutor.CorePPU.GetIrqVValue();
 		int irqH = masterExecutor.CorePPU.GetIrqHValue();
 
@@ -1215,18 +1215,18 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 		{
 		    // as far as we can tell, NMI actually happens one
 		    // pixel early
-			if (hval == 0 && ((temp & 0x20) != 0) && ((temp & 0x10) == 0) && irqV == lineNo)
+			if (hval == 0 && ((nmiIrqValue & 0x20) != 0) && ((nmiIrqValue & 0x10) == 0) && irqV == lineNo)
 			{
 				IRQPending();
 			}
 			
-			if (hval == irqH && ((temp & 0x10) != 0))
+			if (hval == irqH && ((nmiIrqValue & 0x10) != 0))
 			{
-				if ((temp & 0x20) != 0 && irqV == lineNo)
+				if ((nmiIrqValue & 0x20) != 0 && irqV == lineNo)
 				{
 					IRQPending();
 				}
-				else if ((temp & 0x20) == 0)
+				else if ((nmiIrqValue & 0x20) == 0)
 				{
 					IRQPending();
 				}
@@ -1242,7 +1242,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 	// as they're enabled.
 	public void ProcessIRQ (int lineNo, ref int hval, int curhval)
 	{
-		int temp = masterExecutor.CorePPU.GetNmiIrqValue();
+		int nmiIrqValue = masterExecutor.CorePPU.GetNmiIrqValue();
 		int irqV = masterExecutor.CorePPU.GetIrqVValue();
 		int irqH = masterExecutor.CorePPU.GetIrqHValue();
 
@@ -1250,18 +1250,18 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 		{
 		    // as far as we can tell, NMI actually happens one
 		    // pixel early
-			if (hval == 0 && ((temp & 0x20) != 0) && ((temp & 0x10) == 0) && irqV == lineNo)
+			if (hval == 0 && ((nmiIrqValue & 0x20) != 0) && ((nmiIrqValue & 0x10) == 0) && irqV == lineNo)
 			{
 				IRQPending();
 			}
 			
-			if (hval == irqH && ((temp & 0x10) != 0))
+			if (hval == irqH && ((nmiIrqValue & 0x10) != 0))
 			{
-				if ((temp & 0x20) != 0 && irqV == lineNo)
+				if ((nmiIrqValue & 0x20) != 0 && irqV == lineNo)
 				{
 					IRQPending();
 				}
-				else if ((temp & 0x20) == 0)
+				else if ((nmiIrqValue & 0x20) == 0)
 				{
 					IRQPending();
 				}
