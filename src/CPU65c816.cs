@@ -1299,7 +1299,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         return regDB + (uint)val + ((uint)val2 << 8);
     }
 
-    private uint GetBytesDC_addr_x(bool newFunc = false)
+    private uint GetBytesDC_addr_x(bool forceIndexCycle = false)
     {
         byte val = mm.ReadMem(regPB + regPC);
         ConsumeCycles(ref numCycles, GetMemCycles(regPB + regPC));
@@ -1309,15 +1309,15 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         ConsumeCycles(ref numCycles, GetMemCycles(regPB + regPC));
         regPC = (regPC + 1) & 0xFFFF;
         
-        uint tmpBytes = ((uint)val + ((uint)val2 << 8));
+        uint baseAddr = ((uint)val + ((uint)val2 << 8));
         
         // The extra cycle is charged whenever index registers are 16-bit, when adding X crosses a
-        // 256-byte page, or when newFunc forces it. Example: base 0x12F0 with X 0x20 gives 0x1310,
-        // which crosses the page and costs 6 more.
-        if (!flagX || ((tmpBytes & 0xFF00) != (tmpBytes+regX & 0xFF00)) || newFunc )
+        // 256-byte page, or when forceIndexCycle is set. Example: base 0x12F0 with X 0x20 gives
+        // 0x1310, which crosses the page and costs 6 more.
+        if (!flagX || ((baseAddr & 0xFF00) != (baseAddr+regX & 0xFF00)) || forceIndexCycle )
             ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
             
-        return regDB + tmpBytes + (uint)regX;
+        return regDB + baseAddr + (uint)regX;
     }
 
     private uint GetBytesDC_addr_y()
@@ -1330,12 +1330,12 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         ConsumeCycles(ref numCycles, GetMemCycles(regPB + regPC));
         regPC = (regPC + 1) & 0xFFFF;
         
-        uint tmpBytes = ((uint)val + ((uint)val2 << 8));
+        uint baseAddr = ((uint)val + ((uint)val2 << 8));
         
-        if (!flagX || ((tmpBytes & 0xFF00) != (tmpBytes+regY & 0xFF00)) )
+        if (!flagX || ((baseAddr & 0xFF00) != (baseAddr+regY & 0xFF00)) )
             ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
 
-        return regDB + tmpBytes + (uint)regY;
+        return regDB + baseAddr + (uint)regY;
     }
 
     private uint GetBytesDC_longaddr()
@@ -1542,11 +1542,11 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         if ((regD & 0xFF) != 0x0)
             ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
 
-        uint tmpBytes = ((uint)val2 + ((uint)val3 << 8));
+        uint baseAddr = ((uint)val2 + ((uint)val3 << 8));
 
         // boundaryCheck false (used by the store form) always charges the index cycle. Loads
         // charge it only when index registers are 16-bit or a page is crossed.
-        if (!flagX || ((tmpBytes & 0xFF00) != (tmpBytes+regY & 0xFF00)) || !boundaryCheck)
+        if (!flagX || ((baseAddr & 0xFF00) != (baseAddr+regY & 0xFF00)) || !boundaryCheck)
             ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
 
         return regDB + (uint)val2 + ((uint)val3 << 8) + (uint)regY  & 0xFFFFFF; 
