@@ -1774,14 +1774,14 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 
         // The operand is a signed 8-bit offset from the address after the operand. Example: 0xFE
         // is -2, which branches back to the branch opcode itself.
-        int tmpval = (int)val;
-        if (tmpval > 127)
-            tmpval -= 256;
+        int offset = val;
+        if (offset > 127)
+            offset -= 256;
 
         if (takeBranch)
         {
             uint oldpc = regPC;
-            regPC = (uint)(regPC+(uint)tmpval);
+            regPC = (regPC+(uint)offset);
 
             regPC &= 0xFFFF;
 
@@ -1804,11 +1804,11 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         regPC = (regPC + 1) & 0xFFFF;
 
         // A signed 16-bit offset. The target wraps inside the current bank; PB is never changed.
-        int tmpval = (int)val + (val2 << 8);
-        if (tmpval > 32767)
-            tmpval -= 65536;
+        int offset = val + (val2 << 8);
+        if (offset > 32767)
+            offset -= 65536;
 
-        regPC = (uint)(regPC+(uint)tmpval);
+        regPC = (regPC+(uint)offset);
         regPC &= 0xFFFF;
         ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
     }
