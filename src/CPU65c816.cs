@@ -1455,11 +1455,11 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
         // The long pointer's base is not masked; only the second and third bytes wrap at 16 bits.
         newaddr = regD + (uint)val;
 
-        byte val2 = mm.ReadMem((uint)newaddr);
+        byte val2 = mm.ReadMem(newaddr);
         ConsumeCycles(ref numCycles, GetMemCycles(newaddr));
-        byte val3 = mm.ReadMem(((uint)newaddr + 1) & 0xFFFF);
+        byte val3 = mm.ReadMem((newaddr + 1) & 0xFFFF);
         ConsumeCycles(ref numCycles, GetMemCycles((newaddr + 1) & 0xFFFF));
-        byte val4 = mm.ReadMem(((uint)newaddr + 2) & 0xFFFF);
+        byte val4 = mm.ReadMem((newaddr + 2) & 0xFFFF);
         ConsumeCycles(ref numCycles, GetMemCycles((newaddr + 2) & 0xFFFF));
 
         if ((regD & 0xFF) != 0x0)
@@ -1563,9 +1563,9 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 
         byte val2 = mm.ReadMem(newaddr);
         ConsumeCycles(ref numCycles, GetMemCycles(newaddr));
-        byte val3 = mm.ReadMem(((uint)newaddr + 1) & 0xFFFF);
+        byte val3 = mm.ReadMem((newaddr + 1) & 0xFFFF);
         ConsumeCycles(ref numCycles, GetMemCycles((newaddr + 1) & 0xFFFF));
-        byte val4 = mm.ReadMem(((uint)newaddr + 2) & 0xFFFF);
+        byte val4 = mm.ReadMem((newaddr + 2) & 0xFFFF);
         ConsumeCycles(ref numCycles, GetMemCycles((newaddr + 2) & 0xFFFF));
 
         if ((regD & 0xFF) != 0x0)
@@ -2677,7 +2677,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
             {
                 // Binary subtract as addition of the complement. Example: A 5, val 3, C 1 gives
                 // 253, and 5 + 253 = 258. Bit 8 is set, so C = 1 (no borrow) and the result is 2.
-                val = ((256 - (int)((val + (flagC ? 0 : 1)))));
+                val = 256 - (val + (flagC ? 0 : 1));
                 int tmp = (regA & 0xFF) + val;
                 int tmp2 = regA;
 
@@ -2744,7 +2744,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
             }
             else
             {
-                val = ((65536 - (int)((val + (flagC ? 0 : 1)))));
+                val = 65536 - (val + (flagC ? 0 : 1));
                 tmp = (regA + val);
                 int tmp2 = regA;
                 regA = ((tmp) & 0xFFFF);
