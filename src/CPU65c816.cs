@@ -13,8 +13,8 @@ public class CPU65c816 : MonoBehaviour
     MemoryMap mm;
 	private bool prevEn;
 	
-	// number of cycles the current instruction has
-	// executed so far
+	// the cycle count at which the current instruction
+	// started
     public int instructionStartCycles;
 	
 
@@ -132,8 +132,7 @@ private System.Collections.Generic.List<int> endEI = new System.Collections.Gene
 		// The sound CPU counter runs at 100 times the resolution of the main counter, so it is
 		// divided by 100 before being added to the instruction's base cycle. Example: base 50000
 		// with spcCycles 2100 gives 50021.
-		long totalSPCCycles = totalCycles - numCycles + spcCycles / 100;
-		return totalSPCCycles;
+		return totalCycles - numCycles + spcCycles / 100;
 	}
 	
 	
