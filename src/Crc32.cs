@@ -14,8 +14,8 @@ public class Crc32
     for (int i = 0; i < bytes.Length; ++i)
     {
       // Low byte of the running value XORed with the input byte picks the table entry.
-      byte index = (byte)((((uint)(crc)) & 0xff) ^ bytes[i]);
-      crc = (uint)((crc >> 8) ^ table[index]);
+      byte index = (byte)((crc & 0xff) ^ bytes[i]);
+      crc = (crc >> 8) ^ table[index];
     }
     return ~crc; //note the binary not, this is part of the CRC32 spec
   }
@@ -39,7 +39,7 @@ public class Crc32
       {
         if ((temp & 1) == 1)
         {
-          temp = (uint)((temp >> 1) ^ poly);
+          temp = (temp >> 1) ^ poly;
         }
         else
         {
