@@ -349,12 +349,11 @@ public class DSP1Core
                 bool sign1 = (op & 0x8000) != 0;
                 bool sign2 = (m & 0x8000) != 0;
                 bool sign3 = fl.S0;
-                bool addMode = isAdd;
                 
                 // Overflow happens when the result sign differs from the first operand and the
                 // operand signs match the operation; for ADD 0x7FFF + 1 the result is 0x8000, so
                 // OV0 is set.
-                bool overflow = (sign1 != sign3) && (sign1 != sign2 ^ addMode);
+                bool overflow = (sign1 != sign3) && (sign1 != sign2 ^ isAdd);
                 fl.OV0 = overflow;
                 if (overflow) {
                     // OV1 toggles on each overflow, so two overflows in opposite directions
@@ -409,7 +408,7 @@ public class DSP1Core
     
     public void upd77RT(int pselect, int alu, int asl, int dpl, int dphm, int rpdcr, int src, int dst) {
         upd77OP(pselect, alu, asl, dpl, dphm, rpdcr, src, dst);
-        // Return handled in Decoder
+        // The return itself is handled in StepInterpreter
     }
 
     // Debug trace helpers
