@@ -770,9 +770,9 @@ public class GSU : ISpecialChip
                 int reg = opcode & 0x0F;
                 // SFR bit 12 (B) is set by WITH. A following 1x opcode acts as a MOVE to that
                 // register instead of TO.
-                bool isMoveToR15 = (sfr & 0x1000) != 0; // B flag
+                bool isMove = (sfr & 0x1000) != 0; // B flag
 
-                if (isMoveToR15)
+                if (isMove)
                 {
                     if (isTracing) SetCurrentInstr($"MOVE R{reg}");
                     ushort val16 = gsuRegs[fromFlag];
@@ -940,12 +940,12 @@ public class GSU : ISpecialChip
                 }
                 else if (opcode == 0x4D) // SWAP
                 {
-                    int tRed = toFlag;
-                    int sRed = fromFlag;
-                    if (isTracing) SetCurrentInstr($"SWAP R{tRed},R{sRed}");
-                    ushort val = gsuRegs[sRed];
+                    int toReg = toFlag;
+                    int fromReg = fromFlag;
+                    if (isTracing) SetCurrentInstr($"SWAP R{toReg},R{fromReg}");
+                    ushort val = gsuRegs[fromReg];
                     ushort swapped = (ushort)((val >> 8) | (val << 8));
-                    WriteToDest(tRed, swapped);
+                    WriteToDest(toReg, swapped);
                     UpdateZSFlags(swapped);
                 }
                 else if (opcode == 0x4E) // COLOR
@@ -963,11 +963,11 @@ public class GSU : ISpecialChip
                 }
                 else if (opcode == 0x4F) // NOT
                 {
-                    int tRed = toFlag;
-                    int sRed = fromFlag;
-                    if (isTracing) SetCurrentInstr($"NOT R{tRed},R{sRed}");
-                    ushort res = (ushort)(gsuRegs[sRed] ^ 0xFFFF);
-                    WriteToDest(tRed, res);
+                    int toReg = toFlag;
+                    int fromReg = fromFlag;
+                    if (isTracing) SetCurrentInstr($"NOT R{toReg},R{fromReg}");
+                    ushort res = (ushort)(gsuRegs[fromReg] ^ 0xFFFF);
+                    WriteToDest(toReg, res);
                     UpdateZSFlags(res);
                 }
                 break;
@@ -1321,14 +1321,14 @@ public class GSU : ISpecialChip
                     ushort smsAddr = (ushort)(FetchOperand() << 1);
                     ushort smsAddrLogged = (ushort)(lastFetchedOperandLogged << 1);
                     ramAddress = smsAddr;
-                    ushort oldVal = gsuRegs[regN];
+                    ushort storeVal = gsuRegs[regN];
                     // The current RAM word is read only for the trace text, but it still adds
                     // penalty cycles and can stall.
                     ushort oldValLogged = (ushort)(ReadRAM(smsAddr) | (ReadRAM((ushort)(smsAddr + 1)) << 8));
                     if (!isStalledThisStep) {
                         if (isTracing) SetCurrentInstr($"SMS R{regN},(${(smsAddrLogged <= 0xFF ? smsAddrLogged.ToString("X2") : smsAddrLogged.ToString("X4"))}) [$70{smsAddrLogged:X4}] = ${oldValLogged:X4}");
-                        WriteRAM(smsAddr, (byte)oldVal);
-                        WriteRAM((ushort)(smsAddr + 1), (byte)(oldVal >> 8));
+                        WriteRAM(smsAddr, (byte)storeVal);
+                        WriteRAM((ushort)(smsAddr + 1), (byte)(storeVal >> 8));
                     }
                 }
                 else // IBT
@@ -1586,8 +1586,8 @@ public class GSU : ISpecialChip
     {
         // POR bit 2 takes the new color's high nibble into the low nibble. POR bit 3 freezes the
         // high nibble; when clear, the high nibble comes from the new color.
-        int bpp = (porRegister & 0x04) != 0 ? (newColor >> 4) : (newColor & 0x0F);
-        colorRegister = (byte)((colorRegister & 0xF0) | bpp);
+        int lowNibble = (porRegister & 0x04) != 0 ? (newColor >> 4) : (newColor & 0x0F);
+        colorRegister = (byte)((colorRegister & 0xF0) | lowNibble);
         if ((porRegister & 0x08) == 0)
         {
             colorRegister = (byte)((colorRegister & 0x0F) | (newColor & 0xF0));
