@@ -621,6 +621,9 @@ public class GSU : ISpecialChip
         }
 
         isStalledThisStep = false;
+        // Stall rollback. Every register the fetch path can touch is captured here. If a bus
+        // access stalls, the instruction is abandoned and restored to exactly this state, so
+        // it can be re-executed from scratch once the stall clears.
         ushort initialR15 = gsuRegs[15];
         byte initialPipelineBuffer = pipelineBuffer;
         ushort initialPipelinePC = pipelinePC;
@@ -1696,10 +1699,10 @@ public class GSU : ISpecialChip
             return;
         }
 
-        // px receives the high byte of the offset, which is the y coordinate stored at plot time.
-        // py receives the low byte times 8, which is the x of the group's first pixel.
-        int px = pixelCacheOffset >> 8;
-        int py = (pixelCacheOffset & 0xFF) << 3;
+        // py receives the high byte of the offset, which is the y coordinate stored at plot time.
+        // px receives the low byte times 8, which is the x of the group's first pixel.
+        int py = pixelCacheOffset >> 8;
+        int px = (pixelCacheOffset & 0xFF) << 3;
         int screenMode = scmr & 0x03;
 
         bool plotNormalMode = (scmr & 0x24) == 0x24;
@@ -1709,8 +1712,8 @@ public class GSU : ISpecialChip
         int tileCalc;
         if (useOptimized)
         {
-            tileCalc = ((px / 128) * 0x200) + ((py / 128) * 0x100) + 
-                       (((px & 0x78) / 8) * 0x10) + ((py & 0x78) / 8);
+            tileCalc = ((py / 128) * 0x200) + ((px / 128) * 0x100) + 
+                       (((py & 0x78) / 8) * 0x10) + ((px & 0x78) / 8);
         }
         else
         {
@@ -1718,17 +1721,14 @@ public class GSU : ISpecialChip
             int tilesPerColumn = height == 0 ? 16 :
                                  height == 1 ? 20 :
                                  height == 2 ? 24 : 32;
-            // Stall rollback. Every register the fetch path can touch is captured here. If a bus
-            // access stalls, the instruction is abandoned and restored to exactly this state, so
-            // it can be re-executed from scratch once the stall clears.
-            tileCalc = (py / 8) * tilesPerColumn + px / 8;
+            tileCalc = (px / 8) * tilesPerColumn + py / 8;
         }
         
         int bpl = screenMode == 0 ? 16 : (screenMode == 1 ? 32 : 64);
         uint scrBase = scbr * 0x400u;
         // Each tile row holds 2 bytes per bitplane pair, so the row index times 2 selects the byte
         // pair.
-        uint address = scrBase + (uint)(tileCalc * bpl) + (uint)((px & 0x7) * 2);
+        uint address = scrBase + (uint)(tileCalc * bpl) + (uint)((py & 0x7) * 2);
 
         byte[] data = mainMM.gsuRam;
         if (data == null || data.Length == 0) return;
