@@ -1911,7 +1911,7 @@ public class GSU : ISpecialChip
             if ((pbr & 0x40) == 0)
                 rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x8000) + (addr & 0x7fff)));
             else
-                rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x10000) + (ushort)addr));
+                rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x10000) + addr));
 
             return mainMM.ReadROMDirect(rom_addr);
         }
@@ -1929,7 +1929,7 @@ public class GSU : ISpecialChip
 
             // Only PBR bit 0 selects the 64 KB RAM half. An address beyond the RAM array returns 0
             // and adds no fault.
-            uint ram_addr = unchecked((uint)(((pbr & 1) << 16) + (ushort)addr));
+            uint ram_addr = unchecked((uint)(((pbr & 1) << 16) + addr));
             byte[] ram = mainMM.gsuRam;
             if (ram != null && ram.Length > 0 && ram_addr < ram.Length)
             {
