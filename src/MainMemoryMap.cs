@@ -125,8 +125,8 @@ public class MainMemoryMap : MemoryMap
             Debug.Log("SRAM Data Loaded: " + saveData.Length);
 
             // Copies at most the SRAM size; a shorter file leaves the rest at 0xFF.
-            int foundD = Mathf.Min(saveData.Length, sram.Length);
-            for (int i = 0; i < foundD; i++)
+            int copyLength = Mathf.Min(saveData.Length, sram.Length);
+            for (int i = 0; i < copyLength; i++)
             {
                 sram[i] = saveData[i];
             }
@@ -136,8 +136,8 @@ public class MainMemoryMap : MemoryMap
             byte[] saveData = FileHelper.ReadBytesFromFile(filenameSav);
             Debug.Log("SAV Data Loaded: " + saveData.Length);
 
-            int foundD = Mathf.Min(saveData.Length, sram.Length);
-            for (int i = 0; i < foundD; i++)
+            int copyLength = Mathf.Min(saveData.Length, sram.Length);
+            for (int i = 0; i < copyLength; i++)
             {
                 sram[i] = saveData[i];
             }
@@ -320,12 +320,12 @@ public class MainMemoryMap : MemoryMap
                     if(romInfo.ramSize > 0)
                     {
                         // SRAM
-                        int extra512KmultParts = romInfo.romSize >= 3145728 ? 8 : 0;
+                        int firstSramChunk = romInfo.romSize >= 3145728 ? 8 : 0;
                         for (int i = 0x70; i <= 0x7D; i++)
                         {
                             int bankIndex = i * 16;
 
-                            for (int j = extra512KmultParts; j < 16; j++)
+                            for (int j = firstSramChunk; j < 16; j++)
                             {
                                 readBankReference[bankIndex + j] = null;
                                 writeBankReference[bankIndex + j] = null;
@@ -424,14 +424,14 @@ public class MainMemoryMap : MemoryMap
 
 
         // Map banks 0x7E - 0x7F to the full work RAM
-        int bankIndexUnmap = 0x7E0;
-        int unmapOffset = 0x7e0000;
+        int workRamBankIndex = 0x7E0;
+        int workRamOffset = 0x7e0000;
         for (int i = 0; i < 32; i ++)
         {
-            readBankReference[bankIndexUnmap + i] = mainRam;
-            readBankOffset[bankIndexUnmap + i] = -unmapOffset;
-            writeBankReference[bankIndexUnmap + i] = mainRam;
-            writeBankOffset[bankIndexUnmap + i] = -unmapOffset;
+            readBankReference[workRamBankIndex + i] = mainRam;
+            readBankOffset[workRamBankIndex + i] = -workRamOffset;
+            writeBankReference[workRamBankIndex + i] = mainRam;
+            writeBankOffset[workRamBankIndex + i] = -workRamOffset;
         }
     }
 
