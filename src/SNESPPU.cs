@@ -2290,15 +2290,15 @@ public class SNESPPU : MonoBehaviour {
 		}
 	}
 
-	private void HDMATransfer (int c, int addrHi, uint addrPPU, ref int addrLo, ref  int cycles)
+	private void HDMATransfer (int dmap, int addrHi, uint addrPPU, ref int addrLo, ref  int cycles)
 	{
 		int addrInc = 1;
 		// Any positive value works here. It only lets each of the mode's transfers run once.
 		int bytesLeft = 10000;
 		int bytesTransferred = 0;
-		if( ( c & 0x80 ) == 0 )
+		if( ( dmap & 0x80 ) == 0 )
 		{
-			switch (c & 7)
+			switch (dmap & 7)
 			{
 				case 0:
 				default:
@@ -2336,7 +2336,7 @@ public class SNESPPU : MonoBehaviour {
 		}
 		else
 		{
-			switch (c & 7)
+			switch (dmap & 7)
 			{
 				case 0:
 				default:
@@ -2389,24 +2389,24 @@ public class SNESPPU : MonoBehaviour {
 	{
 		int dividend = _ioMemory[0x2204] | ( _ioMemory[0x2205] << 8 );
 		int divisor = _ioMemory[0x2206];
-		int quo1 = 0, quo2 = 0;
+		int quotient = 0, remainder = 0;
 		// Division by zero gives quotient 0xFFFF and leaves the dividend as the remainder.
 		if( divisor > 0 )
 		{
-			quo1 = dividend / divisor;
-			quo2 = dividend % divisor;
+			quotient = dividend / divisor;
+			remainder = dividend % divisor;
 		}
 		else
 		{
-			quo1 = 0xFFFF;
-			quo2 = dividend;
+			quotient = 0xFFFF;
+			remainder = dividend;
 		}
 
-		_ioMemory[0x2214] = ( byte )( quo1 & 0xFF );
-		_ioMemory[0x2215] = ( byte )( ( quo1 >> 8 ) & 0xFF );
+		_ioMemory[0x2214] = ( byte )( quotient & 0xFF );
+		_ioMemory[0x2215] = ( byte )( ( quotient >> 8 ) & 0xFF );
 
-		_ioMemory[0x2216] = ( byte )( quo2 & 0xFF );
-		_ioMemory[0x2217] = ( byte )( ( quo2 >> 8 ) & 0xFF );
+		_ioMemory[0x2216] = ( byte )( remainder & 0xFF );
+		_ioMemory[0x2217] = ( byte )( ( remainder >> 8 ) & 0xFF );
 	}
 
 
@@ -2423,10 +2423,10 @@ public class SNESPPU : MonoBehaviour {
 
 		// Signed 16-bit A times the signed 8-bit value just written, stored as a 24-bit result in
 		// $2134-$2136. Example: A = 0x0100 and val 0xFF give -256 = 0xFFFF00.
-		int rres = (((sbyte)val) * (short)(ppuData._m7A));
-		_ioMemory[0x134] = ( byte )( rres & 0xFF );
-		_ioMemory[0x135] = ( byte )( ( rres >> 8 ) & 0xFF );
-		_ioMemory[0x136] = ( byte )( ( rres >> 16 ) & 0xFF );
+		int product = (((sbyte)val) * (short)(ppuData._m7A));
+		_ioMemory[0x134] = ( byte )( product & 0xFF );
+		_ioMemory[0x135] = ( byte )( ( product >> 8 ) & 0xFF );
+		_ioMemory[0x136] = ( byte )( ( product >> 16 ) & 0xFF );
 	}
 
 	private void SetMode7C (byte val)
