@@ -704,7 +704,7 @@ public class SNESPPU : MonoBehaviour {
 	public void StartVBlank ()
 	{
 		// Outside forced blank, the OAM address reloads from $2102/$2103 at VBlank.
-		if( ( _ioMemory[0x100] & 0x80 ) == 0 )
+		if( ( _ioMemory[kScreenDisplay] & 0x80 ) == 0 )
 		{
 			int addr = ( _ioMemory[0x103] << 8 | _ioMemory[0x102] ) & 0x01FF;
 			ppuData._oamLatch = (uint)( addr << 1 );
@@ -2454,7 +2454,7 @@ public class SNESPPU : MonoBehaviour {
 
 	private string GetFrameInfo ()
 	{
-		return "(LN:" + masterExecutor.GetLineNo() + " FR:" + masterExecutor.GetFrameNo() + " FB:" + _ioMemory[0x100].ToString("X2") + ")";
+		return "(LN:" + masterExecutor.GetLineNo() + " FR:" + masterExecutor.GetFrameNo() + " FB:" + _ioMemory[kScreenDisplay].ToString("X2") + ")";
 	}
 
 	public byte GetNmiIrqValue()
@@ -2470,8 +2470,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public int GetIrqHValue()
 	{
-		int val = ( _ioMemory[0x2207] | ( _ioMemory[0x2208] << 8 ) ) & 0x01FF;
-		return val;
+		return ( _ioMemory[0x2207] | ( _ioMemory[0x2208] << 8 ) ) & 0x01FF;
 	}
 
 	private void Update()
