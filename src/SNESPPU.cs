@@ -518,12 +518,12 @@ public class SNESPPU : MonoBehaviour {
 
 	public bool IsInterlace ()
 	{
-		return (_ioMemory[( int )SETINI] & 0x01) != 0;
+		return (_ioMemory[SETINI] & 0x01) != 0;
 	}
 
 	public bool IsOverscan ()
 	{
-		return (_ioMemory[( int )SETINI] & 0x04) != 0;
+		return (_ioMemory[SETINI] & 0x04) != 0;
 	}
 
 	public void DumpPPUData ()
@@ -1077,15 +1077,15 @@ public class SNESPPU : MonoBehaviour {
 				uint intensity = ( uint )( val & 0x1F );
 				if( ( val & 0x80 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x3FFu ) | ( ( uint )intensity << 10 );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x3FFu ) | ( intensity << 10 );
 				}
 				if( ( val & 0x40 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x7C1Fu ) | ( ( uint )intensity << 5 );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x7C1Fu ) | ( intensity << 5 );
 				}
 				if( ( val & 0x20 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x7FE0u ) | ( ( uint )intensity );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x7FE0u ) | ( intensity );
 				}
 				break;
 			}
@@ -1526,7 +1526,7 @@ public class SNESPPU : MonoBehaviour {
 			}
 			case 0x2180:
 			{
-				byte val = masterExecutor.CoreMemoryMap.GetRam() [( int )ppuData._wramAddress];
+				byte val = masterExecutor.CoreMemoryMap.GetRam() [ppuData._wramAddress];
 				ppuData._wramAddress = ( ppuData._wramAddress + 1 ) & 0x1FFFF;
 				return val;
 			}
@@ -1573,7 +1573,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public void Write2104 (byte val)
 	{
-		uint addr = ( uint )( ppuData._oamLatch & 0x3FF );
+		uint addr = ppuData._oamLatch & 0x3FF;
 
 		// The 512-byte main table is written in pairs: an even access buffers its byte, and the
 		// next access stores both. The 32-byte high table at 512-543 is written byte by byte.
@@ -1628,7 +1628,7 @@ public class SNESPPU : MonoBehaviour {
 		}
 		else
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 
 			// Marks the 4-color and 16-color palette groups that contain this entry. Example:
 			// color 37 marks 2bpp group 9 and 4bpp group 2.
@@ -1666,12 +1666,12 @@ public class SNESPPU : MonoBehaviour {
 
 		if( ( ppuData._cgLatch & 0x10000 ) == 0 )
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 			val = _cgMemory[addr << 1];
 		}
 		else
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 			val = _cgMemory[( addr << 1 ) + 1];
 
 			addr = ( addr + 1 ) & 0xFF;
@@ -2141,7 +2141,7 @@ public class SNESPPU : MonoBehaviour {
 	{
 		// $420C holds the HDMA enable mask. Every enabled channel gets a transfer on its first
 		// line.
-		int activeChannels = (int)_ioMemory[0x220C];
+		int activeChannels = _ioMemory[0x220C];
 		ppuData._doTransferHDMA = activeChannels;
 
 		ppuData._terminatedHDMA = 0;
@@ -2196,7 +2196,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public void UpdateHDMA (int lineNo, ref int cycles)
 	{
-		int activeChannels = (int)_ioMemory[0x220C];
+		int activeChannels = _ioMemory[0x220C];
 
 		//if hdma transfered, add 18 extra cycles. Only once though.
 		bool isHDMATransfered = false;
@@ -2376,8 +2376,8 @@ public class SNESPPU : MonoBehaviour {
 
 	private void WriteMult ()
 	{
-		int multA = ( int )_ioMemory[0x2202];
-		int multB = ( int )_ioMemory[0x2203];
+		int multA = _ioMemory[0x2202];
+		int multB = _ioMemory[0x2203];
 		// Unsigned 8 x 8 product of $4202 and $4203, stored in $4216/$4217.
 		int res = multA * multB;
 
