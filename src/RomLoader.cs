@@ -272,11 +272,11 @@ public class RomLoader : MonoBehaviour
                             break;
 
                         case 3: // READ data from output file
-                            long temp = GetBPSNo(bpsFileBytes, ref ptr);
+                            long targetDelta = GetBPSNo(bpsFileBytes, ref ptr);
                             // Same sign-magnitude delta as RST, applied to the separate output
                             // cursor. Reading output[targetOfs] while writing output[outputOfs]
                             // lets a run repeat bytes it has just produced.
-                            targetOfs += ((temp & 1) != 0 ? -1 : 1) * (temp >> 1);
+                            targetOfs += ((targetDelta & 1) != 0 ? -1 : 1) * (targetDelta >> 1);
                             while (count-- != 0)
                             {
                                 output[outputOfs] = output[targetOfs];
@@ -463,16 +463,16 @@ public class RomLoader : MonoBehaviour
 
         if ((loCheckComp ^ loCheck) != 0xFFFF || ((loCheckComp ^ loCheck) == 0xFFFF && (hiCheckComp ^ hiCheck) == 0xFFFF))
         {
-            int zero = 0;
-            int zero2 = 0;
+            int loTitleChars = 0;
+            int hiTitleChars = 0;
 
             for (int i = 0; i < 21; i++)
             {
-                zero += IsCharacter((char)data[0x7fc0 + i]) ? 1 : 0;
-                zero2 += IsCharacter((char)data[0xffc0 + i]) ? 1 : 0;
+                loTitleChars += IsCharacter((char)data[0x7fc0 + i]) ? 1 : 0;
+                hiTitleChars += IsCharacter((char)data[0xffc0 + i]) ? 1 : 0;
             }
 
-            return zero2 > zero;
+            return hiTitleChars > loTitleChars;
         }
 
         return false;
@@ -508,16 +508,16 @@ public class RomLoader : MonoBehaviour
         }
         romInfo.cartridgeTitle = cartridgeName;
 
-        byte region = _romData[ofs + 0x7fd5];
+        byte mapMode = _romData[ofs + 0x7fd5];
 
         // Bit 4 of the map byte sets the fast ROM flag; the low nibble sets the memory map, and
         // values other than 1 and 5 fall back to LoROM.
-        if ((region & 0x10) != 0) romInfo.isFastRom = true;
+        if ((mapMode & 0x10) != 0) romInfo.isFastRom = true;
         else
         {
             romInfo.isFastRom = false;
         }
-        switch (region & 0xF)
+        switch (mapMode & 0xF)
         {
             default:
                 romInfo.memMapMode = MemoryMapMode.LoROM;
@@ -578,7 +578,7 @@ public class RomLoader : MonoBehaviour
         }
         else
         {
-            Debug.Log("Invalid Checksum! Calculated Checksum: " + ((int)(newChecksum & 0xFFFF)).ToString("x"));
+            Debug.Log("Invalid Checksum! Calculated Checksum: " + (newChecksum & 0xFFFF).ToString("x"));
         }
     }
 
