@@ -878,7 +878,6 @@ public class MasterExecutor : MonoBehaviour
             BinaryFormatter formatter = new BinaryFormatter();
             using (MemoryStream ms = new MemoryStream())
             {
-                BinaryWriter writer = new BinaryWriter(ms);
 
                 formatter.Serialize(ms, GetState());
                 formatter.Serialize(ms, CPUCore65c816.GetSaveState());
@@ -969,8 +968,6 @@ public class MasterExecutor : MonoBehaviour
             BinaryFormatter formatter = new BinaryFormatter();
             using (MemoryStream ms = new MemoryStream())
             {
-                BinaryWriter writer = new BinaryWriter(ms);
-                BinaryWriter writer2 = new BinaryWriter(ms);
 
                 formatter.Serialize(ms, _currentHistoryState);
                 FileHelper.WriteBytesToFile(fileName, ms.ToArray());
@@ -998,7 +995,6 @@ public class MasterExecutor : MonoBehaviour
             byte[] fileData = FileHelper.ReadBytesFromFile(filename);
             BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
             MemoryStream ms = new MemoryStream(fileData);
-            BinaryReader reader = new BinaryReader(ms);
             SaveStateMaster stateMaster = (SaveStateMaster)formatter.Deserialize(ms);
             ms.Close();
 
@@ -1042,7 +1038,6 @@ public class MasterExecutor : MonoBehaviour
                 byte[] fileData = FileHelper.ReadBytesFromFile(fileName);
                 BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
                 MemoryStream ms = new MemoryStream(fileData);
-                BinaryReader reader = new BinaryReader(ms);
 
                 _currentHistoryState = (MemoryStateHistory)formatter.Deserialize(ms);
 
@@ -1062,7 +1057,6 @@ public class MasterExecutor : MonoBehaviour
             byte[] fileData = FileHelper.ReadBytesFromFile(saveName);
             BinaryFormatter formatter = new BinaryFormatter { Binder = new SaveStateBinder() };
             MemoryStream ms = new MemoryStream(fileData);
-            BinaryReader reader = new BinaryReader(ms);
             SaveStateMaster stateMaster = (SaveStateMaster)formatter.Deserialize(ms);
             CPU65c816.SaveState65816 cpu65816 = (CPU65c816.SaveState65816)formatter.Deserialize(ms);
             CPUSPC700.SaveStateSPC700 cpuSPC700 = (CPUSPC700.SaveStateSPC700)formatter.Deserialize(ms);
@@ -1247,7 +1241,7 @@ public class MasterExecutor : MonoBehaviour
 
     bool[] found = null;
 
-    bool f = false;
+    bool debugAddrFound = false;
 
     public bool CPUDebugOn(int addr)
     {
@@ -1263,14 +1257,14 @@ public class MasterExecutor : MonoBehaviour
             if (!found[index])
             {
                 Debug.Log("FOUND: " + debugFind[index].ToString("X6"));
-                f = true;
+                debugAddrFound = true;
                 found[index] = true;
                 enableDebugCPU = true;
                 CorePPU.DumpPPUData();
             }
         }
 
-        if(addr == 0xcc45 && f)
+        if(addr == 0xcc45 && debugAddrFound)
         {
             Debug.Log("FOUND2: " + addr.ToString("X6"));
 
@@ -1278,7 +1272,7 @@ public class MasterExecutor : MonoBehaviour
             {
                 Debug.Log(i.ToString("X2") + " " + CoreMemoryMap.GetRam()[i].ToString("X2"));
             }
-            f = false;
+            debugAddrFound = false;
         }
 
         return enableDebugCPU;
