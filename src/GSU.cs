@@ -621,6 +621,9 @@ public class GSU : ISpecialChip
         }
 
         isStalledThisStep = false;
+        // Stall rollback. Every register the fetch path can touch is captured here. If a bus
+        // access stalls, the instruction is abandoned and restored to exactly this state, so
+        // it can be re-executed from scratch once the stall clears.
         ushort initialR15 = gsuRegs[15];
         byte initialPipelineBuffer = pipelineBuffer;
         ushort initialPipelinePC = pipelinePC;
@@ -770,9 +773,9 @@ public class GSU : ISpecialChip
                 int reg = opcode & 0x0F;
                 // SFR bit 12 (B) is set by WITH. A following 1x opcode acts as a MOVE to that
                 // register instead of TO.
-                bool isMoveToR15 = (sfr & 0x1000) != 0; // B flag
+                bool isMove = (sfr & 0x1000) != 0; // B flag
 
-                if (isMoveToR15)
+                if (isMove)
                 {
                     if (isTracing) SetCurrentInstr($"MOVE R{reg}");
                     ushort val16 = gsuRegs[fromFlag];
@@ -940,12 +943,12 @@ public class GSU : ISpecialChip
                 }
                 else if (opcode == 0x4D) // SWAP
                 {
-                    int tRed = toFlag;
-                    int sRed = fromFlag;
-                    if (isTracing) SetCurrentInstr($"SWAP R{tRed},R{sRed}");
-                    ushort val = gsuRegs[sRed];
+                    int toReg = toFlag;
+                    int fromReg = fromFlag;
+                    if (isTracing) SetCurrentInstr($"SWAP R{toReg},R{fromReg}");
+                    ushort val = gsuRegs[fromReg];
                     ushort swapped = (ushort)((val >> 8) | (val << 8));
-                    WriteToDest(tRed, swapped);
+                    WriteToDest(toReg, swapped);
                     UpdateZSFlags(swapped);
                 }
                 else if (opcode == 0x4E) // COLOR
@@ -963,11 +966,11 @@ public class GSU : ISpecialChip
                 }
                 else if (opcode == 0x4F) // NOT
                 {
-                    int tRed = toFlag;
-                    int sRed = fromFlag;
-                    if (isTracing) SetCurrentInstr($"NOT R{tRed},R{sRed}");
-                    ushort res = (ushort)(gsuRegs[sRed] ^ 0xFFFF);
-                    WriteToDest(tRed, res);
+                    int toReg = toFlag;
+                    int fromReg = fromFlag;
+                    if (isTracing) SetCurrentInstr($"NOT R{toReg},R{fromReg}");
+                    ushort res = (ushort)(gsuRegs[fromReg] ^ 0xFFFF);
+                    WriteToDest(toReg, res);
                     UpdateZSFlags(res);
                 }
                 break;
@@ -1321,14 +1324,14 @@ public class GSU : ISpecialChip
                     ushort smsAddr = (ushort)(FetchOperand() << 1);
                     ushort smsAddrLogged = (ushort)(lastFetchedOperandLogged << 1);
                     ramAddress = smsAddr;
-                    ushort oldVal = gsuRegs[regN];
+                    ushort storeVal = gsuRegs[regN];
                     // The current RAM word is read only for the trace text, but it still adds
                     // penalty cycles and can stall.
                     ushort oldValLogged = (ushort)(ReadRAM(smsAddr) | (ReadRAM((ushort)(smsAddr + 1)) << 8));
                     if (!isStalledThisStep) {
                         if (isTracing) SetCurrentInstr($"SMS R{regN},(${(smsAddrLogged <= 0xFF ? smsAddrLogged.ToString("X2") : smsAddrLogged.ToString("X4"))}) [$70{smsAddrLogged:X4}] = ${oldValLogged:X4}");
-                        WriteRAM(smsAddr, (byte)oldVal);
-                        WriteRAM((ushort)(smsAddr + 1), (byte)(oldVal >> 8));
+                        WriteRAM(smsAddr, (byte)storeVal);
+                        WriteRAM((ushort)(smsAddr + 1), (byte)(storeVal >> 8));
                     }
                 }
                 else // IBT
@@ -1586,8 +1589,8 @@ public class GSU : ISpecialChip
     {
         // POR bit 2 takes the new color's high nibble into the low nibble. POR bit 3 freezes the
         // high nibble; when clear, the high nibble comes from the new color.
-        int bpp = (porRegister & 0x04) != 0 ? (newColor >> 4) : (newColor & 0x0F);
-        colorRegister = (byte)((colorRegister & 0xF0) | bpp);
+        int lowNibble = (porRegister & 0x04) != 0 ? (newColor >> 4) : (newColor & 0x0F);
+        colorRegister = (byte)((colorRegister & 0xF0) | lowNibble);
         if ((porRegister & 0x08) == 0)
         {
             colorRegister = (byte)((colorRegister & 0x0F) | (newColor & 0xF0));
@@ -1696,10 +1699,10 @@ public class GSU : ISpecialChip
             return;
         }
 
-        // px receives the high byte of the offset, which is the y coordinate stored at plot time.
-        // py receives the low byte times 8, which is the x of the group's first pixel.
-        int px = pixelCacheOffset >> 8;
-        int py = (pixelCacheOffset & 0xFF) << 3;
+        // py receives the high byte of the offset, which is the y coordinate stored at plot time.
+        // px receives the low byte times 8, which is the x of the group's first pixel.
+        int py = pixelCacheOffset >> 8;
+        int px = (pixelCacheOffset & 0xFF) << 3;
         int screenMode = scmr & 0x03;
 
         bool plotNormalMode = (scmr & 0x24) == 0x24;
@@ -1709,8 +1712,8 @@ public class GSU : ISpecialChip
         int tileCalc;
         if (useOptimized)
         {
-            tileCalc = ((px / 128) * 0x200) + ((py / 128) * 0x100) + 
-                       (((px & 0x78) / 8) * 0x10) + ((py & 0x78) / 8);
+            tileCalc = ((py / 128) * 0x200) + ((px / 128) * 0x100) + 
+                       (((py & 0x78) / 8) * 0x10) + ((px & 0x78) / 8);
         }
         else
         {
@@ -1718,17 +1721,14 @@ public class GSU : ISpecialChip
             int tilesPerColumn = height == 0 ? 16 :
                                  height == 1 ? 20 :
                                  height == 2 ? 24 : 32;
-            // Stall rollback. Every register the fetch path can touch is captured here. If a bus
-            // access stalls, the instruction is abandoned and restored to exactly this state, so
-            // it can be re-executed from scratch once the stall clears.
-            tileCalc = (py / 8) * tilesPerColumn + px / 8;
+            tileCalc = (px / 8) * tilesPerColumn + py / 8;
         }
         
         int bpl = screenMode == 0 ? 16 : (screenMode == 1 ? 32 : 64);
         uint scrBase = scbr * 0x400u;
         // Each tile row holds 2 bytes per bitplane pair, so the row index times 2 selects the byte
         // pair.
-        uint address = scrBase + (uint)(tileCalc * bpl) + (uint)((px & 0x7) * 2);
+        uint address = scrBase + (uint)(tileCalc * bpl) + (uint)((py & 0x7) * 2);
 
         byte[] data = mainMM.gsuRam;
         if (data == null || data.Length == 0) return;
@@ -1911,7 +1911,7 @@ public class GSU : ISpecialChip
             if ((pbr & 0x40) == 0)
                 rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x8000) + (addr & 0x7fff)));
             else
-                rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x10000) + (ushort)addr));
+                rom_addr = unchecked((uint)(((pbr & 0x3f) * 0x10000) + addr));
 
             return mainMM.ReadROMDirect(rom_addr);
         }
@@ -1929,7 +1929,7 @@ public class GSU : ISpecialChip
 
             // Only PBR bit 0 selects the 64 KB RAM half. An address beyond the RAM array returns 0
             // and adds no fault.
-            uint ram_addr = unchecked((uint)(((pbr & 1) << 16) + (ushort)addr));
+            uint ram_addr = unchecked((uint)(((pbr & 1) << 16) + addr));
             byte[] ram = mainMM.gsuRam;
             if (ram != null && ram.Length > 0 && ram_addr < ram.Length)
             {

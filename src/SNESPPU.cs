@@ -518,12 +518,12 @@ public class SNESPPU : MonoBehaviour {
 
 	public bool IsInterlace ()
 	{
-		return (_ioMemory[( int )SETINI] & 0x01) != 0;
+		return (_ioMemory[SETINI] & 0x01) != 0;
 	}
 
 	public bool IsOverscan ()
 	{
-		return (_ioMemory[( int )SETINI] & 0x04) != 0;
+		return (_ioMemory[SETINI] & 0x04) != 0;
 	}
 
 	public void DumpPPUData ()
@@ -704,7 +704,7 @@ public class SNESPPU : MonoBehaviour {
 	public void StartVBlank ()
 	{
 		// Outside forced blank, the OAM address reloads from $2102/$2103 at VBlank.
-		if( ( _ioMemory[0x100] & 0x80 ) == 0 )
+		if( ( _ioMemory[kScreenDisplay] & 0x80 ) == 0 )
 		{
 			int addr = ( _ioMemory[0x103] << 8 | _ioMemory[0x102] ) & 0x01FF;
 			ppuData._oamLatch = (uint)( addr << 1 );
@@ -1077,15 +1077,15 @@ public class SNESPPU : MonoBehaviour {
 				uint intensity = ( uint )( val & 0x1F );
 				if( ( val & 0x80 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x3FFu ) | ( ( uint )intensity << 10 );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x3FFu ) | ( intensity << 10 );
 				}
 				if( ( val & 0x40 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x7C1Fu ) | ( ( uint )intensity << 5 );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x7C1Fu ) | ( intensity << 5 );
 				}
 				if( ( val & 0x20 ) != 0 )
 				{
-					ppuData._fixedColor = ( ( uint )ppuData._fixedColor & 0x7FE0u ) | ( ( uint )intensity );
+					ppuData._fixedColor = ( ppuData._fixedColor & 0x7FE0u ) | ( intensity );
 				}
 				break;
 			}
@@ -1526,7 +1526,7 @@ public class SNESPPU : MonoBehaviour {
 			}
 			case 0x2180:
 			{
-				byte val = masterExecutor.CoreMemoryMap.GetRam() [( int )ppuData._wramAddress];
+				byte val = masterExecutor.CoreMemoryMap.GetRam() [ppuData._wramAddress];
 				ppuData._wramAddress = ( ppuData._wramAddress + 1 ) & 0x1FFFF;
 				return val;
 			}
@@ -1573,7 +1573,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public void Write2104 (byte val)
 	{
-		uint addr = ( uint )( ppuData._oamLatch & 0x3FF );
+		uint addr = ppuData._oamLatch & 0x3FF;
 
 		// The 512-byte main table is written in pairs: an even access buffers its byte, and the
 		// next access stores both. The 32-byte high table at 512-543 is written byte by byte.
@@ -1628,7 +1628,7 @@ public class SNESPPU : MonoBehaviour {
 		}
 		else
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 
 			// Marks the 4-color and 16-color palette groups that contain this entry. Example:
 			// color 37 marks 2bpp group 9 and 4bpp group 2.
@@ -1666,12 +1666,12 @@ public class SNESPPU : MonoBehaviour {
 
 		if( ( ppuData._cgLatch & 0x10000 ) == 0 )
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 			val = _cgMemory[addr << 1];
 		}
 		else
 		{
-			uint addr = ( uint )( ( ppuData._cgLatch & 0xFF00 ) >> 8 );
+			uint addr = ( ppuData._cgLatch & 0xFF00 ) >> 8;
 			val = _cgMemory[( addr << 1 ) + 1];
 
 			addr = ( addr + 1 ) & 0xFF;
@@ -2141,7 +2141,7 @@ public class SNESPPU : MonoBehaviour {
 	{
 		// $420C holds the HDMA enable mask. Every enabled channel gets a transfer on its first
 		// line.
-		int activeChannels = (int)_ioMemory[0x220C];
+		int activeChannels = _ioMemory[0x220C];
 		ppuData._doTransferHDMA = activeChannels;
 
 		ppuData._terminatedHDMA = 0;
@@ -2196,7 +2196,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public void UpdateHDMA (int lineNo, ref int cycles)
 	{
-		int activeChannels = (int)_ioMemory[0x220C];
+		int activeChannels = _ioMemory[0x220C];
 
 		//if hdma transfered, add 18 extra cycles. Only once though.
 		bool isHDMATransfered = false;
@@ -2290,15 +2290,15 @@ public class SNESPPU : MonoBehaviour {
 		}
 	}
 
-	private void HDMATransfer (int c, int addrHi, uint addrPPU, ref int addrLo, ref  int cycles)
+	private void HDMATransfer (int dmap, int addrHi, uint addrPPU, ref int addrLo, ref  int cycles)
 	{
 		int addrInc = 1;
 		// Any positive value works here. It only lets each of the mode's transfers run once.
 		int bytesLeft = 10000;
 		int bytesTransferred = 0;
-		if( ( c & 0x80 ) == 0 )
+		if( ( dmap & 0x80 ) == 0 )
 		{
-			switch (c & 7)
+			switch (dmap & 7)
 			{
 				case 0:
 				default:
@@ -2336,7 +2336,7 @@ public class SNESPPU : MonoBehaviour {
 		}
 		else
 		{
-			switch (c & 7)
+			switch (dmap & 7)
 			{
 				case 0:
 				default:
@@ -2376,8 +2376,8 @@ public class SNESPPU : MonoBehaviour {
 
 	private void WriteMult ()
 	{
-		int multA = ( int )_ioMemory[0x2202];
-		int multB = ( int )_ioMemory[0x2203];
+		int multA = _ioMemory[0x2202];
+		int multB = _ioMemory[0x2203];
 		// Unsigned 8 x 8 product of $4202 and $4203, stored in $4216/$4217.
 		int res = multA * multB;
 
@@ -2389,24 +2389,24 @@ public class SNESPPU : MonoBehaviour {
 	{
 		int dividend = _ioMemory[0x2204] | ( _ioMemory[0x2205] << 8 );
 		int divisor = _ioMemory[0x2206];
-		int quo1 = 0, quo2 = 0;
+		int quotient = 0, remainder = 0;
 		// Division by zero gives quotient 0xFFFF and leaves the dividend as the remainder.
 		if( divisor > 0 )
 		{
-			quo1 = dividend / divisor;
-			quo2 = dividend % divisor;
+			quotient = dividend / divisor;
+			remainder = dividend % divisor;
 		}
 		else
 		{
-			quo1 = 0xFFFF;
-			quo2 = dividend;
+			quotient = 0xFFFF;
+			remainder = dividend;
 		}
 
-		_ioMemory[0x2214] = ( byte )( quo1 & 0xFF );
-		_ioMemory[0x2215] = ( byte )( ( quo1 >> 8 ) & 0xFF );
+		_ioMemory[0x2214] = ( byte )( quotient & 0xFF );
+		_ioMemory[0x2215] = ( byte )( ( quotient >> 8 ) & 0xFF );
 
-		_ioMemory[0x2216] = ( byte )( quo2 & 0xFF );
-		_ioMemory[0x2217] = ( byte )( ( quo2 >> 8 ) & 0xFF );
+		_ioMemory[0x2216] = ( byte )( remainder & 0xFF );
+		_ioMemory[0x2217] = ( byte )( ( remainder >> 8 ) & 0xFF );
 	}
 
 
@@ -2423,10 +2423,10 @@ public class SNESPPU : MonoBehaviour {
 
 		// Signed 16-bit A times the signed 8-bit value just written, stored as a 24-bit result in
 		// $2134-$2136. Example: A = 0x0100 and val 0xFF give -256 = 0xFFFF00.
-		int rres = (((sbyte)val) * (short)(ppuData._m7A));
-		_ioMemory[0x134] = ( byte )( rres & 0xFF );
-		_ioMemory[0x135] = ( byte )( ( rres >> 8 ) & 0xFF );
-		_ioMemory[0x136] = ( byte )( ( rres >> 16 ) & 0xFF );
+		int product = (((sbyte)val) * (short)(ppuData._m7A));
+		_ioMemory[0x134] = ( byte )( product & 0xFF );
+		_ioMemory[0x135] = ( byte )( ( product >> 8 ) & 0xFF );
+		_ioMemory[0x136] = ( byte )( ( product >> 16 ) & 0xFF );
 	}
 
 	private void SetMode7C (byte val)
@@ -2454,7 +2454,7 @@ public class SNESPPU : MonoBehaviour {
 
 	private string GetFrameInfo ()
 	{
-		return "(LN:" + masterExecutor.GetLineNo() + " FR:" + masterExecutor.GetFrameNo() + " FB:" + _ioMemory[0x100].ToString("X2") + ")";
+		return "(LN:" + masterExecutor.GetLineNo() + " FR:" + masterExecutor.GetFrameNo() + " FB:" + _ioMemory[kScreenDisplay].ToString("X2") + ")";
 	}
 
 	public byte GetNmiIrqValue()
@@ -2470,8 +2470,7 @@ public class SNESPPU : MonoBehaviour {
 
 	public int GetIrqHValue()
 	{
-		int val = ( _ioMemory[0x2207] | ( _ioMemory[0x2208] << 8 ) ) & 0x01FF;
-		return val;
+		return ( _ioMemory[0x2207] | ( _ioMemory[0x2208] << 8 ) ) & 0x01FF;
 	}
 
 	private void Update()
