@@ -693,7 +693,7 @@ public class ZSNESUIInterface : EmuUIInterface
                 }
             }
 
-            string flag = newValue.Substring(0, 2);
+            string dataByte = newValue.Substring(0, 2);
             newValue = newValue.Substring(2, 6);
             int val = Convert.ToInt32(newValue, 16);
 
@@ -709,7 +709,7 @@ public class ZSNESUIInterface : EmuUIInterface
                 newVal += ((val >> (23 - i)) & 0x01) << (23 - rotY[i]);
             }
 
-            newValue = newVal.ToString("X6") + flag;
+            newValue = newVal.ToString("X6") + dataByte;
 
             return newValue;
         }
