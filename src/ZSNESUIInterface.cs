@@ -1441,15 +1441,15 @@ public class ZSNESUIInterface : EmuUIInterface
 
         for (int i = 0; i < 128; i++)
         {
-            int cursNobits = oddOAMFlip;
-            int objXPos = oamData[cursNobits * 4];
-            int objYPos = oamData[cursNobits * 4 + 1] + 1;
-            int charOffset = oamData[cursNobits * 4 + 2];
-            int attribute = oamData[cursNobits * 4 + 3];
+            int objIndex = oddOAMFlip;
+            int objXPos = oamData[objIndex * 4];
+            int objYPos = oamData[objIndex * 4 + 1] + 1;
+            int charOffset = oamData[objIndex * 4 + 2];
+            int attribute = oamData[objIndex * 4 + 3];
             int spriteNo = (attribute & 0x30) >> 4;
             int vertToHorzDir = (attribute >> 6) & 1;
             int dir = (attribute >> 7) & 1;
-            int secondBit = (oamData[512 + (cursNobits / 4)] >> ((cursNobits % 4) << 1)) & 0x3;
+            int secondBit = (oamData[512 + (objIndex / 4)] >> ((objIndex % 4) << 1)) & 0x3;
             if ((secondBit & 0x1) != 0)
             {
                 if (objXPos > 127)
