@@ -1018,15 +1018,14 @@ public class ZSNESUIInterface : EmuUIInterface
         {
             string savePath = GetSaveDataPathForLoad(filename);
 
-            string cheatBase2 = savePath + "/" + Path.GetFileNameWithoutExtension(filename);
-            string fileIn = cheatBase2 + ".szst-last";
+            string stateBase = savePath + "/" + Path.GetFileNameWithoutExtension(filename);
+            string fileIn = stateBase + ".szst-last";
             if (FileHelper.FileExists(fileIn))
             {
                 byte[] loadData = FileHelper.ReadBytesFromFile(fileIn);
 
                 var binaryFormatter = new BinaryFormatter { Binder = new SaveStateBinder() };
                 var memoryStream = new MemoryStream(loadData);
-                var binaryReader = new BinaryReader(memoryStream);
 
                 MasterExecutor.SaveStateMaster sm = (MasterExecutor.SaveStateMaster)binaryFormatter.Deserialize(memoryStream);
 
