@@ -64,7 +64,7 @@ public class ZSNESUIInterface : EmuUIInterface
 
     public override Color GetColorFromPalette(int colValue)
     {
-        return new Color((float)(((colValue & 0x1f) / 31f)), (float)((((colValue >> 5) & 0x1f) / 31f)), (float)((((colValue >> 10) & 0x1f) / 31f)));   
+        return new Color((colValue & 0x1f) / 31f, ((colValue >> 5) & 0x1f) / 31f, ((colValue >> 10) & 0x1f) / 31f);
     }
 
     public override bool IsRomLoaded()
@@ -233,7 +233,7 @@ public class ZSNESUIInterface : EmuUIInterface
                     (byte[] brrData, bool loop) = GetBRRData(memory, memStart);
                     if (loop)
                     {
-                        (byte[] loopData, bool liipLp) = GetBRRData(memory, loopStart);
+                        (byte[] loopData, _) = GetBRRData(memory, loopStart);
                         data.brrLoopData = loopData;
                     }
                     data.brrData = brrData;
@@ -1153,13 +1153,11 @@ public class ZSNESUIInterface : EmuUIInterface
                         break;
                 }
                
-                int prevLineNo = lineNo;
-                
                 byte oldTiles = snesPPU._ppuStartFrame[7 + bgNo];
                 int oldBGMode = snesPPU._ppuStartFrame[0x5];
                 for (int j = 0; j < snesPPU._curPPUChangeIdx; j++)
                 {
-                    if (snesPPU._ppuLineChanges[j].lineNo > prevLineNo)
+                    if (snesPPU._ppuLineChanges[j].lineNo > lineNo)
                         break;
 
                     switch (snesPPU._ppuLineChanges[j].address)
@@ -1807,7 +1805,6 @@ public class ZSNESUIInterface : EmuUIInterface
 
         byte[] selTile = new byte[64];
         int startAddress = t * 64 * 2;
-        int st = startAddress;
 
         for (int j = 0; j < 64; j++)
         {
@@ -1857,7 +1854,7 @@ public class ZSNESUIInterface : EmuUIInterface
             result.tilesInt = tilesInt;
             result.colIdx = colIdx;
             result.crcValue = crc32.ComputeChecksum(selTile);
-            result.addr = st;
+            result.addr = startAddress;
         }
         return result;
     }
