@@ -416,7 +416,7 @@ public class EmuUIInterface : MonoBehaviour
 
     }
 
-    public virtual void LoadStateFilename(string filaneme)
+    public virtual void LoadStateFilename(string filename)
     {
 
     }
