@@ -136,18 +136,18 @@ public class MainMenuMenu : MonoBehaviour
 	/// </summary>
 	void UpdateEntryPosition()
 	{
-		var subMenuDisabled = false;
+		var subMenuShown = false;
 		for (var i = 0; i < entries.Length; i++)
 		{
 			entries[i].SetHighlight((i == entryNum) && menuEntryEnabled);
 			if (entries[i].attachedSubMenu != null && (i == entryNum))
 			{
 				mainMenuManager.TurnOnSubMenu(entries[i]);
-				subMenuDisabled = true;
+				subMenuShown = true;
 			}
 		}
 
-		if (!subMenuDisabled && !isSubMenu)
+		if (!subMenuShown && !isSubMenu)
 		{
 			mainMenuManager.TurnOffSubMenu();
 		}
