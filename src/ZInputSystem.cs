@@ -398,45 +398,43 @@ public class ZInputSystem : MonoBehaviour
         {
             if (_touchManager.upPressedThisFrame)
             {
-                heldUp = true;
+                pressedUp = true;
             }
             if (_touchManager.downPressedThisFrame)
             {
-                heldDown = true;
+                pressedDown = true;
             }
             if (_touchManager.leftPressedThisFrame)
             {
-                heldLeft = true;
+                pressedLeft = true;
             }
             if (_touchManager.rightPressedThisFrame)
             {
-                heldRight = true;
+                pressedRight = true;
             }
         }
         
         // Menu navigation merges controllers 1 through 5, so any pad can drive the UI.
         for (int i = 1; i <= 5; i++)
         {
-            pressedUp |= ButtonPressed(i, GameInput.U);
-            heldUp |= ButtonPressedThisFrame(i, GameInput.U);
+            heldUp |= ButtonPressed(i, GameInput.U);
+            pressedUp |= ButtonPressedThisFrame(i, GameInput.U);
             
-            pressedDown |= ButtonPressed(i, GameInput.D);
-            heldDown |= ButtonPressedThisFrame(i, GameInput.D);
+            heldDown |= ButtonPressed(i, GameInput.D);
+            pressedDown |= ButtonPressedThisFrame(i, GameInput.D);
             
-            pressedLeft |= ButtonPressed(i, GameInput.L);
-            heldLeft |= ButtonPressedThisFrame(i, GameInput.L);
+            heldLeft |= ButtonPressed(i, GameInput.L);
+            pressedLeft |= ButtonPressedThisFrame(i, GameInput.L);
             
-            pressedRight |= ButtonPressed(i, GameInput.R);
-            heldRight |= ButtonPressedThisFrame(i, GameInput.R);
+            heldRight |= ButtonPressed(i, GameInput.R);
+            pressedRight |= ButtonPressedThisFrame(i, GameInput.R);
         }
         
-        // CheckDir's parameters are named (pressed, held), but here the edge values are passed as
-        // "pressed" and the continuous values as "held". The one-shot edge starts the repeat, and
-        // the continuous state drives the countdown.
-        CheckDir(0, heldUp, pressedUp);
-        CheckDir(1, heldDown, pressedDown);
-        CheckDir(2, heldLeft, pressedLeft);
-        CheckDir(3, heldRight, pressedRight);
+        // The one-shot edge starts the repeat, and the continuous state drives the countdown.
+        CheckDir(0, pressedUp, heldUp);
+        CheckDir(1, pressedDown, heldDown);
+        CheckDir(2, pressedLeft, heldLeft);
+        CheckDir(3, pressedRight, heldRight);
     }
 
     /// <summary>
