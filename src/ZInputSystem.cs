@@ -316,16 +316,16 @@ public class ZInputSystem : MonoBehaviour
                 prevJoystickValues.Add(new Vector2(0, 0));
             }
             
-            Joystick joystick4 = Joystick.all[i];
+            Joystick joystick = Joystick.all[i];
 
-            if (joystick4 == null)
+            if (joystick == null)
             {
                 break;
             }
 
-            for (int j = 0; j < joystick4.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
-                if (joystick4.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                 {
                     Vector2 value =  vector2Control.ReadValue();
                     prevJoystickValues[i] = value;
@@ -957,9 +957,9 @@ public class ZInputSystem : MonoBehaviour
         {
             if (idx < Joystick.all.Count)
             {
-                Joystick joystick3 = Joystick.all[idx];
+                Joystick joystick = Joystick.all[idx];
                 
-                if (joystick3 == null)
+                if (joystick == null)
                 {
                     return false;
                 }
@@ -969,9 +969,9 @@ public class ZInputSystem : MonoBehaviour
                 if (input.button == ButtonType.U || input.button == ButtonType.D ||
                     input.button == ButtonType.L || input.button == ButtonType.R)
                 {
-                    for (int j = 0; j < joystick3.allControls.Count; j++)
+                    for (int j = 0; j < joystick.allControls.Count; j++)
                     {
-                        if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                        if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                         {
                             Vector2 value = vector2Control.ReadValue();
                             if (input.button == ButtonType.U)
@@ -1001,7 +1001,7 @@ public class ZInputSystem : MonoBehaviour
                     return false;
                 }
 
-                ButtonControl joybutton = GetJoystickButton(joystick3, input.button);
+                ButtonControl joybutton = GetJoystickButton(joystick, input.button);
                 return joybutton?.isPressed ?? false;
             }
         }
@@ -1097,18 +1097,18 @@ public class ZInputSystem : MonoBehaviour
         {
             if (idx < Joystick.all.Count)
             {
-                Joystick joystick3 = Joystick.all[idx];
+                Joystick joystick = Joystick.all[idx];
                 
-                if (joystick3 == null)
+                if (joystick == null)
                 {
                     return false;
                 }
                 if (input.button == ButtonType.U || input.button == ButtonType.D ||
                     input.button == ButtonType.L || input.button == ButtonType.R)
                 {
-                    for (int j = 0; j < joystick3.allControls.Count; j++)
+                    for (int j = 0; j < joystick.allControls.Count; j++)
                     {
-                        if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                        if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                         {
                             Vector2 value = vector2Control.ReadValue();
                             // The previous value comes from LateUpdate of the last frame. With no
@@ -1150,7 +1150,7 @@ public class ZInputSystem : MonoBehaviour
                     return false;
                 }
 
-                ButtonControl joybutton = GetJoystickButton(joystick3, input.button);
+                ButtonControl joybutton = GetJoystickButton(joystick, input.button);
                 return joybutton?.wasPressedThisFrame ?? false;
             }
         }
@@ -1398,17 +1398,17 @@ public class ZInputSystem : MonoBehaviour
         
         for (int i = 0; i < Joystick.all.Count; i++)
         {
-            Joystick joystick3 = Joystick.all[i];
-            if (joystick3 == null)
+            Joystick joystick = Joystick.all[i];
+            if (joystick == null)
             {
                 continue;
             }
 
-            for (int j = 0; j < joystick3.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
                 // A stick pushed past 0.5 is captured as a direction even while held over from
                 // earlier, not only on the frame it was first pushed.
-                if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                 {
                     Vector2 value =  vector2Control.ReadValue();
                     if (value.y > 0.5f)
@@ -1448,9 +1448,9 @@ public class ZInputSystem : MonoBehaviour
             // For example, the third ButtonControl pressed is stored as BS, and
             // GetJoystickButton(BS) later returns the third ButtonControl again.
             int buttonIndex = 1;
-            for (int j = 0; j < joystick3.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
-                if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.ButtonControl buttonControl)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.ButtonControl buttonControl)
                 {
                     if (buttonControl.wasPressedThisFrame)
                     {
