@@ -1315,7 +1315,7 @@ public class ZInputSystem : MonoBehaviour
                     {
                         if (bt.name.Contains(st))
                         {
-                            return ic as ButtonControl;
+                            return bt;
                         }
                     }
                 }
