@@ -27,8 +27,8 @@ public class OptionsOverlay : MonoBehaviour
         this.resControl.entries = new List<ScrollViewControlEntry>();
         // Entry number and list position must stay equal, because OnResolutionClicked indexes
         // entries by the control's current entry.
-        int num = 0;
-        List<System.ValueTuple<int, int>> list = new List<System.ValueTuple<int, int>>();
+        int entryNo = 0;
+        List<System.ValueTuple<int, int>> listedSizes = new List<System.ValueTuple<int, int>>();
         Resolution[] resolutions = Screen.resolutions;
         // Walks Screen.resolutions from the end, so fullscreen entries appear in the reverse of
         // that array's order.
@@ -37,18 +37,18 @@ public class OptionsOverlay : MonoBehaviour
             Resolution resolution = resolutions[i];
             // Narrower aspect ratios are dropped, and a size already listed (for example, the same
             // width and height at another refresh rate) is skipped.
-            if ((float)resolution.width / (float)resolution.height >= 1.3233334f && !list.Contains(new System.ValueTuple<int, int>(resolution.width, resolution.height)))
+            if ((float)resolution.width / (float)resolution.height >= 1.3233334f && !listedSizes.Contains(new System.ValueTuple<int, int>(resolution.width, resolution.height)))
             {
-                this.AddRes(num, resolution.width.ToString() + "x" + resolution.height.ToString(), resolution.width, resolution.height, 0);
-                list.Add(new System.ValueTuple<int, int>(resolution.width, resolution.height));
-                num++;
+                this.AddRes(entryNo, resolution.width.ToString() + "x" + resolution.height.ToString(), resolution.width, resolution.height, 0);
+                listedSizes.Add(new System.ValueTuple<int, int>(resolution.width, resolution.height));
+                entryNo++;
             }
         }
         for (int j = 0; j < this.windowedRes.Length; j++)
         {
-            Vector2Int vector2Int = this.windowedRes[j];
-            this.AddRes(num, "Windowed " + vector2Int.x.ToString() + "x" + vector2Int.y.ToString(), vector2Int.x, vector2Int.y, 1);
-            num++;
+            Vector2Int size = this.windowedRes[j];
+            this.AddRes(entryNo, "Windowed " + size.x.ToString() + "x" + size.y.ToString(), size.x, size.y, 1);
+            entryNo++;
         }
         this.resControl.UpdateSelectedEntry();
     }
