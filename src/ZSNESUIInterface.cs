@@ -442,9 +442,9 @@ public class ZSNESUIInterface : EmuUIInterface
 
     public void DecodeBRR(byte[] memory, int address, int[] outSamples, int[] brr_buffer)
     {
-        byte dt = memory[address++];
-        int range = (dt >> 4) & 0xF;
-        int flags = (dt >> 2) & 3;
+        byte header = memory[address++];
+        int range = (header >> 4) & 0xF;
+        int filter = (header >> 2) & 3;
 
         for (int x = 0; x < 16; x++)
         {
@@ -478,7 +478,7 @@ public class ZSNESUIInterface : EmuUIInterface
             int s2 = brr_buffer[3];
             int s3 = 0;
 
-            switch (flags)
+            switch (filter)
             {
                 case 0:
                     s3 = real_sample;
