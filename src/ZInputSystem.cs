@@ -316,16 +316,16 @@ public class ZInputSystem : MonoBehaviour
                 prevJoystickValues.Add(new Vector2(0, 0));
             }
             
-            Joystick joystick4 = Joystick.all[i];
+            Joystick joystick = Joystick.all[i];
 
-            if (joystick4 == null)
+            if (joystick == null)
             {
                 break;
             }
 
-            for (int j = 0; j < joystick4.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
-                if (joystick4.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                 {
                     Vector2 value =  vector2Control.ReadValue();
                     prevJoystickValues[i] = value;
@@ -398,45 +398,43 @@ public class ZInputSystem : MonoBehaviour
         {
             if (_touchManager.upPressedThisFrame)
             {
-                heldUp = true;
+                pressedUp = true;
             }
             if (_touchManager.downPressedThisFrame)
             {
-                heldDown = true;
+                pressedDown = true;
             }
             if (_touchManager.leftPressedThisFrame)
             {
-                heldLeft = true;
+                pressedLeft = true;
             }
             if (_touchManager.rightPressedThisFrame)
             {
-                heldRight = true;
+                pressedRight = true;
             }
         }
         
         // Menu navigation merges controllers 1 through 5, so any pad can drive the UI.
         for (int i = 1; i <= 5; i++)
         {
-            pressedUp |= ButtonPressed(i, GameInput.U);
-            heldUp |= ButtonPressedThisFrame(i, GameInput.U);
+            heldUp |= ButtonPressed(i, GameInput.U);
+            pressedUp |= ButtonPressedThisFrame(i, GameInput.U);
             
-            pressedDown |= ButtonPressed(i, GameInput.D);
-            heldDown |= ButtonPressedThisFrame(i, GameInput.D);
+            heldDown |= ButtonPressed(i, GameInput.D);
+            pressedDown |= ButtonPressedThisFrame(i, GameInput.D);
             
-            pressedLeft |= ButtonPressed(i, GameInput.L);
-            heldLeft |= ButtonPressedThisFrame(i, GameInput.L);
+            heldLeft |= ButtonPressed(i, GameInput.L);
+            pressedLeft |= ButtonPressedThisFrame(i, GameInput.L);
             
-            pressedRight |= ButtonPressed(i, GameInput.R);
-            heldRight |= ButtonPressedThisFrame(i, GameInput.R);
+            heldRight |= ButtonPressed(i, GameInput.R);
+            pressedRight |= ButtonPressedThisFrame(i, GameInput.R);
         }
         
-        // CheckDir's parameters are named (pressed, held), but here the edge values are passed as
-        // "pressed" and the continuous values as "held". The one-shot edge starts the repeat, and
-        // the continuous state drives the countdown.
-        CheckDir(0, heldUp, pressedUp);
-        CheckDir(1, heldDown, pressedDown);
-        CheckDir(2, heldLeft, pressedLeft);
-        CheckDir(3, heldRight, pressedRight);
+        // The one-shot edge starts the repeat, and the continuous state drives the countdown.
+        CheckDir(0, pressedUp, heldUp);
+        CheckDir(1, pressedDown, heldDown);
+        CheckDir(2, pressedLeft, heldLeft);
+        CheckDir(3, pressedRight, heldRight);
     }
 
     /// <summary>
@@ -959,9 +957,9 @@ public class ZInputSystem : MonoBehaviour
         {
             if (idx < Joystick.all.Count)
             {
-                Joystick joystick3 = Joystick.all[idx];
+                Joystick joystick = Joystick.all[idx];
                 
-                if (joystick3 == null)
+                if (joystick == null)
                 {
                     return false;
                 }
@@ -971,9 +969,9 @@ public class ZInputSystem : MonoBehaviour
                 if (input.button == ButtonType.U || input.button == ButtonType.D ||
                     input.button == ButtonType.L || input.button == ButtonType.R)
                 {
-                    for (int j = 0; j < joystick3.allControls.Count; j++)
+                    for (int j = 0; j < joystick.allControls.Count; j++)
                     {
-                        if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                        if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                         {
                             Vector2 value = vector2Control.ReadValue();
                             if (input.button == ButtonType.U)
@@ -1003,7 +1001,7 @@ public class ZInputSystem : MonoBehaviour
                     return false;
                 }
 
-                ButtonControl joybutton = GetJoystickButton(joystick3, input.button);
+                ButtonControl joybutton = GetJoystickButton(joystick, input.button);
                 return joybutton?.isPressed ?? false;
             }
         }
@@ -1099,18 +1097,18 @@ public class ZInputSystem : MonoBehaviour
         {
             if (idx < Joystick.all.Count)
             {
-                Joystick joystick3 = Joystick.all[idx];
+                Joystick joystick = Joystick.all[idx];
                 
-                if (joystick3 == null)
+                if (joystick == null)
                 {
                     return false;
                 }
                 if (input.button == ButtonType.U || input.button == ButtonType.D ||
                     input.button == ButtonType.L || input.button == ButtonType.R)
                 {
-                    for (int j = 0; j < joystick3.allControls.Count; j++)
+                    for (int j = 0; j < joystick.allControls.Count; j++)
                     {
-                        if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                        if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                         {
                             Vector2 value = vector2Control.ReadValue();
                             // The previous value comes from LateUpdate of the last frame. With no
@@ -1152,7 +1150,7 @@ public class ZInputSystem : MonoBehaviour
                     return false;
                 }
 
-                ButtonControl joybutton = GetJoystickButton(joystick3, input.button);
+                ButtonControl joybutton = GetJoystickButton(joystick, input.button);
                 return joybutton?.wasPressedThisFrame ?? false;
             }
         }
@@ -1317,7 +1315,7 @@ public class ZInputSystem : MonoBehaviour
                     {
                         if (bt.name.Contains(st))
                         {
-                            return ic as ButtonControl;
+                            return bt;
                         }
                     }
                 }
@@ -1400,17 +1398,17 @@ public class ZInputSystem : MonoBehaviour
         
         for (int i = 0; i < Joystick.all.Count; i++)
         {
-            Joystick joystick3 = Joystick.all[i];
-            if (joystick3 == null)
+            Joystick joystick = Joystick.all[i];
+            if (joystick == null)
             {
                 continue;
             }
 
-            for (int j = 0; j < joystick3.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
                 // A stick pushed past 0.5 is captured as a direction even while held over from
                 // earlier, not only on the frame it was first pushed.
-                if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.Vector2Control vector2Control)
                 {
                     Vector2 value =  vector2Control.ReadValue();
                     if (value.y > 0.5f)
@@ -1450,9 +1448,9 @@ public class ZInputSystem : MonoBehaviour
             // For example, the third ButtonControl pressed is stored as BS, and
             // GetJoystickButton(BS) later returns the third ButtonControl again.
             int buttonIndex = 1;
-            for (int j = 0; j < joystick3.allControls.Count; j++)
+            for (int j = 0; j < joystick.allControls.Count; j++)
             {
-                if (joystick3.allControls[j] is UnityEngine.InputSystem.Controls.ButtonControl buttonControl)
+                if (joystick.allControls[j] is UnityEngine.InputSystem.Controls.ButtonControl buttonControl)
                 {
                     if (buttonControl.wasPressedThisFrame)
                     {

@@ -64,7 +64,7 @@ public class ZSNESUIInterface : EmuUIInterface
 
     public override Color GetColorFromPalette(int colValue)
     {
-        return new Color((float)(((colValue & 0x1f) / 31f)), (float)((((colValue >> 5) & 0x1f) / 31f)), (float)((((colValue >> 10) & 0x1f) / 31f)));   
+        return new Color((colValue & 0x1f) / 31f, ((colValue >> 5) & 0x1f) / 31f, ((colValue >> 10) & 0x1f) / 31f);
     }
 
     public override bool IsRomLoaded()
@@ -233,7 +233,7 @@ public class ZSNESUIInterface : EmuUIInterface
                     (byte[] brrData, bool loop) = GetBRRData(memory, memStart);
                     if (loop)
                     {
-                        (byte[] loopData, bool liipLp) = GetBRRData(memory, loopStart);
+                        (byte[] loopData, _) = GetBRRData(memory, loopStart);
                         data.brrLoopData = loopData;
                     }
                     data.brrData = brrData;
@@ -442,9 +442,9 @@ public class ZSNESUIInterface : EmuUIInterface
 
     public void DecodeBRR(byte[] memory, int address, int[] outSamples, int[] brr_buffer)
     {
-        byte dt = memory[address++];
-        int range = (dt >> 4) & 0xF;
-        int flags = (dt >> 2) & 3;
+        byte header = memory[address++];
+        int range = (header >> 4) & 0xF;
+        int filter = (header >> 2) & 3;
 
         for (int x = 0; x < 16; x++)
         {
@@ -478,7 +478,7 @@ public class ZSNESUIInterface : EmuUIInterface
             int s2 = brr_buffer[3];
             int s3 = 0;
 
-            switch (flags)
+            switch (filter)
             {
                 case 0:
                     s3 = real_sample;
@@ -693,7 +693,7 @@ public class ZSNESUIInterface : EmuUIInterface
                 }
             }
 
-            string flag = newValue.Substring(0, 2);
+            string dataByte = newValue.Substring(0, 2);
             newValue = newValue.Substring(2, 6);
             int val = Convert.ToInt32(newValue, 16);
 
@@ -709,7 +709,7 @@ public class ZSNESUIInterface : EmuUIInterface
                 newVal += ((val >> (23 - i)) & 0x01) << (23 - rotY[i]);
             }
 
-            newValue = newVal.ToString("X6") + flag;
+            newValue = newVal.ToString("X6") + dataByte;
 
             return newValue;
         }
@@ -1018,15 +1018,14 @@ public class ZSNESUIInterface : EmuUIInterface
         {
             string savePath = GetSaveDataPathForLoad(filename);
 
-            string cheatBase2 = savePath + "/" + Path.GetFileNameWithoutExtension(filename);
-            string fileIn = cheatBase2 + ".szst-last";
+            string stateBase = savePath + "/" + Path.GetFileNameWithoutExtension(filename);
+            string fileIn = stateBase + ".szst-last";
             if (FileHelper.FileExists(fileIn))
             {
                 byte[] loadData = FileHelper.ReadBytesFromFile(fileIn);
 
                 var binaryFormatter = new BinaryFormatter { Binder = new SaveStateBinder() };
                 var memoryStream = new MemoryStream(loadData);
-                var binaryReader = new BinaryReader(memoryStream);
 
                 MasterExecutor.SaveStateMaster sm = (MasterExecutor.SaveStateMaster)binaryFormatter.Deserialize(memoryStream);
 
@@ -1154,13 +1153,11 @@ public class ZSNESUIInterface : EmuUIInterface
                         break;
                 }
                
-                int prevLineNo = lineNo;
-                
                 byte oldTiles = snesPPU._ppuStartFrame[7 + bgNo];
                 int oldBGMode = snesPPU._ppuStartFrame[0x5];
                 for (int j = 0; j < snesPPU._curPPUChangeIdx; j++)
                 {
-                    if (snesPPU._ppuLineChanges[j].lineNo > prevLineNo)
+                    if (snesPPU._ppuLineChanges[j].lineNo > lineNo)
                         break;
 
                     switch (snesPPU._ppuLineChanges[j].address)
@@ -1441,15 +1438,15 @@ public class ZSNESUIInterface : EmuUIInterface
 
         for (int i = 0; i < 128; i++)
         {
-            int cursNobits = oddOAMFlip;
-            int objXPos = oamData[cursNobits * 4];
-            int objYPos = oamData[cursNobits * 4 + 1] + 1;
-            int charOffset = oamData[cursNobits * 4 + 2];
-            int attribute = oamData[cursNobits * 4 + 3];
+            int objIndex = oddOAMFlip;
+            int objXPos = oamData[objIndex * 4];
+            int objYPos = oamData[objIndex * 4 + 1] + 1;
+            int charOffset = oamData[objIndex * 4 + 2];
+            int attribute = oamData[objIndex * 4 + 3];
             int spriteNo = (attribute & 0x30) >> 4;
             int vertToHorzDir = (attribute >> 6) & 1;
             int dir = (attribute >> 7) & 1;
-            int secondBit = (oamData[512 + (cursNobits / 4)] >> ((cursNobits % 4) << 1)) & 0x3;
+            int secondBit = (oamData[512 + (objIndex / 4)] >> ((objIndex % 4) << 1)) & 0x3;
             if ((secondBit & 0x1) != 0)
             {
                 if (objXPos > 127)
@@ -1808,7 +1805,6 @@ public class ZSNESUIInterface : EmuUIInterface
 
         byte[] selTile = new byte[64];
         int startAddress = t * 64 * 2;
-        int st = startAddress;
 
         for (int j = 0; j < 64; j++)
         {
@@ -1858,7 +1854,7 @@ public class ZSNESUIInterface : EmuUIInterface
             result.tilesInt = tilesInt;
             result.colIdx = colIdx;
             result.crcValue = crc32.ComputeChecksum(selTile);
-            result.addr = st;
+            result.addr = startAddress;
         }
         return result;
     }
