@@ -281,11 +281,11 @@ public class AudioReplaceOverlay : MonoBehaviour
 
     public void PlayNote(GameObject obj)
     {
-        string octave = obj.name.Substring(4);
-        string note = obj.transform.parent.name.Substring(3);
+        string note = obj.name.Substring(4);
+        string octave = obj.transform.parent.name.Substring(3);
         // The object's name suffix is added as is, and the parent's suffix counts twelve per step.
         // Suffixes 5 and 3 give 5 + 36 - 36 = 5. A non-numeric suffix makes int.Parse throw.
-        int n = int.Parse(octave) + int.Parse(note) * 12;
+        int n = int.Parse(note) + int.Parse(octave) * 12;
         n -= 36;
 
         // Only the first entry that accepts the note plays it.
