@@ -242,7 +242,7 @@ public class SceneConfig : MonoBehaviour
             // reset to 0.
             for (int i = 0; i < wideScreenWidgets.Length; i++)
             {
-                bool resetWidget = false;
+                bool lengthFound = false;
                 if (editScene.wideScreenLengths != null)
                 {
                     int wideFrames;
@@ -250,13 +250,13 @@ public class SceneConfig : MonoBehaviour
                     {
                         if (wideScreenWidgets[i].widgetNo == j && int.TryParse(wideScreenWidgets[i].inputField.text, out wideFrames))
                         {
-                            resetWidget = true;
+                            lengthFound = true;
                             if (wideFrames != editScene.wideScreenLengths[j])
                                 wideScreenWidgets[i].SetUI(editScene.wideScreenLengths[j]);
                         }
                     }
                 }
-                if (!resetWidget)
+                if (!lengthFound)
                     wideScreenWidgets[i].SetUI(0);
             }
 
