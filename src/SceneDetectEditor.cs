@@ -185,9 +185,9 @@ public class SceneDetectEditor : MonoBehaviour
                     curSet++;
                 }
 
-                List<List<int>> curPalette = sceneData.colorDetectSets[curPaletteSetIdx];
+                List<List<int>> curPaletteSet = sceneData.colorDetectSets[curPaletteSetIdx];
                 int idx = 0;
-                foreach (var palData in curPalette)
+                foreach (var palData in curPaletteSet)
                 {
                     SceneDetectColorPaletteWidget PalWid = Instantiate(detPalWidget, detPalWidget.transform.parent);
                     PalWid.gameObject.SetActive(true);
@@ -263,12 +263,12 @@ public class SceneDetectEditor : MonoBehaviour
         {
             sceneData.colorDetectSets.Add(new List<List<int>>());
         }
-        List<List<int>> curPalette = sceneData.colorDetectSets[curPaletteSetIdx];
+        List<List<int>> curPaletteSet = sceneData.colorDetectSets[curPaletteSetIdx];
 
-        if (curPalette.Count >= 8)
+        if (curPaletteSet.Count >= 8)
             return;
 
-        foreach(var curPal in curPalette)
+        foreach(var curPal in curPaletteSet)
         {
             bool paletteMatched = true;
             int k = 0;
@@ -287,7 +287,7 @@ public class SceneDetectEditor : MonoBehaviour
         {
             curPalItems.Add(palItems[i]);
         }
-        curPalette.Add(curPalItems);
+        curPaletteSet.Add(curPalItems);
         UpdatePalettes();
         RefreshScrollEntries();
     }
@@ -383,12 +383,12 @@ public class SceneDetectEditor : MonoBehaviour
 
         ModData.SceneData editScene = mainMenuManager.modUIManager.GetEditScene();
         scrollEntries = new List<ScrollViewEntry>();
-        foreach (ModData.SceneData material in sceneDataList)
+        foreach (ModData.SceneData scene in sceneDataList)
         {
             ScrollViewEntry entry = Instantiate(scrollEntry, scrollEntry.transform.parent);
             entry.gameObject.SetActive(true);
-            entry.text.text = material.sceneName;
-            entry.SetLoaded(material == editScene);
+            entry.text.text = scene.sceneName;
+            entry.SetLoaded(scene == editScene);
             entry.image1.enabled = false;
             scrollEntries.Add(entry);
         }
@@ -438,9 +438,9 @@ public class SceneDetectEditor : MonoBehaviour
         do
         {
             found = false;
-            foreach (ModData.SceneData material in sceneDataList)
+            foreach (ModData.SceneData scene in sceneDataList)
             {
-                if (material.sceneName == "Scene" + Idx.ToString())
+                if (scene.sceneName == "Scene" + Idx.ToString())
                 {
                     found = true;
                 }
