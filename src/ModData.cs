@@ -90,25 +90,25 @@ public class ModData {
             int startOfs = 0;
 
             List<byte> pixelsInDiff = new List<byte>();
-            for (int x = 0; x < newUVData.Length; x++) {
-                int ex = x % xSize;
-                int ey = x / xSize;
+            for (int i = 0; i < newUVData.Length; i++) {
+                int ex = i % xSize;
+                int ey = i / xSize;
                 int ofs = (ex / 4) + ((ey/4)*8);
                 bool mustClose = false;
                 // A pixel goes into the diff only if it differs from its source pixel and its
                 // colour is known. Unknown colours end the current run and stay at the default UV.
-                if (((Vector4)originalValues[ofs] - (Vector4)values[x]).magnitude > 0.001f) {
-                    if (newColorUV.ContainsKey(colors[x]) == true) {
+                if (((Vector4)originalValues[ofs] - (Vector4)values[i]).magnitude > 0.001f) {
+                    if (newColorUV.ContainsKey(colors[i]) == true) {
                         if (inDiffMode == false) {
-                            startOfs = x;
+                            startOfs = i;
                             datas.Add((byte)(startOfs % 256));
                             datas.Add((byte)(startOfs / 256));
                         }
                         mustClose = true;
                         inDiffMode = true;
-                        newUVData[x] = newColorUV[colors[x]];
-                        newOfsData[x] = newColorOfs[colors[x]];
-                        pixelsInDiff.Add((byte)newColorOfs[colors[x]]);
+                        newUVData[i] = newColorUV[colors[i]];
+                        newOfsData[i] = newColorOfs[colors[i]];
+                        pixelsInDiff.Add((byte)newColorOfs[colors[i]]);
                         // The count is a single byte, so a run is flushed at 255 pixels. mustClose
                         // is then cleared, so the next differing pixel starts a fresh header with
                         // its own start offset.
