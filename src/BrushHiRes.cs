@@ -192,8 +192,8 @@ public class BrushHiRes : BrushBase
         {
             if (!randomUVDict.ContainsKey(pix[i]))
             {
-                float x = (float)((float)(i % t.width) / (float)t.width) + 1.0f / ((float)t.width * 2);
-                float y = (float)((float)(i / t.width) / (float)t.height) + 1.0f / ((float)t.height * 2);
+                float x = (float)(i % t.width) / (float)t.width + 1.0f / ((float)t.width * 2);
+                float y = (float)(i / t.width) / (float)t.height + 1.0f / ((float)t.height * 2);
                 Vector2 uv = new Vector2(x, y);
                 randomUVDict.Add(pix[i], (1, uv));
             }

@@ -58,8 +58,8 @@ public class EnhancementManager : MonoBehaviour
         if(SystemInfo.supportsComputeShaders){
             // The output is res×8 from the 32×32 remapped source, e.g. res 8 gives 64×64, twice
             // the source size.
-            int outputWidth=(int)res*8;
-            int outputHeight=(int)res*8;
+            int outputWidth=res*8;
+            int outputHeight=res*8;
 
             //create ComputeShader output texture
             RenderTexture outputTexture=new RenderTexture(outputWidth,outputHeight,0,RenderTextureFormat.ARGB32,RenderTextureReadWrite.Linear);
@@ -78,7 +78,7 @@ public class EnhancementManager : MonoBehaviour
             int threadGroupsY=Mathf.CeilToInt(outputHeight/8.0f);
             upscalePosthiresComputeShader.Dispatch(kernel,threadGroupsX,threadGroupsY,1);
             // The reported res matches the output width: 8 becomes 64.
-            res=(int)res*8;
+            res=res*8;
 
             Destroy(ofsColorTexture);
             return outputTexture;
@@ -94,7 +94,7 @@ public class EnhancementManager : MonoBehaviour
         Destroy(ofsColorTexture);
         // Without compute support the 32×32 remap is returned as is, so res grows only ×4 (8
         // becomes 32).
-        res=(int)res*4;
+        res=res*4;
         return copyTexture2;
     }
 
@@ -110,8 +110,8 @@ public class EnhancementManager : MonoBehaviour
         inputTexture.SetPixels(colors);
         inputTexture.Apply();
 
-        int outputWidth=(int)res*upscaleFactor;
-        int outputHeight=(int)res*upscaleFactor;
+        int outputWidth=res*upscaleFactor;
+        int outputHeight=res*upscaleFactor;
 
         //create ComputeShader output texture
         RenderTexture outputTexture=new RenderTexture(outputWidth,outputHeight,0,RenderTextureFormat.ARGB32,RenderTextureReadWrite.Linear);

@@ -23,10 +23,10 @@ public class Upscalers
         {
             // left holds x+1 and right x-1, and bottom y+1 and top y-1. All are clamped, so edge
             // pixels reuse themselves.
-            int left=(int)Mathf.Min(x+1,res-1);
-            int right=(int)Mathf.Max((int)x-1,0);
-            int bottom=(int)Mathf.Min(y+1,res-1);
-            int top=(int)Mathf.Max((int)y-1,0);
+            int left=Mathf.Min(x+1,res-1);
+            int right=Mathf.Max(x-1,0);
+            int bottom=Mathf.Min(y+1,res-1);
+            int top=Mathf.Max(y-1,0);
 
             Vector4 Acol=colors[right+y*res];
             Vector4 Bcol=colors[left+y*res];
@@ -36,7 +36,7 @@ public class Upscalers
             Vector4 fragColorcv=fragColorc;
             // This is the top-left of the 2×2 output block, and the next output row is 2·res
             // further. Example res 8, x 3, y 1: idx 38, below it 54.
-            int idx=(int)(x*2+y*res*4);
+            int idx=x*2+y*res*4;
             colors2[idx]=ColDiffSqr(Acol,Ccol)<threshold&&Acol.w>alphaThreshold?(((Acol-fragColorcv).sqrMagnitude<deltaSqrThreshold)?Interpolate2(Interpolate(Acol,Ccol),fragColorc):fragColorc):fragColorc;
             colors2[idx+1]=ColDiffSqr(Bcol,Ccol)<threshold&&Bcol.w>alphaThreshold?(((Bcol-fragColorcv).sqrMagnitude<deltaSqrThreshold)?Interpolate2(Interpolate(Bcol,Ccol),fragColorc):fragColorc):fragColorc;
             colors2[idx+res*2]=ColDiffSqr(Acol,Dcol)<threshold&&Acol.w>alphaThreshold?(((Acol-fragColorcv).sqrMagnitude<deltaSqrThreshold)?Interpolate2(Interpolate(Acol,Dcol),fragColorc):fragColorc):fragColorc;
@@ -137,17 +137,17 @@ public class Upscalers
         for (int y = 0; y < res; y++)
         for (int x = 0; x < res; x++)
         {
-            int left=(int)Mathf.Min(x+1,res-1);
-            int right=(int)Mathf.Max(x-1,0);
-            int bottom=(int)Mathf.Min(y+1,res-1);
-            int top=(int)Mathf.Max(y-1,0);
+            int left=Mathf.Min(x+1,res-1);
+            int right=Mathf.Max(x-1,0);
+            int bottom=Mathf.Min(y+1,res-1);
+            int top=Mathf.Max(y-1,0);
             Vector4 rgbl=colors[right+y*res];
             Vector4 rgbr=colors[left+y*res];
             Vector4 rgbu=colors[x+top*res];
             Vector4 rgbd=colors[x+bottom*res];
             Color fragColorc=colors[x+y*res];
             Vector4 fragColorcv=fragColorc;
-            int ofs=(int)(x*2+y*res*4);
+            int ofs=x*2+y*res*4;
             float alphaThreshold=0.1f;
             if(fragColorc.a<alphaThreshold||(fragColorc.r<threshold&&fragColorc.g<threshold && fragColorc.b <threshold)){
                 colors2[ofs]=rgbl.w>alphaThreshold&&rgbu.w>alphaThreshold?(Color)((rgbl+rgbu)/2):fragColorc;
