@@ -21,15 +21,15 @@ public class Upscalers
         for (int y = 0; y < res; y++)
         for (int x = 0; x < res; x++)
         {
-            // left holds x+1 and right x-1, and bottom y+1 and top y-1. All are clamped, so edge
+            // left holds x-1 and right x+1, and bottom y+1 and top y-1. All are clamped, so edge
             // pixels reuse themselves.
-            int left=Mathf.Min(x+1,res-1);
-            int right=Mathf.Max(x-1,0);
+            int right=Mathf.Min(x+1,res-1);
+            int left=Mathf.Max(x-1,0);
             int bottom=Mathf.Min(y+1,res-1);
             int top=Mathf.Max(y-1,0);
 
-            Vector4 Acol=colors[right+y*res];
-            Vector4 Bcol=colors[left+y*res];
+            Vector4 Acol=colors[left+y*res];
+            Vector4 Bcol=colors[right+y*res];
             Vector4 Ccol=colors[x+top*res];
             Vector4 Dcol=colors[x+bottom*res];
             Color fragColorc=colors[x+y*res];
@@ -137,12 +137,12 @@ public class Upscalers
         for (int y = 0; y < res; y++)
         for (int x = 0; x < res; x++)
         {
-            int left=Mathf.Min(x+1,res-1);
-            int right=Mathf.Max(x-1,0);
+            int right=Mathf.Min(x+1,res-1);
+            int left=Mathf.Max(x-1,0);
             int bottom=Mathf.Min(y+1,res-1);
             int top=Mathf.Max(y-1,0);
-            Vector4 rgbl=colors[right+y*res];
-            Vector4 rgbr=colors[left+y*res];
+            Vector4 rgbl=colors[left+y*res];
+            Vector4 rgbr=colors[right+y*res];
             Vector4 rgbu=colors[x+top*res];
             Vector4 rgbd=colors[x+bottom*res];
             Color fragColorc=colors[x+y*res];
