@@ -460,18 +460,18 @@ public class MaterialEditor : MonoBehaviour
         // i=4 and uses Material3.
         int i = 1;
 
-        bool validName = false;
+        bool nameTaken = false;
         do
         {
-            validName = false;
+            nameTaken = false;
             foreach (ModData.MaterialData data in mat)
             {
                 if (data.materialName == "Material" + i.ToString())
-                    validName = true;
+                    nameTaken = true;
             }
             i++;
         }
-        while (validName);
+        while (nameTaken);
 
         curMat.materialName = "Material" + (i-1).ToString();
 
@@ -502,18 +502,18 @@ public class MaterialEditor : MonoBehaviour
 
         int i = 1;
 
-        bool validName = false;
+        bool nameTaken = false;
         do
         {
-            validName = false;
+            nameTaken = false;
             foreach (ModData.MaterialData data in mat)
             {
                 if (data.materialName == "Material" + i.ToString())
-                    validName = true;
+                    nameTaken = true;
             }
             i++;
         }
-        while (validName);
+        while (nameTaken);
 
         curMat.materialName = "Material" + (i - 1).ToString();
 
@@ -629,30 +629,30 @@ public class MaterialEditor : MonoBehaviour
     {
         List<ModData.MaterialData> mat = mainMenuManager.modUIManager.GetEditScene().materials;
 
-        bool validName = false;
+        bool nameTaken = false;
         foreach (ModData.MaterialData data in mat)
         {
             if (data.materialName == curMatName)
-                validName = true;
+                nameTaken = true;
         }
 
-        if (!validName)
+        if (!nameTaken)
             return curMatName;
 
         int i = 1;
 
-        validName = false;
+        nameTaken = false;
         do
         {
-            validName = false;
+            nameTaken = false;
             foreach (ModData.MaterialData data in mat)
             {
                 if (data.materialName == "Material" + i.ToString())
-                    validName = true;
+                    nameTaken = true;
             }
             i++;
         }
-        while (validName);
+        while (nameTaken);
 
         return "Material" + (i - 1).ToString();
     }
