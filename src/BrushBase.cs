@@ -35,7 +35,7 @@ public class BrushBase
     {
     }
 
-    public virtual void ApplyModTexture(uint crc, Texture m, Dictionary<Texture, Texture2D> originTexture,
+    public virtual void ApplyModTexture(uint crc, Texture texture, Dictionary<Texture, Texture2D> originTexture,
         Dictionary<Texture, EmuUIInterface.TileData> textureToTileData)
     {
     }

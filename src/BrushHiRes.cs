@@ -113,7 +113,7 @@ public class BrushHiRes : BrushBase
         queuedPixels.Clear();
     }
 
-    public override void ApplyModTexture(uint crc, Texture m, Dictionary<Texture, Texture2D> originTexture, 
+    public override void ApplyModTexture(uint crc, Texture texture, Dictionary<Texture, Texture2D> originTexture, 
         Dictionary<Texture, EmuUIInterface.TileData> textureToTileData)
     {
         // Queued pixels are committed first so the difference below includes the latest strokes.
@@ -132,19 +132,19 @@ public class BrushHiRes : BrushBase
         ModData.TileUVModData uvData = modData.tileUVModData[crc];
 
         //Get current mod data
-        Texture2D origTex = originTexture[m];
+        Texture2D origTex = originTexture[texture];
 
         RenderTexture old = RenderTexture.active;
         // The texture is cast to RenderTexture without a check; ReadPixels then copies what is
         // currently shown on the tile.
-        RenderTexture.active = (RenderTexture)m;
-        Texture2D resTex = new Texture2D(m.width, m.height, TextureFormat.RGBA32, false, true);
+        RenderTexture.active = (RenderTexture)texture;
+        Texture2D resTex = new Texture2D(texture.width, texture.height, TextureFormat.RGBA32, false, true);
         resTex.ReadPixels(new Rect(0, 0, resTex.width, resTex.height), 0, 0, false);
         resTex.Apply(false);
         RenderTexture.active = old;
 
         //Turn into data
-        uvData.GenDiffData(origTex, resTex, textureToTileData[m].tilesPal);
+        uvData.GenDiffData(origTex, resTex, textureToTileData[texture].tilesPal);
         UnityEngine.Object.Destroy(resTex);
 
         //Compress data and store it as a string
@@ -158,7 +158,7 @@ public class BrushHiRes : BrushBase
             mainMenuManager.modProject.tileEditSourceData = new Dictionary<uint, TileEditData>();
         }
 
-        editor.CacheImageData(mainMenuManager.modProject.tileEditSourceData, textureToTileData[m]);
+        editor.CacheImageData(mainMenuManager.modProject.tileEditSourceData, textureToTileData[texture]);
     }
 
     //Create tile if doesn't exist
