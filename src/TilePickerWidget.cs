@@ -26,13 +26,13 @@ public class TilePickerWidget : MonoBehaviour
     float timer = 0;
     List<TileWidget> tileWidgets = new List<TileWidget>();
 
-    public void Initialize(MaterialEditor matEdit, HashSet<uint> crc, SetDirty setDirtyFunc)
+    public void Initialize(MaterialEditor matEdit, HashSet<uint> crcs, SetDirty setDirtyFunc)
     {
         materialEdit = matEdit;
         setDirty = setDirtyFunc;
         // Keeps the caller's set, not a copy, so adds and removes change the owner's data
         // directly.
-        crcList = crc;
+        crcList = crcs;
         RefreshList();
     }
 
@@ -101,11 +101,11 @@ public class TilePickerWidget : MonoBehaviour
 
                 // The template widget is cloned into its own parent and stays as the source for
                 // later copies.
-                var packet = Instantiate(tileWidget, tileWidget.transform.parent);
-                packet.Init(crc, texture);
-                packet.gameObject.SetActive(true);
+                var newWidget = Instantiate(tileWidget, tileWidget.transform.parent);
+                newWidget.Init(crc, texture);
+                newWidget.gameObject.SetActive(true);
 
-                tileWidgets.Add(packet);
+                tileWidgets.Add(newWidget);
             }
             else
             {

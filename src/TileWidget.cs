@@ -9,9 +9,9 @@ public class TileWidget : MonoBehaviour
 {
     public TilePickerWidget picker;
     public RawImage image;
-    public void Init(uint crc, Texture2D text)
+    public void Init(uint crc, Texture2D texture)
     {
-        image.texture = text;
+        image.texture = texture;
         this.crc = crc;
     }
     uint crc;
