@@ -99,12 +99,12 @@ public class ColorPickerWidget : MonoBehaviour
         }
 
         colorWidgets = new List<ColorWidget>();
-        foreach (var b in colorList)
+        foreach (var colorVal in colorList)
         {
-            var g = Instantiate(colorWidget, colorWidget.transform.parent);
-            g.Init(b);
-            g.gameObject.SetActive(true);
-            colorWidgets.Add(g);
+            var newWidget = Instantiate(colorWidget, colorWidget.transform.parent);
+            newWidget.Init(colorVal);
+            newWidget.gameObject.SetActive(true);
+            colorWidgets.Add(newWidget);
         }
     }
 
