@@ -167,7 +167,7 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
             (bool, Vector3) screenTuple = GetScreenPos(eventData);
             if (screenTuple.Item1)
             {
-                var oldtargetint = target;
+                var oldTarget = target;
                 var s = screenTuple.Item2;
                 s = new Vector3(Mathf.Round(s.x - 0.5f) + 0.5f, Mathf.Round(s.y - 0.5f) + 0.5f, -0.01f);
                 target = s;
@@ -177,7 +177,7 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
                 multiSelect.transform.localScale = new Vector3(Mathf.Abs(origin.x - target.x) + 1, Mathf.Abs(origin.y - target.y) + 1, 1);
 
                 // Listeners are only told when the target has moved to another tile.
-                if ((target - oldtargetint).magnitude > 0.1f)
+                if ((target - oldTarget).magnitude > 0.1f)
                 {
                     if (materialEditor.gameObject.activeSelf)
                     {
@@ -239,7 +239,6 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
         if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.enterEventCamera, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(image.rectTransform.rect, localPoint);
-            var previewTexture = previewWidget.manager.mainMenuManager.GetMainScreenRenderTexture();
 
             var wp = previewWidget.previewCam.cam.ViewportToWorldPoint(normalizedPoint);
             return (true, wp);
@@ -260,7 +259,6 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
         if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, mousePos, Camera.main, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(image.rectTransform.rect, localPoint);
-            var previewTexture = previewWidget.manager.mainMenuManager.GetMainScreenRenderTexture();
 
             var wp = previewWidget.previewCam.cam.ViewportToWorldPoint(normalizedPoint);
             return (true, wp);
@@ -284,7 +282,6 @@ public class PreviewPickerMonitor : MonoBehaviour, IPointerDownHandler, IPointer
         if (RectTransformUtility.ScreenPointToLocalPointInRectangle(image.rectTransform, eventData.position, eventData.enterEventCamera, out var localPoint))
         {
             var normalizedPoint = Rect.PointToNormalized(image.rectTransform.rect, localPoint);
-            var previewTexture = previewWidget.manager.mainMenuManager.GetMainScreenRenderTexture();
 
             var wp = previewWidget.previewCam.cam.ViewportToWorldPoint(normalizedPoint);
             tilePicker.transform.position = new Vector3(Mathf.Round(wp.x - 0.5f) + 0.5f, Mathf.Round(wp.y - 0.5f) + 0.5f, -0.01f);
