@@ -136,7 +136,6 @@ public class EnhancementManager : MonoBehaviour
     /// palcolors. All sizes assume 64 colours.
     /// </summary>
     public RenderTexture ProcessModTexture(Color[] colors,Color[] palcolors,ModData modData,uint crcValue,bool forceUpscale=false){
-        bool supportsComputeShader=SystemInfo.supportsComputeShaders;
 
         //fallback
         if(modData==null||modData.tileUVModData==null||!modData.tileUVModData.ContainsKey(crcValue)){
