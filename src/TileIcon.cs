@@ -3,8 +3,8 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 
 /// <summary>
-/// One selectable tile in the tile list; left and right clicks select it as the left or right
-/// brush, each marked by its own indicator.
+/// One colour of the tile editor's colour list; left and right clicks make it the left or right
+/// colour, each marked by its own indicator.
 /// </summary>
 public class TileIcon : MonoBehaviour, IPointerClickHandler
 {
@@ -17,7 +17,7 @@ public class TileIcon : MonoBehaviour, IPointerClickHandler
     public void ResetStateLeft()
     {
         leftButton.SetActive(false);
-        // Stays gray while the other button's indicator still marks this tile.
+        // Stays gray while the other button's indicator still marks this colour.
         icon.color = rightButton.activeSelf ? Color.gray : Color.white;
     }
     public void ResetStateRight()
@@ -59,7 +59,7 @@ public class TileIcon : MonoBehaviour, IPointerClickHandler
     public void OnPointerClick(PointerEventData eventData)
     {
         // Clears every icon's marker for that button before marking this one, so each button has a
-        // single selected tile.
+        // single selected colour.
         if(eventData.button == PointerEventData.InputButton.Right)
         {
             tileEditor.ResetTileIconsRight();
