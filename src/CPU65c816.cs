@@ -3111,16 +3111,16 @@ private string GetSPCString()
                 ConsumeCycles(ref numCycles, kNonMemoryCycle, true);
                 break;
 
-            // BCC 0xphh
+            // BCC $nearlabel
             case 0x90:
                 Branch(!flagC);
                 break;
-            // BCS 0xphh
+            // BCS $nearlabel
             case 0xb0:
                 Branch(flagC);
                 break;
 
-            // BEQ $most
+            // BEQ $nearlabel
             case 0xf0:
                 Branch(flagZ);
                 break;
@@ -5260,15 +5260,15 @@ private string GetSPCString()
             case 0x1e:
                 return "ASL addr, X";
 
-            // BCC 0xphh
+            // BCC $nearlabel
             case 0x90:
                 return "BCC nearlabel";
 
-            // BCS 0xphh
+            // BCS $nearlabel
             case 0xb0:
                return "BCS nearlabel";
 
-            // BEQ $most
+            // BEQ $nearlabel
             case 0xf0:
                 return "BEQ nearlabel";
 
@@ -6291,15 +6291,15 @@ private string GetSPCString()
             case 0x1e:
                 return "ASL addr, X";
 
-            // BCC 0xphh
+            // BCC $nearlabel
             case 0x90:
                 return "BCC nearlabel";
 
-            // BCS 0xphh
+            // BCS $nearlabel
             case 0xb0:
                return "BCS nearlabel";
 
-            // BEQ $most
+            // BEQ $nearlabel
             case 0xf0:
                 return "BEQ nearlabel";
 
