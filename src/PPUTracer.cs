@@ -21,16 +21,6 @@ public class PPUTracer : MonoBehaviour
     private Thread _listenerThread;
     private bool _running;
 
-    private struct PPUEvent
-    {
-        public int frame;
-        public int line;
-        public int dot;
-        public ushort address;
-        public byte value;
-        public bool isWrite;
-    }
-
     private PPUEvent[] _buffer;
     private int _head;
     private int _count;
